@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Core.Views;
+
+public partial class HomeView : ContentPage
+{
+}
