@@ -4,22 +4,6 @@ using System.Threading.Tasks;
 
 namespace Core.Platform;
 
-/// <summary>The result of one explicit or scheduled update check.</summary>
-public enum AppUpdateCheckOutcome
-{
-    /// <summary>
-    /// Reported only where no updater exists, as NullAppUpdateService does.
-    /// </summary>
-    Unsupported,
-    CheckedNotDue,
-    UpToDate,
-    Available,
-    Downloaded,
-    VerificationFailed,
-    OfflineOrUnavailable,
-    Failed
-}
-
 public sealed record AppUpdateCheckResult(
     AppUpdateCheckOutcome Outcome,
     string? AvailableVersion = null,

@@ -14,11 +14,6 @@ namespace Core.Queue;
 /// <summary>The durable queue, kept as the <c>Jobs</c> table.</summary>
 public sealed partial class ProcessingQueue : IDisposable
 {
-	/// <summary>
-	/// This text is spliced into SQL rather than bound, and its column is left unqualified.
-	/// </summary>
-	static readonly string UserJob = "\"Priority\" = 0";
-
 	/// <summary>A user document reviewed since its output was written: only such a one has a
 	/// reviewed output to write.</summary>
 	static readonly string OutputDue =

@@ -96,13 +96,6 @@ public enum PageSource
     Recognized = 1,
 }
 
-public enum Searchable
-{
-    Not = 0,
-    Partly = 1,
-    Fully = 2,
-}
-
 /// <summary>
 /// Starts at 1, so a default zero value is not a valid kind.
 /// </summary>

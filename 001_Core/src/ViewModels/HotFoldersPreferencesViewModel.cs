@@ -7,8 +7,6 @@ using ReactiveUI;
 using ReactiveUI.Primitives.Disposables;
 using ReactiveUI.Primitives.Concurrency;
 using ReactiveUI.Primitives;
-using ReactiveUI.Primitives.Signals.Observers;
-using ReactiveUI.Primitives.Reactive;
 namespace Core.ViewModels;
 
 /// <summary>The Preferences → Hot Folders pane (Pro): add/remove watched folders

@@ -9,7 +9,6 @@ using Avalonia.Platform;
 using Avalonia.Styling;
 using Core.Platform;
 using Core.Localization;
-using Core.Preferences;
 using Core.Queue;
 using Core.Services;
 using Core.Services.Licensing;

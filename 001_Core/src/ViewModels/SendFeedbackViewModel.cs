@@ -9,7 +9,7 @@ namespace Core.ViewModels;
 
 public sealed class SendFeedbackViewModel : ViewModelBase
 {
-    private static readonly ILogger Log = LogManager.GetCurrentClassLogger();
+    private static readonly NLog.ILogger Log = LogManager.GetCurrentClassLogger();
 
     private readonly IFeedbackReporterService _reporter;
     private readonly ILocalizationService _localizer;

@@ -6,8 +6,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Core.Services.AI;
-using Core.Services.Voice;
-using Core.Utilities;
 using Core.ViewModels;
 
 namespace Core.Views;

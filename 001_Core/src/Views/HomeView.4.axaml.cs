@@ -9,17 +9,9 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Core.Models.WhatsNew;
 using ReactiveUI;
-using Core.Helpers;
-using Core.Native;
 using Core.Services;
-using Core.Services.ClusterClient;
-using Core.Utilities;
 using Core.ViewModels;
-using Core.Views.Components;
-using Core.Views.Dialogs;
-using Core.Views.Errors;
 
 namespace Core.Views;
 

@@ -7,7 +7,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Core.ViewModels;
 using ReactiveUI;
-using System.Reactive.Disposables;
 
 namespace Core.Views;
 

@@ -1,6 +1,3 @@
-using System.Reactive;
-using System.Reactive.Disposables;
-using System.Reactive.Linq;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
@@ -9,18 +6,12 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Core.Controls;
-using Core.Models;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 using Splat;
 namespace Core.Views;
 public partial class PreferencesDialog : Window
 {
-    public PreferencesDialog()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one row for a chat model; every text binding relies on the DataContext being that
     /// model.

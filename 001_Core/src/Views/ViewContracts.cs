@@ -85,10 +85,3 @@ internal enum QueueAction
     ClearSelected = 14,
     Combine = 15,
 }
-
-internal enum ZoomKey
-{
-    In = 0,
-    Out = 1,
-    Reset = 2,
-}

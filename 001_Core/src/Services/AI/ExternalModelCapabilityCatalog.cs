@@ -71,7 +71,7 @@ public sealed class ExternalModelCapabilityCatalog
         };
 }
 
-public static class ExternalModelCapabilityCatalogReader
+public static partial class ExternalModelCapabilityCatalogReader
 {
     public static ExternalModelCapabilityCatalog Read(ReadOnlySpan<byte> catalogJson)
     {

@@ -16,7 +16,7 @@ namespace Core.Services.Feedback;
 /// <summary>
 /// Composes outbound feedback submissions and forwards them to the feedback transport.
 /// </summary>
-public sealed class FeedbackReporterService : IFeedbackReporterService
+public sealed partial class FeedbackReporterService : IFeedbackReporterService
 {
     private IFeedbackTransport                   transport;
     private IReporterIdentityService             identity;

@@ -15,7 +15,7 @@ namespace Core.Services.Licensing;
 /// <summary>
 /// REST adapter for Keygen's public license and machine endpoints.
 /// </summary>
-internal sealed class KeygenLicenseTransport : ILicenseTransport, IDisposable
+internal sealed partial class KeygenLicenseTransport : ILicenseTransport, IDisposable
 {
     private static readonly Logger Log = LogManager.GetCurrentClassLogger();
     private readonly HttpClient _keygenClient;

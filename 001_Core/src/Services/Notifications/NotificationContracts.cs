@@ -1,15 +1,5 @@
 namespace Core.Services.Notifications;
 
-public interface IToastService
-{
-    ToastHandle Show(ToastRequest request);
-    void Dismiss(ToastHandle handle);
-    /// <summary>
-    /// Clears the persistent toast, which a handle-based Dismiss would not reach otherwise.
-    /// </summary>
-    void DismissPersistent();
-}
-
 public enum ToastSeverity
 {
     Information = 0,

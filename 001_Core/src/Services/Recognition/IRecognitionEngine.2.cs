@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using SkiaSharp;
-using Core.Services.PdfIngest;
 
 namespace Core.Services.Recognition;
 

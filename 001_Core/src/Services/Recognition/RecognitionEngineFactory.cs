@@ -3,11 +3,8 @@ using System.IO;
 using Core.Services.GPU;
 using Core.Services.Recognition.Catalog;
 using Core.Services.Recognition.Layout;
-using Core.Services.Recognition.Limits;
 using Core.Services.Recognition.Models;
-using Core.Services.Recognition.PdfDoc;
 using Core.Services.Recognition.PpOcr;
-using Core.Services.Recognition.Preparation;
 using Core.Services.Tesseract;
 using Microsoft.ML.OnnxRuntime;
 

@@ -3,17 +3,6 @@ using System.Collections.Generic;
 
 namespace Core.Services.Recognition.Catalog {
   /// <summary>
-  /// The recognition engine a preset runs, with its engine-specific tuning.
-  /// </summary>
-  public abstract record EngineSpec {
-    /// <summary>
-    /// The model files this engine needs on disk. Empty for a baseline that
-    /// ships with the app and has no file to fetch.
-    /// </summary>
-    public abstract IReadOnlyList<PackFile> Files { get; }
-  }
-
-  /// <summary>
   /// Tesseract, with the languages it recognises. It ships with the app, so
   /// it needs no model file.
   /// </summary>

@@ -15,18 +15,4 @@ public static partial class RecognitionCatalogReader
         RespectRequiredConstructorParameters = true,
         AllowOutOfOrderMetadataProperties = true)]
     internal sealed partial class CatalogJsonContext : JsonSerializerContext;
-
-    /// <summary>One measurement row of a preset, whichever device measured it.</summary>
-    [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
-    internal sealed record MeasurementDto(
-        string Preset,
-        string RunId,
-        DateTimeOffset MeasuredAt,
-        double Accuracy,
-        double PagesPerSecond,
-        double? PeakVramMb,
-        ComputeDevice Device,
-        IReadOnlyList<string> Tiers,
-        JsonObject Definition,
-        JsonObject CheckSet);
 }

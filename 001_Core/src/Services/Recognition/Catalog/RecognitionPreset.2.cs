@@ -10,7 +10,7 @@ namespace Core.Services.Recognition.Catalog {
   /// </summary>
   public sealed record RecognitionPreset(PresetId Id, ComputeDevice Device, EngineSpec Engine,
       IReadOnlyList<string> Preprocess, IReadOnlyList<string> Postprocess, bool BenchOnly,
-      ConfidenceCalibration Confidence, PresetMeasurement Measurement) {
+      ConfidenceCalibration? Confidence, PresetMeasurement? Measurement) {
     /// <summary>
     /// The hash of the preset's definition; empty unless set.
     /// </summary>

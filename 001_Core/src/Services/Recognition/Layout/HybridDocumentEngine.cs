@@ -1,4 +1,3 @@
-using Core.Models;
 using Core.Services.Recognition.PpOcr;
 
 namespace Core.Services.Recognition.Layout;

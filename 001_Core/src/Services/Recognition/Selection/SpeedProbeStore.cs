@@ -7,7 +7,7 @@ using NLog;
 
 namespace Core.Services.Recognition.Selection;
 
-public sealed class SpeedProbeStore
+public sealed partial class SpeedProbeStore
 {
 	private static readonly Logger Log = LogManager.GetCurrentClassLogger();
 
