@@ -112,21 +112,21 @@ public class MainViewModel : ViewModelBase, IMenuCommandSource
         _trialWelcomeShown = preferences?.HasShownTrialWelcome == true;
         _trialExpiryShown = preferences?.HasShownTrialExpiryNotice == true;
 
-        OpenFilesCommand = this.RegisterDisposable(ReactiveCommand.CreateFromObservable(() =>
+        OpenFilesCommand = this.RegisterDisposable(ReactiveCommand.CreateFromTask(() =>
             OpenFilesInteraction.Handle(RxVoid.Default)));
-        ScanCommand = this.RegisterDisposable(ReactiveCommand.CreateFromObservable(() =>
+        ScanCommand = this.RegisterDisposable(ReactiveCommand.CreateFromTask(() =>
             ScanInteraction.Handle(RxVoid.Default)));
         QuitCommand = this.RegisterDisposable(ReactiveCommand.Create(() =>
             (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown()));
-        AboutCommand = this.RegisterDisposable(ReactiveCommand.CreateFromObservable(() =>
+        AboutCommand = this.RegisterDisposable(ReactiveCommand.CreateFromTask(() =>
             ShowAboutInteraction.Handle(RxVoid.Default)));
-        PreferencesCommand = this.RegisterDisposable(ReactiveCommand.CreateFromObservable<PreferencesSection?, RxVoid>(
+        PreferencesCommand = this.RegisterDisposable(ReactiveCommand.CreateFromTask<PreferencesSection?, RxVoid>(
             section => ShowPreferencesInteraction.Handle(section)));
-        KeyboardShortcutsCommand = this.RegisterDisposable(ReactiveCommand.CreateFromObservable(() =>
+        KeyboardShortcutsCommand = this.RegisterDisposable(ReactiveCommand.CreateFromTask(() =>
             ShowKeyboardShortcutsInteraction.Handle(RxVoid.Default)));
-        ReportProblemCommand = this.RegisterDisposable(ReactiveCommand.CreateFromObservable(() =>
+        ReportProblemCommand = this.RegisterDisposable(ReactiveCommand.CreateFromTask(() =>
             ShowReportProblemInteraction.Handle(RxVoid.Default)));
-        SendFeedbackCommand = this.RegisterDisposable(ReactiveCommand.CreateFromObservable(() =>
+        SendFeedbackCommand = this.RegisterDisposable(ReactiveCommand.CreateFromTask(() =>
             ShowSendFeedbackInteraction.Handle(RxVoid.Default)));
         // Without update support, CheckForUpdatesCommand stays null.
         if (updates?.IsSupported == true)
