@@ -107,7 +107,7 @@ internal abstract partial class DesktopServiceRegistrarBase : IDesktopServiceReg
         var probeResults = new SpeedProbeStore(SpeedProbeStore.DefaultPath);
         services.RegisterConstant(probeResults);
         services.RegisterLazySingleton(RecognitionCatalogReader.ReadBundled);
-        services.RegisterLazySingleton<SpeedProbeService>(() => CreateSpeedProbeService(acceleratorDetector));
+        services.RegisterLazySingleton<SpeedProbeService>(() => CreateSpeedProbeService(factory, probeResults, acceleratorDetector));
         services.RegisterLazySingleton(() =>
         {
             // Resolved when the activator is first requested, so the catalog, preferences and

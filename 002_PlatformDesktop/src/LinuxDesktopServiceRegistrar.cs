@@ -9,7 +9,6 @@ using Core.Services.AI;
 using Core.Services.GPU;
 using Core.Services.HardwareProbe;
 using Core.Services.Recognition;
-using Core.Services.Storage;
 using Platform.Desktop.Services.AI;
 using Platform.Desktop.Services.FileLauncher;
 using Platform.Desktop.Services.FileSystem;

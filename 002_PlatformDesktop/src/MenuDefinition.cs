@@ -28,28 +28,28 @@ internal static class MenuDefinition
     [
         new(
             "Menu.File",
-            children:
+            Children:
             [
-                new("Menu.OpenFiles", c => c.OpenFilesCommand, gesture: AppKeyboardShortcuts.Current.OpenFilesGesture),
-                new("Menu.Scan", c => c.ScanCommand, gesture: AppKeyboardShortcuts.Current.ScanGesture),
+                new("Menu.OpenFiles", c => c.OpenFilesCommand, AcceleratorGesture: AppKeyboardShortcuts.Current.OpenFilesGesture),
+                new("Menu.Scan", c => c.ScanCommand, AcceleratorGesture: AppKeyboardShortcuts.Current.ScanGesture),
                 Separator(),
-                new("Menu.Preferences", c => c.PreferencesCommand, gesture: AppKeyboardShortcuts.Current.PreferencesGesture),
+                new("Menu.Preferences", c => c.PreferencesCommand, AcceleratorGesture: AppKeyboardShortcuts.Current.PreferencesGesture),
                 Separator(),
-                new("Menu.Quit", c => c.QuitCommand, gesture: AppKeyboardShortcuts.Current.QuitGesture),
+                new("Menu.Quit", c => c.QuitCommand, AcceleratorGesture: AppKeyboardShortcuts.Current.QuitGesture),
             ]),
         new(
             "Menu.Help",
-            children:
+            Children:
             [
-                new("Menu.KeyboardShortcuts", c => c.KeyboardShortcutsCommand, gesture: AppKeyboardShortcuts.Current.KeyboardShortcutsGesture),
+                new("Menu.KeyboardShortcuts", c => c.KeyboardShortcutsCommand, AcceleratorGesture: AppKeyboardShortcuts.Current.KeyboardShortcutsGesture),
                 Separator(),
-                new("Menu.CheckForUpdates", c => c.CheckForUpdatesCommand, isVisible: c => c.CheckForUpdatesCommand is not null),
+                new("Menu.CheckForUpdates", c => c.CheckForUpdatesCommand, IsVisible: c => c.CheckForUpdatesCommand is not null),
                 Separator(c => c.CheckForUpdatesCommand is not null),
                 new("Menu.ReportProblem", c => c.ReportProblemCommand),
                 new("Menu.SendFeedback", c => c.SendFeedbackCommand),
                 Separator(),
-                new("Menu.EmailSupport", viewCommand: OpenUri(SupportEmailUri)),
-                new("Menu.Website", viewCommand: OpenUri(WebsiteUri)),
+                new("Menu.EmailSupport", ViewCommand: OpenUri(SupportEmailUri)),
+                new("Menu.Website", ViewCommand: OpenUri(WebsiteUri)),
                 Separator(),
                 new("Menu.About", c => c.AboutCommand),
             ]),
@@ -60,7 +60,7 @@ internal static class MenuDefinition
     /// the entry it sets apart.
     /// </summary>
     private static MenuNode Separator(Func<IMenuCommandSource, bool>? isVisible = null) =>
-        new("-", isSeparator: true, isVisible: isVisible);
+        new("-", IsSeparator: true, IsVisible: isVisible);
 
     /// <summary>
     /// Bound to a window rather than the command source, so these entries keep working when the

@@ -167,9 +167,9 @@ internal static class Program
             preferences,
             toasts,
             localization,
-            appImageUpdateInstaller: Locator.Current.GetService<IAppImageUpdateInstaller>(),
-            openUriAsync: uri => Locator.Current.GetService<IFileLauncher>().OpenUriAsync(uri),
-            requestRestartAsync: App.RequestRestartAsync));
+            installer: Locator.Current.GetService<IAppImageUpdateInstaller>(),
+            launchUri: uri => Locator.Current.GetService<IFileLauncher>().OpenUriAsync(uri),
+            restart: App.RequestRestartAsync));
         services.RegisterConstant<IDiagnosticEnvelopeCollector>(new DiagnosticEnvelopeCollector(
             reporterIdentity,
             LoggingConfigurator.RecentLogs,
