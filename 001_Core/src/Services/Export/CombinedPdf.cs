@@ -97,7 +97,7 @@ internal static class CombinedPdf
                 if (document == 0)
                 {
                     var error = Pdfium.FPDF_GetLastError();
-                    throw error is 4u or 6u
+                    throw error is 4u or 5u
                         ? new EncryptedDocumentException(source)
                         : DocumentPages.Invalid(source, "is not a readable PDF");
                 }
