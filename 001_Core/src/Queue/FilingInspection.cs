@@ -59,7 +59,7 @@ internal static class FilingInspection
 			// Either a missing password or an unsupported security handler counts as encrypted.
 			var passworded = err is 4 /* FPDF_ERR_PASSWORD */ or 5 /* FPDF_ERR_SECURITY */;
 
-			return passworded ? FilingRisks.Encrypted : FilingRisks.None;
+			return passworded ? FilingRisks.Encryption : FilingRisks.None;
 		}
 
 		try
@@ -67,12 +67,12 @@ internal static class FilingInspection
 			return
 			(
 				(Pdfium.FPDFDoc_GetJavaScriptActionCount(document) > 0
-					? FilingRisks.ActiveContent : FilingRisks.None)
+					? FilingRisks.JavaScript : FilingRisks.None)
 				| (Pdfium.FPDFDoc_GetAttachmentCount(document) > 0
-					? FilingRisks.Attachments : FilingRisks.None)
+					? FilingRisks.EmbeddedFiles : FilingRisks.None)
 				| (Pdfium.FPDF_GetSecurityHandlerRevision(document) != -1
-					? FilingRisks.Encrypted : FilingRisks.None)
-				| (HasFormFields(document) ? FilingRisks.Forms : FilingRisks.None)
+					? FilingRisks.Encryption : FilingRisks.None)
+				| (HasFormFields(document) ? FilingRisks.FormFields : FilingRisks.None)
 			);
 		}
 		finally

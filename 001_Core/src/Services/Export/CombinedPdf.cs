@@ -77,7 +77,7 @@ internal static class CombinedPdf
         using var bytes = new MemoryStream();
         SearchablePdf.Export(
             new RecognizedDocument(source, [.. Enumerable.Repeat(NoText, pages)], null),
-            analyzer: null, includeLowConfidence: false, PageEncoding.Original, bytes, ct);
+            watermark: null, archival: false, PageEncoding.Original, bytes, ct);
         return bytes.ToArray();
     }
 

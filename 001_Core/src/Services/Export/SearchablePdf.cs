@@ -32,7 +32,7 @@ public static class SearchablePdf
     /// <summary>JPEG quality for tone pages.</summary>
     private const int JpegQuality = 75;
 
-    /// <summary>The resolution and quality of tone pages for the smaller encoding.</summary>
+    /// <summary>The resolution and quality of tone pages for the reduced and bilevel encodings.</summary>
     private const float ReducedToneDpi = 150f;
 
     private const int ReducedJpegQuality = 50;
@@ -151,7 +151,7 @@ public static class SearchablePdf
         // Glyph coordinates are top-left points; PDF's are bottom-left. The origin's matrix draws the stored
         // image upright on the page.
         var reading = new SKMatrix(1, 0, 0, 0, -1, 1, 0, 0, 1)
-            .PreConcat(DocumentPages.Upright(origin))
+            .PreConcat(DocumentPages.Upright(origin, 1, 1))
             .PreConcat(new SKMatrix(1, 0, 0, 0, -1, 1, 0, 0, 1));
         var content = new StringBuilder(
             $"q {N(reading.ScaleX * width)} {N(reading.SkewY * height)} {N(reading.SkewX * width)} {N(reading.ScaleY * height)} {N(reading.TransX * width)} {N(reading.TransY * height)} cm /Im0 Do Q\nBT 3 Tr\n");
@@ -236,8 +236,8 @@ public static class SearchablePdf
         var bilevel = tone ||
             !page.Blocks.OfType<FigureBlock>().Any() &&
             (encoding == PageEncoding.Bilevel || InkOnPaper(samples, channels));
-        var resolution = encoding == PageEncoding.Smaller ? ReducedToneDpi : ToneDpi;
-        var quality = encoding == PageEncoding.Smaller ? ReducedJpegQuality : JpegQuality;
+        var resolution = encoding >= PageEncoding.Reduced ? ReducedToneDpi : ToneDpi;
+        var quality = encoding >= PageEncoding.Reduced ? ReducedJpegQuality : JpegQuality;
         var reduced = AtMost(image, bilevel ? BilevelDpi : resolution);
         // Samples are only rebuilt when the image was actually scaled down.
         if (!ReferenceEquals(reduced, image))

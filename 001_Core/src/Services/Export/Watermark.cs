@@ -17,8 +17,10 @@ internal static class Watermark
 
     public const byte Grey = 128;
 
-    public static readonly SKTypeface Inter = SKTypeface.FromStream(
-        AssetLoader.Open(new Uri("avares://Avalonia.Fonts.Inter/Assets/Inter-Regular.ttf")));
+    // The asset loader is built here rather than taken from Avalonia's locator, which a headless
+    // run never sets up.
+    public static readonly SKTypeface Inter = SKTypeface.FromStream(new StandardAssetLoader(typeof(Watermark).Assembly)
+        .Open(new Uri("avares://Avalonia.Fonts.Inter/Assets/Inter-Regular.ttf")));
 
     // The text as outline commands in PDF coordinates: at most 7pt, scaled down
     // to fit nine tenths of the page width, centred, its baseline 1.5 em up the page.
@@ -37,7 +39,7 @@ internal static class Watermark
             scale, -scale, (pageWidth - width * size) / 2, 1.5f * size);
         // The origin is the baseline start, so the matrix's translation places both the centre
         // offset and the baseline height.
-        using var path = font.GetTextPath(text, default);
+        using var path = font.GetTextPath(text, SKPoint.Empty);
         path.Transform(matrix);
 
         var outline = new List<(SKPathVerb, SKPoint[])>();

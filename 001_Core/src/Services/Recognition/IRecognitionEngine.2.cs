@@ -201,7 +201,7 @@ internal static class PdfTextLayer
             if (chars.Length > 0 && left <= right)
             {
                 var quad = new Quad(Device(left, top), Device(right, top), Device(right, bottom), Device(left, bottom));
-                words.Add(new RecognizedWord(chars.ToString(), quad.GetBounds(), quad, Score: null));
+                words.Add(new RecognizedWord(chars.ToString(), quad.GetBounds(), quad, Confidence: null));
             }
             chars.Clear();
             left = bottom = float.MaxValue;
