@@ -25,7 +25,7 @@ public static class ExportDialog
             })).ToList();
         // the searchable PDF is a picker-only type with no export format;
         // it is written from the copy's own bytes
-        FilePickerFileType pdf = copy.ReadAsync is null ? null
+        FilePickerFileType? pdf = copy.ReadAsync is null ? null
             : new FilePickerFileType(localizer.GetString("Export.SearchablePdf.FileType"))
             {
                 Patterns = ["*.pdf"],
@@ -46,16 +46,16 @@ public static class ExportDialog
                     ? [pdf, .. exports.Select(export => export.type)]
                     : [.. exports.Select(export => export.type)]
             });
-        using IStorageFile file = result.File;
+        using IStorageFile? file = result.File;
         if (file is null)
         {
             return false; // user cancelled
         }
 
-        FilePickerFileType chosen = result.SelectedFileType;
+        FilePickerFileType? chosen = result.SelectedFileType;
         // Picker types are matched by display name, so a chosen type without a matching export,
         // such as the PDF entry, yields a null format.
-        ExportFormat format = chosen is null
+        ExportFormat? format = chosen is null
             ? ExportFormats.ByExtension(Path.GetExtension(file.Name))
             : exports.FirstOrDefault(export => export.type.Name == chosen.Name).format;
         // Without ReadAsync a null format cannot be served from the copy's own bytes, so it falls
@@ -68,7 +68,7 @@ public static class ExportDialog
         // Null format means the searchable PDF was picked, or no format matched and ReadAsync is
         // present, so the copy's own bytes are written; otherwise the chosen export format renders
         // them.
-        byte[] bytes = format is null
+        byte[]? bytes = format is null
             ? await copy.ReadAsync(ct)
             : await copy.ReadExportAsync(format, ct);
         if (bytes is null)
