@@ -125,7 +125,7 @@ public sealed partial class UserPreferencesService : IUserPreferencesService, IA
     {
         try
         {
-            return File.Exists(path) ? JsonSerializer.Deserialize(File.ReadAllText(path), JsonContext.Default.Settings) : null;
+            return File.Exists(path) ? JsonSerializer.Deserialize(File.ReadAllText(path), SettingsJsonContext.Default.Settings) : null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
@@ -141,7 +141,7 @@ public sealed partial class UserPreferencesService : IUserPreferencesService, IA
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
             var temp = _path + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(_settings, JsonContext.Default.Settings));
+            File.WriteAllText(temp, JsonSerializer.Serialize(_settings, SettingsJsonContext.Default.Settings));
             // Written beside and then moved over, so a failed write leaves the previous file whole.
             File.Move(temp, _path, overwrite: true);
         }
@@ -187,5 +187,5 @@ public sealed partial class UserPreferencesService : IUserPreferencesService, IA
 
     [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, WriteIndented = true, UseStringEnumConverter = true)]
     [JsonSerializable(typeof(Settings))]
-    private sealed partial class JsonContext : JsonSerializerContext;
+    private sealed partial class SettingsJsonContext : JsonSerializerContext;
 }
