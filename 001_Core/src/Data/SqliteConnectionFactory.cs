@@ -116,7 +116,7 @@ internal static class SqliteConnectionPolicy
 
 internal readonly record struct SqliteSearchSession(
     SqliteConnection Connection,
-    SqliteTransaction? Transaction)
+    SqliteTransaction? Transaction = null)
 {
     /// <summary>
     /// Each command joins the session's transaction, or runs outside one when Transaction is null.

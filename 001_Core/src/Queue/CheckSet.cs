@@ -51,6 +51,34 @@ internal static partial class CheckSet
             .GroupBy(member => member.Word.Word.Text.Trim(), StringComparer.Ordinal)
             .Select(group => new CheckGroup(group.Key, [.. group]));
 
+    /// <summary>
+    /// The words of a document's recognized pages that belong in the set, each keyed by its page
+    /// number and its ordinal in the page's reading order.
+    /// </summary>
+    /// <returns>Null when no word carries a confidence or a second reading: then nothing can be said about any.</returns>
+    public static IReadOnlyList<CheckWord>? Of(IEnumerable<(int Number, RecognizedPage Page)> pages, Func<string, bool>? known)
+    {
+        List<CheckWord> set = [];
+        var judged = false;
+        foreach (var (number, page) in pages)
+        {
+            var words = page.TextLines().SelectMany(line => line.Words.Select(word => (Word: word, Line: line))).ToList();
+            var ibans = Ibans([.. words.Select(entry => entry.Word)]);
+            for (var ordinal = 0; ordinal < words.Count; ordinal++)
+            {
+                var (word, line) = words[ordinal];
+                judged |= word.Confidence is not null || word.SecondReading is not null;
+                if (IsCheckWord(word, ibans[ordinal], known))
+                {
+                    set.Add(new CheckWord(number, ordinal, word, line, new Size(page.Width, page.Height),
+                        KindOf(word.Text, ibans[ordinal] is not null), ibans[ordinal] == false));
+                }
+            }
+        }
+
+        return judged ? set : null;
+    }
+
     /// <summary>Whether a word belongs in the set, given what the recogniser thought of it.</summary>
     /// <param name="ibanPasses">
     /// Whether the IBAN the word is part of carries a valid check, or null when it has not been worked out.

@@ -8,7 +8,7 @@ namespace Core.Queue;
 
 /// <summary>
 ///     Converts one file and exits, for pipelines that produce documents unattended. <c>in out [--force]</c> writes the
-///     default formats; <c>in out --formats pdf,docx</c> writes the listed ones, each beside <c>out</c> with its
+///     default formats; <c>in out --formats txt,docx</c> writes the listed ones, each beside <c>out</c> with its
 ///     extension swapped per format. Extra jobs from multi-page split files are reported, not discarded.
 /// </summary>
 /// <remarks>
@@ -111,9 +111,9 @@ public static class CommandLineConversion
         await licenses.FirstStatePublished.WaitAsync(ct).ConfigureAwait(false);
         if (!licenses.CanUse(GatedFeature.Cli))
             return Exit(error, NeedsBusiness, localizer.GetString("Cli.NeedsBusiness"));
-        // A trial stops at 100 pages already used. The check only looks at usage so far, so one
-        // long file can still take the total past 100.
-        if (await queue.GetTrialPagesAsync(ct).ConfigureAwait(false) >= 100)
+        // A trial stops at TrialPageCap pages already used. The check only looks at usage so far, so
+        // one long file can still take the total past the cap.
+        if (await queue.GetTrialPagesAsync(ct).ConfigureAwait(false) >= ProcessingQueue.TrialPageCap)
             return Exit(error, NeedsBusiness, localizer.GetString("Cli.TrialCap"));
 
         // Starts at -1 so the first progress event is written even when zero pages are done. After
@@ -138,14 +138,14 @@ public static class CommandLineConversion
         }
 
         var failed = false;
-        foreach (var job in jobs ?? Array.Empty<Job>())
-        foreach (var export in job.Exports){
+        foreach (var converted in jobs ?? Array.Empty<Job>())
+        foreach (var export in converted.Exports){
             // First() assumes the queue only reports exports for formats that were requested. An
             // unknown id would throw here.
             var format = formats.First(format => format.Id == export.Format);
             // Split files have their own OutputPath, so each export is reported beside the file it
             // belongs to.
-            var path = Path.ChangeExtension(job.OutputPath ?? output, format.Extension);
+            var path = Path.ChangeExtension(converted.OutputPath ?? output, format.Extension);
             if (export.State == ExportState.Failed){
                 failed = true;
                 await error.WriteLineAsync(localizer.Format("Cli.ExportFailed", path, export.Message)).ConfigureAwait(false);
@@ -164,7 +164,7 @@ public static class CommandLineConversion
         // Only the first job decides the code. An export failure outranks both a success and an
         // already-searchable input. No job at all means the input was already queued.
         return jobs?.FirstOrDefault() is { } job ? job.State switch{
-            JobState.Done => failed ? ExportFailed : Converted,
+            JobState.Done => Written(job, failed ? ExportFailed : Converted),
             JobState.AlreadySearchable => Exit(error, failed ? ExportFailed : AlreadySearchable, localizer.GetString("Cli.AlreadySearchable")),
             JobState.Cancelled => Failed,
             _ when job.FailureReason is { } reason => reason == JobFailure.NeedsBusiness
@@ -172,6 +172,12 @@ public static class CommandLineConversion
                                                      : Exit(error, Failed, localizer.GetString("Queue.Failure." + reason)),
             _ => Exit(error, Failed, localizer.GetString("Queue.Failure.Unexpected"))
         } : Exit(error, Failed, localizer.GetString("Cli.AlreadyQueued"));
+    }
+
+    /// <summary>The converted file's path goes to stdout, the one line a pipeline reads.</summary>
+    private static int Written(Job job, int code){
+        Console.Out.WriteLine(job.OutputPath);
+        return code;
     }
 
     private static bool Is(ExportFormat format, string name){

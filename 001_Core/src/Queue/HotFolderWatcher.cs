@@ -305,8 +305,8 @@ public sealed class HotFolderWatcher : IDisposable
                 // is gone, for example when it vanished mid-enumeration. Directory.Exists
                 // separates a missing folder from one that cannot be read.
                 problems[folder.Id] = exception is DirectoryNotFoundException || !Directory.Exists(folder.Path)
-                    ? HotFolderProblem.Folder
-                    : HotFolderProblem.Read;
+                    ? HotFolderProblem.Missing
+                    : HotFolderProblem.Unreadable;
                 // Logged only when the folder was not a problem at the previous look.
                 if (!_problemsSeen.ContainsKey(folder.Id))
                     Log.Info(exception, "Cannot read the Hot folder {Path}", folder.Path);

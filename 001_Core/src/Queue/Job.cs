@@ -48,9 +48,9 @@ public sealed record Job(
   public bool FromScan => Origin == JobOrigin.Scan;
 
   /// <summary>
-  /// Every state other than Pending or Running counts as finished, failures included.
+  /// Every state other than Queued or Processing counts as finished, failures included.
   /// </summary>
-  public bool IsFinished => State is not (JobState.Pending or JobState.Running);
+  public bool IsFinished => State is not (JobState.Queued or JobState.Processing);
   /// <summary>
   /// A null or empty search matches every job. Otherwise the match ignores case.
   /// </summary>

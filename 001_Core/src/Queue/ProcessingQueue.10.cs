@@ -26,7 +26,7 @@ namespace Core.Queue
         /// </summary>
         public async Task<bool> DequeueExportAsync(CancellationToken stopping)
         {
-            await using var db = await jkv.OpenAsync(stopping).ConfigureAwait(false);
+            await using var db = await connections.OpenAsync(stopping).ConfigureAwait(false);
             await using var cmd = new SqliteSearchSession(db, null).Command(
 """
 SELECT e."JobId", e."Format", e."Path", j."Path", j."ContentHash", j."OutputPath", e."Length", e."LastWriteUtc", j."OutputWrittenUtc"

@@ -36,7 +36,7 @@ public sealed partial class ProcessingQueue : IDisposable
             byte[] stamped = await File.ReadAllBytesAsync(job.OutputPath, ct).ConfigureAwait(false);
             // A file that is no longer as written is returned even when it misses the archival
             // preference. Otherwise it falls through and is rebuilt.
-            if (!writable || !jkx.ArchivalPdf || JobOutput.IsArchival(job.Path, stamped))
+            if (!writable || !preferences.ArchivalPdf || JobOutput.IsArchival(job.Path, stamped))
             {
                 return stamped;
             }
@@ -92,7 +92,7 @@ public sealed partial class ProcessingQueue : IDisposable
         // The texts readers settled, by page and word.
         Dictionary<(int Page, int Word), string> finals = await FinalTextsAsync(contentHash, ct).ConfigureAwait(false);
 
-        await using SqliteConnection connection = await jkv.OpenAsync(ct).ConfigureAwait(false);
+        await using SqliteConnection connection = await connections.OpenAsync(ct).ConfigureAwait(false);
         await using SqliteCommand command = new SqliteSearchSession(connection).Command("""
             SELECT p."Number", p."Layout", p."Source", o."FileName" FROM "Pages" p
             LEFT JOIN "PageOrigins" o ON o."ContentHash" = p."ContentHash" AND o."Number" = p."Number"
@@ -174,7 +174,7 @@ public sealed partial class ProcessingQueue : IDisposable
 
     // Files one Document as two, cut at a position; the second part is returned.
     public async Task<Job?> SplitAsync(long id, int position, CancellationToken ct = default)
-        => await SplitAsync(id, [position], [], jkx.OutputNamePattern, false, ct)
+        => await SplitAsync(id, [position], [], preferences.OutputNamePattern, false, ct)
                 .ConfigureAwait(false) is { Count: 2 } parts ? parts[1] : null;
 
     // Rewrites an output over the filing size limit with ever smaller page encodings, until it
@@ -186,8 +186,8 @@ public sealed partial class ProcessingQueue : IDisposable
         Job? job;
         try
         {
-            int limit = jkx.FilingSizeLimitMb;
-            (Job? shrinking, _) = await PageJobAsync(id).ConfigureAwait(false) ?? default;
+            int limit = preferences.FilingSizeLimitMb;
+            (Job? shrinking, _) = await FindOutputAsync(id, false, "").ConfigureAwait(false) ?? default;
             if (shrinking is null || !shrinking.CanShrinkToFit(limit))
             {
                 return null;
@@ -248,7 +248,7 @@ public sealed partial class ProcessingQueue : IDisposable
         await _outputs.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            (Job? job, IReadOnlyList<OutputPage>? before)? found = await PageJobAsync(id).ConfigureAwait(false);
+            (Job? job, IReadOnlyList<OutputPage>? before)? found = await FindOutputAsync(id, false, "").ConfigureAwait(false);
             if (found is not ({ } job, { } before))
             {
                 return null;
@@ -302,7 +302,7 @@ public sealed partial class ProcessingQueue : IDisposable
     // The pages the Job is filed with, or null where none are recorded.
     public async Task<IReadOnlyList<OutputPage>?> GetOutputPagesAsync(long id)
     {
-        await using SqliteConnection connection = await jkv.OpenAsync().ConfigureAwait(false);
+        await using SqliteConnection connection = await connections.OpenAsync().ConfigureAwait(false);
         await using SqliteCommand command = new SqliteSearchSession(connection).Command("""
             SELECT "OutputPages" FROM "Jobs" WHERE "Id" = $id;
             """).WithParameter("$id", id);
@@ -316,7 +316,7 @@ public sealed partial class ProcessingQueue : IDisposable
     {
         IReadOnlyDictionary<string, IReadOnlyList<CheckWord>> checks = await CheckSetsAsync(contentHash, ct).ConfigureAwait(false);
 
-        await using SqliteConnection connection = await jkv.OpenAsync(ct).ConfigureAwait(false);
+        await using SqliteConnection connection = await connections.OpenAsync(ct).ConfigureAwait(false);
         // A null hash selects the Done user Jobs of every Document.
         await using SqliteCommand command = new SqliteSearchSession(connection).Command($"""
             SELECT {Columns} FROM "Jobs" WHERE "State" = 'Done' AND {UserJob} AND ("ContentHash" = $hash OR $hash IS NULL) ORDER BY "Id";

@@ -23,7 +23,7 @@ public sealed partial class ProcessingQueue : IDisposable
 
         // One transaction keeps every page all-or-nothing.
         var decided = DateTime.UtcNow;
-        await using (var connection = await jkv.OpenAsync(ct).ConfigureAwait(false))
+        await using (var connection = await connections.OpenAsync(ct).ConfigureAwait(false))
         {
             await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(ct).ConfigureAwait(false);
             var session = new SqliteSearchSession(connection, transaction);
@@ -124,7 +124,7 @@ public sealed partial class ProcessingQueue : IDisposable
             // CancellationToken.None is used so that a commit that already happened is always
             // announced.
             var checks = await CheckSetsAsync(hash, CancellationToken.None).ConfigureAwait(false);
-            await using var connection = await jkv.OpenAsync(CancellationToken.None).ConfigureAwait(false);
+            await using var connection = await connections.OpenAsync(CancellationToken.None).ConfigureAwait(false);
             var session = new SqliteSearchSession(connection, null);
             await using var command = session.Command("""
                 SELECT "Id", "Path", "FileName", "Priority", "State", "EnqueuedUtc", "StartedUtc", "FinishedUtc", "ContentHash",
@@ -297,7 +297,7 @@ public sealed partial class ProcessingQueue : IDisposable
 
             // Every state change wakes the loop and starts a trial-page publish without awaiting
             // it. The subscription ends together with RunAsync.
-            using var subscription = jky.StateChanged.Subscribe(state =>
+            using var subscription = licenses.StateChanged.Subscribe(state =>
             {
                 _wake.Release();
                 _ = PublishTrialPagesAsync();
@@ -363,7 +363,7 @@ public sealed partial class ProcessingQueue : IDisposable
                 (SELECT json_group_array(json_array("Format", "State", "Message") ORDER BY rowid) FROM "JobExports" WHERE "JobId" = "Id"),
                 json_array_length("OutputPages"), "OutputEncoding", "ShrinkSizes";
                 """, ("$now", DateTime.UtcNow), ("$background", 1),
-                ("$paused", await HotFolderPauseAsync(ct).ConfigureAwait(false) != HotFolderPause.Off)).ConfigureAwait(false);
+                ("$paused", await HotFolderPauseAsync(ct).ConfigureAwait(false) != HotFolderPause.None)).ConfigureAwait(false);
             if (job is not null)
             {
                 _running = (job.Id, CancellationTokenSource.CreateLinkedTokenSource(ct));
@@ -451,7 +451,7 @@ public sealed partial class ProcessingQueue : IDisposable
 
     private async Task<IReadOnlyList<Job>> QueuedAsync()
     {
-        await using var connection = await jkv.OpenAsync(CancellationToken.None).ConfigureAwait(false);
+        await using var connection = await connections.OpenAsync(CancellationToken.None).ConfigureAwait(false);
         await using var command = new SqliteSearchSession(connection, null).Command("""
             SELECT "Id", "Path", "FileName", "Priority", "State", "EnqueuedUtc", "StartedUtc", "FinishedUtc", "ContentHash",
             "PageCount", "PagesDone", "OutputPath", "FailureReason", "OutputWrittenUtc", "OutputWatermarked", "TextPath",

@@ -34,7 +34,7 @@ public sealed partial class ProcessingQueue : IDisposable
 
             // Only a paid license gets a second pass. It picks watermarked outputs to rewrite
             // clean, except those in the kept list.
-            if (job is null && Paid(jky.State))
+            if (job is null && Paid(licenses.State))
             {
                 purchase = true;
                 job = await SingleAsync($"""
@@ -84,36 +84,36 @@ public sealed partial class ProcessingQueue : IDisposable
 
     private async Task<bool> UnlockedAsync(GatedFeature feature, CancellationToken ct)
     {
-        await jky.FirstStatePublished.WaitAsync(ct).ConfigureAwait(false);
-        if (!jky.CanUse(feature)) return false;
-        string? trial = jky.State.TrialLicenseId;
+        await licenses.FirstStatePublished.WaitAsync(ct).ConfigureAwait(false);
+        if (!licenses.CanUse(feature)) return false;
+        string? trial = licenses.State.TrialLicenseId;
         // Trial licenses keep the feature only while the counted pages stay strictly below the
         // cap.
         return trial == null || await TrialPagesAsync(trial, ct).ConfigureAwait(false) < TrialPageCap;
     }
 
     private string Name(string original, string pattern, IReadOnlyList<RecognizedPage> pages) =>
-        JobOutput.Name(original, pattern, pages, jky.CanUse(GatedFeature.NameTokens));
+        JobOutput.Name(original, pattern, pages, licenses.CanUse(GatedFeature.NameTokens));
 
     public async Task<HotFolderPause> HotFolderPauseAsync(CancellationToken ct = default)
     {
-        if (!jky.CanUse(GatedFeature.HotFolders)) return HotFolderPause.NeedsBusiness;
-        string? trial = jky.State.TrialLicenseId;
+        if (!licenses.CanUse(GatedFeature.HotFolders)) return HotFolderPause.NeedsBusiness;
+        string? trial = licenses.State.TrialLicenseId;
         // The same boundary as the feature check: reaching the cap exactly already pauses.
         return trial != null && await TrialPagesAsync(trial, ct).ConfigureAwait(false) >= TrialPageCap
-            ? HotFolderPause.TrialExhausted
+            ? HotFolderPause.TrialCap
             : HotFolderPause.None;
     }
 
     private static bool Paid(LicenseState? state) =>
         state is not null
         && state.Tier != default
-        && state.ProofState is LicenseProofState.Verified or LicenseProofState.Grace
+        && state.ProofState is LicenseProofState.Valid or LicenseProofState.GracePeriod
         && !state.IsTrial;
 
     private async Task<int> TrialPagesAsync(string trial, CancellationToken ct)
     {
-        await using SqliteConnection connection = await jkv.OpenAsync(ct).ConfigureAwait(false);
+        await using SqliteConnection connection = await connections.OpenAsync(ct).ConfigureAwait(false);
         await using SqliteCommand command = Command(connection, """
             SELECT coalesce(sum("Pages"), 0) FROM "TrialPages" WHERE "LicenseId" = $trial;
             """, ("$trial", trial));
@@ -123,10 +123,10 @@ public sealed partial class ProcessingQueue : IDisposable
 
     private async Task CountTrialPagesAsync(string hash, int pages)
     {
-        string? trial = jky.State.TrialLicenseId;
+        string? trial = licenses.State.TrialLicenseId;
         if (trial == null) return;
 
-        await using (SqliteConnection connection = await jkv.OpenAsync(CancellationToken.None).ConfigureAwait(false))
+        await using (SqliteConnection connection = await connections.OpenAsync(CancellationToken.None).ConfigureAwait(false))
         await using (SqliteCommand command = Command(connection, """
             INSERT INTO "TrialPages"("LicenseId", "ContentHash", "Pages") VALUES ($trial, $hash, $pages)
             ON CONFLICT DO NOTHING RETURNING 1;
@@ -166,7 +166,7 @@ public sealed partial class ProcessingQueue : IDisposable
 
     private async Task<HotFolderOutput> OutputPlacementAsync(long id)
     {
-        await using SqliteConnection connection = await jkv.OpenAsync(CancellationToken.None).ConfigureAwait(false);
+        await using SqliteConnection connection = await connections.OpenAsync(CancellationToken.None).ConfigureAwait(false);
         await using SqliteCommand command = new SqliteSearchSession(connection, null).Command("""
             SELECT h."OutputPlacement", h."OutputFolder", h."OutputNamePattern", h."AfterSuccess", h."BlankSeparators"
             FROM "Jobs" j JOIN "HotFolders" h ON h."Id" = j."HotFolderId" WHERE j."Id" = $id;
@@ -190,7 +190,7 @@ public sealed partial class ProcessingQueue : IDisposable
         string sql = $"""
             SELECT 1 FROM "Jobs" WHERE "Id" = $id AND "{file}Length" = $length AND "{file}LastWriteUtc" = $modified;
             """;
-        await using SqliteConnection connection = await jkv.OpenAsync(CancellationToken.None).ConfigureAwait(false);
+        await using SqliteConnection connection = await connections.OpenAsync(CancellationToken.None).ConfigureAwait(false);
         await using SqliteCommand command = new SqliteSearchSession(connection, null).Command(sql)
             .WithParameter("$id", id)
             .WithParameter("$length", info.Length)
@@ -228,12 +228,12 @@ public sealed partial class ProcessingQueue : IDisposable
     /// An original is never replaced for hot folder jobs, non-PDF inputs or watermarked output.
     /// </summary>
     private bool ReplacesOriginal(Job job, string? watermark) =>
-        jkx.ReplaceOriginal && !job.FromHotFolder && watermark == null && JobOutput.IsPdf(job.Path) &&
-        jky.CanUse(GatedFeature.ReplaceOriginal);
+        preferences.ReplaceOriginal && !job.FromHotFolder && watermark == null && JobOutput.IsPdf(job.Path) &&
+        licenses.CanUse(GatedFeature.ReplaceOriginal);
 
     private PageEncoding PageEncodingOf(Job job)
     {
-        PageEncoding preferred = !job.FromScan && !jkx.SmallerImages ? PageEncoding.Fine : PageEncoding.Compressed;
+        PageEncoding preferred = !job.FromScan && !preferences.SmallerImages ? PageEncoding.Original : PageEncoding.Smaller;
         // The encoding never drops below one already recorded for the job. The greater of the two
         // enum values wins.
         return job.OutputEncoding is { } recorded && recorded > preferred ? recorded : preferred;
@@ -246,7 +246,7 @@ public sealed partial class ProcessingQueue : IDisposable
         if (job is { FromScan: true }) return ScanFile.BlankSeparatorRun(job.Path);
         if (job is { FromHotFolder: true })
             return (await OutputPlacementAsync(job.Id).ConfigureAwait(false)).BlankSeparators ? 1 : null;
-        return jkx.BlankSeparators ? 1 : null;
+        return preferences.BlankSeparators ? 1 : null;
     }
 
     /// <summary>
@@ -275,7 +275,7 @@ public sealed partial class ProcessingQueue : IDisposable
 
     private async Task<long?> OriginalLengthAsync(long id)
     {
-        await using SqliteConnection connection = await jkv.OpenAsync(CancellationToken.None).ConfigureAwait(false);
+        await using SqliteConnection connection = await connections.OpenAsync(CancellationToken.None).ConfigureAwait(false);
         await using SqliteCommand command = new SqliteSearchSession(connection, null).Command("""
             SELECT "OriginalLength" FROM "Jobs" WHERE "Id" = $id;
             """).WithParameter("$id", id);
@@ -372,7 +372,7 @@ public sealed partial class ProcessingQueue : IDisposable
                 {
                     // The loop only sleeps after a pass that found no export. Otherwise it takes
                     // the next one at once.
-                    if (!await WriteNextExportAsync(stopping).ConfigureAwait(false))
+                    if (!await DequeueExportAsync(stopping).ConfigureAwait(false))
                         await _exportsWake.WaitAsync(stopping).ConfigureAwait(false);
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
@@ -394,7 +394,7 @@ public sealed partial class ProcessingQueue : IDisposable
         HashSet<string> carried = [];
         // The deletion and the read of hashes still in use run in one command. Thumbnails are
         // named by content hash.
-        await using (SqliteConnection connection = await jkv.OpenAsync(CancellationToken.None).ConfigureAwait(false))
+        await using (SqliteConnection connection = await connections.OpenAsync(CancellationToken.None).ConfigureAwait(false))
         await using (SqliteCommand command = new SqliteSearchSession(connection, null).Command("""
             DELETE FROM "Documents" WHERE "Hash" NOT IN (SELECT "ContentHash" FROM "Jobs" WHERE "ContentHash" IS NOT NULL);
             SELECT DISTINCT "ContentHash" FROM "Jobs" WHERE "ContentHash" IS NOT NULL;
@@ -420,7 +420,7 @@ public sealed partial class ProcessingQueue : IDisposable
         }
     }
 
-    private async Task<Dictionary<string, IReadOnlyList<CheckWord>>> CheckSetsAsync(string hash, CancellationToken ct)
+    private async Task<Dictionary<string, IReadOnlyList<CheckWord>?>> CheckSetsAsync(string? hash, CancellationToken ct = default)
     {
         (List<OcrPage> pages, HashSet<DocumentWord> words) = await RecognizedAsync(hash, ct).ConfigureAwait(false);
         return CheckSets(pages, words);

@@ -27,8 +27,8 @@ public sealed partial class ProcessingQueue : IDisposable
 	Dictionary<string, IReadOnlyList<CheckWord>?> CheckSets(
 		List<OcrPage> pages, HashSet<DocumentWord> reviewed)
 	{
-		// When jkz is null, the shipped dictionaries are used.
-		var lists = jkz ?? Dictionaries.Shipped;
+		// When dictionaries is null, the shipped dictionaries are used.
+		var lists = dictionaries ?? Dictionaries.Shipped;
 		// One check set per document hash. A null set from CheckSet.Of stays null rather than
 		// becoming empty, and WithCheckCount then reports a null count.
 		return pages.GroupBy(page => page.Hash).ToDictionary(
@@ -49,7 +49,7 @@ public sealed partial class ProcessingQueue : IDisposable
 	{
 		List<OcrPage> pages = [];
 		HashSet<DocumentWord> reviewed = [];
-		await using var connection = await jkv.OpenAsync(ct).ConfigureAwait(false);
+		await using var connection = await connections.OpenAsync(ct).ConfigureAwait(false);
 		// AND binds tighter than OR, so this reads as "ContentHash = $hash OR ($hash IS NULL AND
 		// …)". A null hash never equals a column, so only the second branch can match then. The
 		// ordering keeps each document's pages together and in page order.
@@ -80,7 +80,7 @@ WHERE "ContentHash" = $hash OR $hash IS NULL AND "ContentHash" IN (SELECT "Conte
 		string hash, CancellationToken ct)
 	{
 		Dictionary<(int, int), string> finals = [];
-		await using var connection = await jkv.OpenAsync(ct).ConfigureAwait(false);
+		await using var connection = await connections.OpenAsync(ct).ConfigureAwait(false);
 		await using SqliteCommand command = new SqliteSearchSession(connection)
 			.Command("SELECT \"Page\", \"Ordinal\", \"FinalText\" FROM \"Reviews\" WHERE \"ContentHash\" = $hash;")
 			.WithParameter("$hash", hash);
@@ -101,7 +101,7 @@ WHERE "ContentHash" = $hash OR $hash IS NULL AND "ContentHash" IN (SELECT "Conte
 
 	/// <summary>A finished job with its due checks counted; a hot-folder job counts none.</summary>
 	static Job WithCheckCount(
-		Job job, Dictionary<string, IReadOnlyList<CheckWord>?> checks) =>
+		Job job, IReadOnlyDictionary<string, IReadOnlyList<CheckWord>?> checks) =>
 		job is { State: JobState.Done, ContentHash: { } hash }
 			? job.FromHotFolder ? job with { CheckCount = 0 } : job with
 			{
@@ -112,7 +112,7 @@ WHERE "ContentHash" = $hash OR $hash IS NULL AND "ContentHash" IN (SELECT "Conte
 	/// <summary>The source of every page stored for the document, by page number.</summary>
 	async Task<Dictionary<int, PageSource>> PageSourcesAsync(string hash)
 	{
-		await using var connection = await jkv.OpenAsync(CancellationToken.None).ConfigureAwait(false);
+		await using var connection = await connections.OpenAsync(CancellationToken.None).ConfigureAwait(false);
 		await using SqliteCommand command = new SqliteSearchSession(connection)
 			.Command("SELECT \"Number\", \"Source\" FROM \"Pages\" WHERE \"ContentHash\" = $hash;")
 			.WithParameter("$hash", hash);
@@ -135,14 +135,14 @@ ON CONFLICT DO NOTHING;
 	async Task ExecuteAsync(
 		string sql, CancellationToken ct, params (string Name, object? Value)[] parameters)
 	{
-		await using var connection = await jkv.OpenAsync(ct).ConfigureAwait(false);
+		await using var connection = await connections.OpenAsync(ct).ConfigureAwait(false);
 		await using var command = Command(connection, sql, parameters);
 		await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
 	}
 
 	async Task<Job?> SingleAsync(string sql, params (string Name, object? Value)[] parameters)
 	{
-		await using var connection = await jkv.OpenAsync(CancellationToken.None).ConfigureAwait(false);
+		await using var connection = await connections.OpenAsync(CancellationToken.None).ConfigureAwait(false);
 		await using var command = Command(connection, sql, parameters);
 		return (await ReadJobsAsync(command, CancellationToken.None).ConfigureAwait(false)).SingleOrDefault();
 	}
@@ -150,7 +150,7 @@ ON CONFLICT DO NOTHING;
 	/// <summary>Creates a command with its parameters bound, a <c>null</c> value as
 	/// <see cref="DBNull"/>.</summary>
 	static SqliteCommand Command(
-		SqliteConnection connection, string sql, (string Name, object? Value)[] parameters)
+		SqliteConnection connection, string sql, params (string Name, object? Value)[] parameters)
 	{
 		SqliteCommand command = new SqliteSearchSession(connection).Command(sql);
 		foreach ((string name, object? value) in parameters)
@@ -183,13 +183,13 @@ ON CONFLICT DO NOTHING;
 				OutputWrittenUtc: reader.IsDBNull(13) ? null : Utc(reader.GetDateTime(13)),
 				OutputWatermarked: reader.IsDBNull(14) ? null : reader.GetBoolean(14),
 				TextPath: reader.IsDBNull(15) ? null : reader.GetString(15),
-				OutputSigned: reader.GetBoolean(16),
+				OriginalSigned: reader.GetBoolean(16),
 				OutputNotPdfA: reader.GetBoolean(17),
 				OutputLength: reader.IsDBNull(18) ? null : reader.GetInt64(18),
-				OutputRisks: (FilingRisks)reader.GetInt32(19),
+				OutputFilingRisks: (FilingRisks)reader.GetInt32(19),
 				Origin: reader.IsDBNull(20) ? null : Enum.Parse<JobOrigin>(reader.GetString(20)),
 				OriginalLength: reader.IsDBNull(21) ? null : reader.GetInt64(21),
-				OutputPages: reader.IsDBNull(23) ? null : reader.GetInt32(23),
+				OutputPageCount: reader.IsDBNull(23) ? null : reader.GetInt32(23),
 				OutputEncoding: reader.IsDBNull(24) ? null : Enum.Parse<PageEncoding>(reader.GetString(24)))
 			{
 				// Column 22 is the exports subquery. json_group_array yields "[]" when a job has

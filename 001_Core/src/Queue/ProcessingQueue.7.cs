@@ -14,7 +14,7 @@ public sealed partial class ProcessingQueue : IDisposable {
 		var sids = '[' + string.Join(',', ids) + ']';
 		List<Job> jobs;
 		await
-			using (var context0 = await sync.OpenAsync(ct).ConfigureAwait(false)) {
+			using (var context0 = await connections.OpenAsync(ct).ConfigureAwait(false)) {
 			var context = new SqliteSearchSession(context0, null);
 			await
 				using (var cmd = context.Command($"""
@@ -36,7 +36,7 @@ SELECT {Columns} FROM "Jobs" WHERE {conds} ORDER BY "EnqueuedUtc", "Id";
 			var origins = JsonSerializer.Serialize(jobs.Zip(pages).SelectMany(
 				(source) => Enumerable.Repeat(source.First.FileName, source.Second)));
 			await
-				using (var context0 = await sync.OpenAsync(ct).ConfigureAwait(false))
+				using (var context0 = await connections.OpenAsync(ct).ConfigureAwait(false))
 				await
 				using (var transaction = (SqliteTransaction)await context0.BeginTransactionAsync(ct).ConfigureAwait(false)) {
 				var context = new SqliteSearchSession(context0, transaction);

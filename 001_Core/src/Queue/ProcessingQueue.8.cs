@@ -20,7 +20,7 @@ public sealed partial class ProcessingQueue : IDisposable
     public async Task<IReadOnlyList<Job>> EnqueueAsync(IEnumerable<(string Path, HotFolderFile? Folder)> files, JobPriority priority, JobOrigin? origin = null, CancellationToken ct = default)
     {
         var added = new List<Job>();
-        await using (SqliteConnection connection = await _store.OpenAsync(ct).ConfigureAwait(false))
+        await using (SqliteConnection connection = await connections.OpenAsync(ct).ConfigureAwait(false))
         {
             await using SqliteTransaction transaction = (SqliteTransaction)await connection.BeginTransactionAsync(ct).ConfigureAwait(false);
             var session = new SqliteSearchSession(connection, transaction);

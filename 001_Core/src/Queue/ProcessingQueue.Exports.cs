@@ -23,7 +23,7 @@ public sealed partial class ProcessingQueue
 		{
 			try
 			{
-				var found = await PageJobAsync(id, "AND \"OriginalLength\" IS NULL", stack).ConfigureAwait(false);
+				var found = await FindOutputAsync(id, stack, "AND \"OriginalLength\" IS NULL").ConfigureAwait(false);
 				if (found is not ({} job, {} pages))
 					return null;
 
@@ -58,7 +58,7 @@ public sealed partial class ProcessingQueue
 						           : Path.GetFileNameWithoutExtension(job.OutputPath))
 					           + "_" + index;
 					var (path, text, notPdfA) = await JobOutput.WriteAsync(job.Path, name, Path.GetDirectoryName(job.OutputPath)!,
-					                                                       recognized, sources, part, watermark, _options.ArchivalPdf,
+					                                                       recognized, sources, part, watermark, preferences.ArchivalPdf,
 					                                                       PageEncodingOf(job), job.TextPath != null, ct).ConfigureAwait(false);
 					// Files are tracked as soon as they are written, so a later failure deletes
 					// them too.
@@ -107,7 +107,7 @@ public sealed partial class ProcessingQueue
 
 					// The copy gets only the export formats the original job had.
 					var exports = await ChooseExportsAsync(copy.Id,
-					                                       [.. _formats.Where(format => job.Exports.Any(export => export.Format == format.Name))],
+					                                       [.. _formats.Where(format => job.Exports.Any(export => export.Format == format.Id))],
 					                                       Path.Combine(Path.GetDirectoryName(part.Path)!, Path.GetFileNameWithoutExtension(part.Path)))
 						.ConfigureAwait(false);
 					jobs[^1] = current with {Exports = exports};
@@ -156,7 +156,7 @@ public sealed partial class ProcessingQueue
 		// Runs after the lock is released. All jobs share one content hash, so one check set
 		// serves them all.
 		var checks = await CheckSetsAsync(jobs[0].ContentHash, CancellationToken.None).ConfigureAwait(false);
-		jobs = jobs.Select(created => created with {CheckSets = checks}).ToList();
+		jobs = jobs.Select(created => WithCheckCount(created, checks)).ToList();
 		foreach (var created in jobs)
 		{
 			JobChanged?.Invoke(created);

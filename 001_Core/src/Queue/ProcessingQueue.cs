@@ -94,7 +94,7 @@ public sealed partial class ProcessingQueue(SqliteConnectionFactory connections,
     /// <summary>
     /// Only jobs with User origin count toward review, so Scan jobs are left out.
     /// </summary>
-    private static readonly string UserJob = "\"Origin\" IS NULL";
+    private const string UserJob = "\"Origin\" IS NULL";
 
     public event Action<Job>? JobChanged;
 

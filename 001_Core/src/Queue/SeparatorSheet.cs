@@ -104,7 +104,7 @@ public static class SeparatorSheet
         using var paint = new SKPaint();
 
         // One rect per dark module, merged in one path.
-        using var modules = new SKPathBuilder();
+        using var modules = new SKPath();
         for (var y = 0; y < code.Height; y++)
         {
             for (var x = 0; x < code.Width; x++)
@@ -116,7 +116,7 @@ public static class SeparatorSheet
                 modules.AddRect(SKRect.Create(left + x * module, top + y * module, module, module));
             }
         }
-        using var path2 = modules.Detach();
+        using var path2 = new SKPath(modules);
         canvas.DrawPath(path2, paint);
 
         using var label = new SKFont(Watermark.Inter, 24f);

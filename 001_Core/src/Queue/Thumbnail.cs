@@ -77,7 +77,7 @@ internal static class Thumbnail
         canvas.Translate(turned.Width / 2f, turned.Height / 2f);
         canvas.RotateDegrees(90 * quarterTurns);
         canvas.Translate(-bitmap.Width / 2f, -bitmap.Height / 2f);
-        canvas.DrawBitmap(bitmap, 0f, 0f, SKSamplingOptions.Default);
+        canvas.DrawBitmap(bitmap, 0f, 0f);
         return turned;
     }
 }

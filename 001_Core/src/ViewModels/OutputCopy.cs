@@ -7,6 +7,6 @@ namespace Core.ViewModels;
 /// </summary>
 /// <param name="Flat">Whether the file belongs to a flat output.</param>
 public sealed record OutputCopy(string FileName,
-    Func<CancellationToken, Task<byte[]>> ReadAsync,
+    Func<CancellationToken, Task<byte[]>>? ReadAsync,
     Func<ExportFormat, CancellationToken, Task<byte[]>> ReadExportAsync,
     bool Flat);
