@@ -77,7 +77,7 @@ internal static class CombinedPdf
         using var bytes = new MemoryStream();
         SearchablePdf.Export(
             new RecognizedDocument(source, [.. Enumerable.Repeat(NoText, pages)], null),
-            analyzer: null, includeLowConfidence: false, PageEncoding.Original, bytes, ct);
+            watermark: null, archival: false, PageEncoding.Original, bytes, ct);
         return bytes.ToArray();
     }
 
@@ -97,7 +97,7 @@ internal static class CombinedPdf
                 if (document == 0)
                 {
                     var error = Pdfium.FPDF_GetLastError();
-                    throw error is 4u or 6u
+                    throw error is 4u or 5u
                         ? new EncryptedDocumentException(source)
                         : DocumentPages.Invalid(source, "is not a readable PDF");
                 }
