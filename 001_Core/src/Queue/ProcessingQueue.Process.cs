@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Core.Services.Export;
+using Core.Services.Licensing;
 using Core.Services.Recognition;
 
 namespace Core.Queue;
@@ -67,6 +68,13 @@ public sealed partial class ProcessingQueue
 
     private async Task<IReadOnlyList<Job>> RunJobAsync(Job job, ConversionTarget? target, CancellationToken ct)
     {
+        // The licence may have changed since the Job was queued: the command line and hot folders need Business.
+        if (target is not null && !licenses.CanUse(GatedFeature.Cli) || job.FromHotFolder && !licenses.CanUse(GatedFeature.HotFolders))
+        {
+            await FailAsync(job, JobFailure.NeedsBusiness).ConfigureAwait(false);
+            return [];
+        }
+
         if (!File.Exists(job.Path))
         {
             await FailAsync(job, JobFailure.FileNotFound).ConfigureAwait(false);
@@ -152,7 +160,8 @@ public sealed partial class ProcessingQueue
             string? watermark = await WatermarkAsync(ct).ConfigureAwait(false);
             HotFolderOutput placement = await OutputPlacementAsync(job.Id).ConfigureAwait(false);
             (string pattern, string? folder) = placement.Resolve(preferences.OutputNamePattern, preferences.OutputFolder);
-            folder = string.IsNullOrEmpty(folder) ? null : folder;
+            // A command-line output is written where it is asked for, under the name asked for.
+            folder = target is not null ? Path.GetDirectoryName(target.Output) : string.IsNullOrEmpty(folder) ? null : folder;
             bool text = target?.Text ?? preferences.AlsoWrite.Contains(ExportFormats.Text.Id);
             IReadOnlyList<ExportFormat> formats = target is not null
                 ? [.. target.Formats.Where(format => format.Id != ExportFormats.Text.Id)]
@@ -163,7 +172,7 @@ public sealed partial class ProcessingQueue
             string? textPath;
             bool notPdfA;
             long? originalLength = null;
-            string name = Name(job.Path, pattern, pages);
+            string name = target is not null ? Path.GetFileNameWithoutExtension(target.Output) : Name(job.Path, pattern, pages);
             if (target is null && ReplacesOriginal(job, watermark))
             {
                 // The text is added to the original itself; its own bytes stay first in the file.
