@@ -145,10 +145,8 @@ internal static class DocxExport
     {
         Style Paragraph(string id, string name, int halfPoints, bool bold = false, bool italic = false, int indent = 0)
         {
-            var run = new StyleRunProperties(new FontSize { Val = $"{halfPoints}" });
-            if (bold) run.Append(new Bold());
-            if (italic) run.Append(new Italic());
-            var style = new Style(new StyleName { Val = name }, new PrimaryStyle())
+            // Children keep the schema's order: name, basedOn, qFormat, pPr, rPr; in rPr, b and i before sz.
+            var style = new Style(new StyleName { Val = name })
             {
                 Type = StyleValues.Paragraph,
                 StyleId = id,
@@ -156,8 +154,13 @@ internal static class DocxExport
             };
             if (id != "Normal")
                 style.Append(new BasedOn { Val = "Normal" });
+            style.Append(new PrimaryStyle());
             if (indent > 0)
                 style.Append(new StyleParagraphProperties(new Indentation { Left = $"{indent}" }));
+            var run = new StyleRunProperties();
+            if (bold) run.Append(new Bold());
+            if (italic) run.Append(new Italic());
+            run.Append(new FontSize { Val = $"{halfPoints}" });
             style.Append(run);
             return style;
         }
