@@ -2,10 +2,7 @@
 // Nothing may remain here at the end. Keep the separator lines between blocks.
 
 // ---- recognition
-namespace Core.Services.Recognition { public class TiffPages{} public class BlankPage{} }
-namespace Core.Services.Recognition { public class VulkanDevices{ public class Device{ public DeviceType Type; public object? DeviceLocalUse; } public enum DeviceType{IntegratedGpu,DiscreteGpu} public IEnumerable<Device> Enumerate()=>[]; } }
-namespace Core.Services.Recognition.PpOcr { public class RapidOcrOptions{} public class RapidOcrModelSet{} public class RapidOcr{} public class TextBox{} }
-namespace Core.Services.Tesseract { public class TesseractEngine{} }
+namespace Core.Services.Recognition { public class VulkanDevices{ public class Device{ public DeviceType Type; public object? DeviceLocalUse; } public enum DeviceType{IntegratedGpu,DiscreteGpu,Cpu} public IEnumerable<Device> Enumerate()=>[]; } }
 // ---- licensing
 namespace Core.Services.Licensing { public class LicenseService{} }
 // ---- feedback

@@ -137,14 +137,14 @@ public sealed class RecognitionPreferencesViewModel : ViewModelBase
             string[] badges = active ? [row.Id, _localizer.GetString("Preferences.Recognition.Active"), .. facts, detail] : [row.Id, .. facts, detail];
 
             row.State = new RecognitionPresetState(
-                Facts: string.Join(" · ", facts),
-                Detail: detail,
-                FailureReason: measurement?.Failure ?? detail,
-                IsMeasured: measurement is not null && measurement.Failure is null,
-                IsFailed: measurement?.Failure is not null,
+                Details: string.Join(" · ", facts),
+                Speed: detail,
+                Tip: measurement?.Failure ?? detail,
+                Measured: measurement is not null && measurement.Failure is null,
+                Failed: measurement?.Failure is not null,
                 IsActive: active,
                 IsPinned: row.Id == pinned,
-                Summary: string.Join(", ", badges));
+                AccessibleName: string.Join(", ", badges));
         }
 
         // IsAutomatic is computed from the rows, so it must be raised by hand after every row's

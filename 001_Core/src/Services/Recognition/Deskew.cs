@@ -23,7 +23,7 @@ internal sealed class Deskew : IPagePreprocessor
         var tilt = TiltOf(page);
         // Tilts below 0.2 degrees leave the image unchanged.
         return MathF.Abs(tilt) < MinDegrees
-            ? new PreprocessedImage(image, Matrix3x2.Identity, StructureChanged: false)
+            ? new PreprocessedImage(image, Matrix3x2.Identity, Dropped: false)
             : PageOrientation.Upright(page, image.Dpi, new PageTurn(PageRotation.None, tilt));
     }
 

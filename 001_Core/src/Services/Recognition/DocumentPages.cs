@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 using SkiaSharp;
 
@@ -223,7 +224,7 @@ public sealed class DocumentPages : IDisposable
             // drawing.
             surface.Canvas.Clear();
             surface.Canvas.SetMatrix(Upright(origin, bitmap.Width, bitmap.Height));
-            surface.Canvas.DrawBitmap(decoded, 0, 0, SKSamplingOptions.Default);
+            surface.Canvas.DrawBitmap(decoded, 0, 0);
             surface.Flush();
         }
         return new PageImage(upright.Width, upright.Height, upright.RowBytes, PagePixelFormat.Bgra8888,
@@ -265,6 +266,62 @@ internal static class ImageHeader
     /// </summary>
     internal static float DeclaredDpi(float density, float unitsPerInch) =>
         density > 0 && unitsPerInch > 0 ? density * unitsPerInch : DocumentPages.DefaultDpi;
+
+    /// <summary>
+    /// The resolution an image file declares in its header: a PNG's pHYs chunk, a JPEG's JFIF
+    /// segment, a BMP's pixels per metre; 300 where it declares none or cannot be read.
+    /// </summary>
+    internal static float DeclaredDpi(string path)
+    {
+        try
+        {
+            using var stream = File.OpenRead(path);
+            var head = new byte[64 * 1024];
+            var length = stream.ReadAtLeast(head, head.Length, throwOnEndOfStream: false);
+            return DeclaredDpi(head.AsSpan(0, length));
+        }
+        catch (IOException)
+        {
+            return DocumentPages.DefaultDpi;
+        }
+    }
+
+    private static float DeclaredDpi(ReadOnlySpan<byte> head)
+    {
+        const float MetresPerInch = 0.0254f;
+        if (head.StartsWith((ReadOnlySpan<byte>)[0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A]))
+        {
+            // Chunks: length, type, data, CRC; pHYs comes before the image data.
+            for (var at = 8; at + 8 <= head.Length;)
+            {
+                var size = (int)BinaryPrimitives.ReadUInt32BigEndian(head[at..]);
+                var type = head.Slice(at + 4, 4);
+                if (type.SequenceEqual("IDAT"u8) || size < 0 || at + 12 + size > head.Length) break;
+                if (type.SequenceEqual("pHYs"u8) && size >= 9)
+                    return DeclaredDpi(BinaryPrimitives.ReadUInt32BigEndian(head[(at + 8)..]), head[at + 16] == 1 ? MetresPerInch : 0);
+                at += 12 + size;
+            }
+        }
+        else if (head.Length > 4 && head[0] == 0xFF && head[1] == 0xD8)
+        {
+            // Segments: marker, length; JFIF's APP0 holds the density unit (1 inch, 2 cm) and density.
+            for (var at = 2; at + 4 <= head.Length && head[at] == 0xFF;)
+            {
+                var marker = head[at + 1];
+                var size = BinaryPrimitives.ReadUInt16BigEndian(head[(at + 2)..]);
+                if (marker == 0xDA || at + 2 + size > head.Length) break;
+                if (marker == 0xE0 && size >= 14 && head.Slice(at + 4, 5).SequenceEqual("JFIF\0"u8))
+                    return DeclaredDpi(BinaryPrimitives.ReadUInt16BigEndian(head[(at + 12)..]),
+                        head[at + 11] switch { 1 => 1, 2 => 2.54f, _ => 0 });
+                at += 2 + size;
+            }
+        }
+        else if (head.Length >= 46 && head[0] == (byte)'B' && head[1] == (byte)'M')
+        {
+            return DeclaredDpi(BinaryPrimitives.ReadInt32LittleEndian(head[38..]), MetresPerInch);
+        }
+        return DocumentPages.DefaultDpi;
+    }
 }
 
 /// <summary>

@@ -1,5 +1,6 @@
 using System.Numerics;
 using Core.Services.Recognition.PpOcr;
+using RapidOcrNet;
 using SkiaSharp;
 
 namespace Core.Services.Recognition;

@@ -33,7 +33,7 @@ public sealed class PpOcrEngine : IRecognitionEngine, IDisposable, IReadsUpright
                 throw new ArgumentOutOfRangeException(nameof(device), device, "PP-OCR runs on Cpu or WebGpu only.");
             using var cls = RapidOcr.GetDefaultSessionOptions(1);
             using var compute = device == ComputeDevice.WebGpu ? WebGpuSessionOptions(threads, webGpu) : null;
-            ocr.InitModels(models, new()
+            ocr.InitModels(models, new RapidOcrSessionOptions()
             {
                 // Orientation classification stays on one CPU thread.
                 Det = compute,

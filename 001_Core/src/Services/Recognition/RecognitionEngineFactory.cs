@@ -110,7 +110,7 @@ public sealed class RecognitionEngineFactory
         Environment.SetEnvironmentVariable("OMP_THREAD_LIMIT", host.Threads.ToString(System.Globalization.CultureInfo.InvariantCulture));
         // TESSDATA_PREFIX overrides the language data directory; the literal path is used only
         // when it is unset.
-        return new TesseractEngine(Environment.GetEnvironmentVariable("TESSDATA_PREFIX") ?? "/usr/share/tesseract/tessdata", spec.Languages);
+        return new TesseractEngine(Environment.GetEnvironmentVariable("TESSDATA_PREFIX") ?? "/usr/share/tesseract-ocr/5/tessdata", spec.Languages);
     }
 
     /// <summary>The null engine: a blank page for every image, on the Cpu.</summary>

@@ -10,12 +10,11 @@ public sealed class XyCutReadingOrder : IPagePostprocessor
 {
     public RecognizedPage Process(RecognizedPage page)
     {
-        RecognizedPage processed = page with { };
         // Only text blocks with two or more lines can be split; everything else passes through
         // unchanged.
-        processed.Blocks = page.Blocks.SelectMany(block => block is TextBlock { Lines.Count: > 1 } text
+        RecognizedPage processed = page with { Blocks = page.Blocks.SelectMany(block => block is TextBlock { Lines.Count: > 1 } text
             ? Split(text)
-            : [block]).ToArray();
+            : [block]).ToArray() };
         return processed;
     }
 

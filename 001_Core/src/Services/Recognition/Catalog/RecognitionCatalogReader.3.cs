@@ -30,7 +30,7 @@ public static partial class RecognitionCatalogReader
     /// <param name="Basis">The matrix basis.</param>
     /// <param name="Measurements">The per-preset measurement descriptors.</param>
     [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
-    internal sealed record MeasurementsDto(string GeneratedBy, BasisDto Basis, IReadOnlyList<MeasurementDto> Measurements);
+    internal sealed record MeasurementsDto(string GeneratedBy, BasisDto? Basis, IReadOnlyList<MeasurementDto> Measurements);
 
     /// <summary>The matrix's binding anchors: the suite, corpus and builds the measurements were produced on.</summary>
     /// <param name="Suite">The matrix schema suite.</param>

@@ -170,7 +170,7 @@ public static partial class RecognitionCatalogReader
             throw Invalid($"'{preset.Id}' is not a preset id");
         }
 
-        var engine = preset.Engine switch
+        EngineSpec engine = preset.Engine switch
         {
             PpOcrEngineDto ppocr => ReadPpOcr(id, ppocr, files),
             HybridEngineDto hybrid => new HybridSpec(
@@ -187,10 +187,10 @@ public static partial class RecognitionCatalogReader
             _ => throw Invalid($"preset '{id}' has an invalid engine"),
         };
 
-        // A PP-OCR or hybrid engine accepts Cpu or Cuda, a VLM engine accepts only Vulkan, and
+        // A PP-OCR or hybrid engine accepts Cpu or WebGpu, a VLM engine accepts only Vulkan, and
         // every other engine accepts only Cpu.
         var cpuOnly = engine is PpOcrSpec or HybridSpec
-            ? preset.Device is ComputeDevice.Cpu or ComputeDevice.Cuda
+            ? preset.Device is ComputeDevice.Cpu or ComputeDevice.WebGpu
             : engine is VlmSpec ? preset.Device is ComputeDevice.Vulkan : preset.Device is ComputeDevice.Cpu;
         if (!cpuOnly)
         {
@@ -318,12 +318,13 @@ public static partial class RecognitionCatalogReader
         var recognizer = ReadFile(id, ppocr.Recognizer, files);
         var keys = ReadFile(id, ppocr.Keys, files);
         var family = ppocr.Family;
-        // The PpOcrV5 family takes the default options. Every other family takes the PPOCRv6
+        // The V5 family takes the default options. Every other family takes the PPOCRv6
         // options. Angle handling comes from the preset either way.
-        var options = (ppocr.Family is PpOcrFamily.PpOcrV5 ? RapidOcrOptions.Default : RapidOcrOptions.PPOCRv6)
+        var options = (ppocr.Family is PpOcrFamily.V5 ? RapidOcrOptions.Default : RapidOcrOptions.PPOCRv6)
             with
             {
                 DoAngle = ppocr.Angle,
+                RecMaxDegreeOfParallelism = ppocr.RecognizerParallelism,
             };
         // This is checked after the four file lookups, so an unknown file reference is reported
         // before a bad parallelism.
@@ -332,7 +333,6 @@ public static partial class RecognitionCatalogReader
             throw Invalid($"preset '{id}' needs a positive recognizerParallelism");
         }
 
-        options.RecMaxDegreeOfParallelism = ppocr.RecognizerParallelism;
         return new PpOcrSpec(detector, classifier, recognizer, keys, family, options);
     }
 

@@ -73,7 +73,7 @@ internal static class PageAssembly
 		LayoutClass.Header or LayoutClass.HeaderImage => BlockRole.Header,
 		LayoutClass.Footer or LayoutClass.FooterImage => BlockRole.Footer,
 		LayoutClass.AsideText or LayoutClass.Number =>
-			bounds.Top + bounds.Height / 2f < pageHeight / 2f ? BlockRole.Marginalia : BlockRole.Footnote,
+			bounds.Top + bounds.Height / 2f < pageHeight / 2f ? BlockRole.Header : BlockRole.Footer,
 		LayoutClass.FigureTitle or LayoutClass.VisionFootnote => BlockRole.Caption,
 		_ => BlockRole.Body,
 	};

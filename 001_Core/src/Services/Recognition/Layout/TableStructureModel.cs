@@ -57,7 +57,7 @@ internal sealed class TableStructureModel : IDisposable {
         Math.Max(1, (int)MathF.Round(crop.Width * scale)),
         Math.Max(1, (int)MathF.Round(crop.Height * scale)),
         page.ColorType, page.AlphaType));
-      _ = tile.ScalePixels(resized, new(SKFilterMode.Linear, SKMipmapMode.None));
+      _ = tile.ScalePixels(resized, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.None));
       FillBgr(resized, tensor);
     }
 
