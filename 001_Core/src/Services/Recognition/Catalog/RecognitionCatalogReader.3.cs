@@ -40,7 +40,7 @@ public static partial class RecognitionCatalogReader
     /// <param name="Gpu">The GPU build.</param>
     /// <param name="GpuKind">The GPU compute device — the accelerator counterpart of <paramref name="Gpu" />'s build string.</param>
     [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
-    internal sealed record BasisDto(string Suite, string FrozenHash, string CorpusHash, string Cpu, string Gpu, AcceleratorKind GpuKind);
+    internal sealed record BasisDto(string Suite, string FrozenHash, string CorpusHash, string Cpu, string? Gpu = null, AcceleratorKind? GpuKind = null);
 
     /// <summary>One pipeline line's measurement: its accuracy, its cost, and the device it was produced on.</summary>
     /// <param name="Preset">The pipeline line.</param>

@@ -30,5 +30,5 @@ namespace Core.Services.Recognition.Catalog {
   /// basis is not comparable, so it is stale rather than trusted.
   /// </summary>
   public sealed record MeasurementBasis(string FrozenHash, string CorpusHash, string Cpu,
-      string Gpu, HardwareProbe.AcceleratorKind GpuKind);
+      string? Gpu, HardwareProbe.AcceleratorKind? GpuKind);
 }
