@@ -2,9 +2,6 @@
 // Nothing may remain here at the end. Keep the separator lines between blocks.
 
 // ---- recognition
-namespace Core.Services.Recognition { public class TiffPages{} public class BlankPage{} }
-namespace Core.Services.Recognition.PpOcr { public class RapidOcrOptions{} public class RapidOcrModelSet{} public class RapidOcr{} public class TextBox{} }
-namespace Core.Services.Tesseract { public class TesseractEngine{} }
 // ---- licensing
 namespace Core.Services.Licensing { public class LicenseService{} }
 // ---- feedback
