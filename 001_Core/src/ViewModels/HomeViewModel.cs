@@ -454,7 +454,7 @@ public sealed class HomeViewModel : ViewModelBase
             {
                 if (_queue is { } queue)
                 {
-                    await ShowCheck.Handle(new CheckViewModel(files: null, queue, _toasts));
+                    await ShowCheck.Handle(new CheckViewModel(job: null, queue, _toasts));
                 }
             }, "Opening the Check pass failed"),
             this.WhenAnyValue(x => x.HasCheckWords)));
@@ -625,7 +625,7 @@ public sealed class HomeViewModel : ViewModelBase
         Job? combined;
         try
         {
-            combined = await _queue.CombineAsync(ids);
+            combined = await _queue.MergeAsync(ids);
             // A null result aborts the merge, and the source rows stay.
             if (combined is null)
             {
@@ -1035,7 +1035,7 @@ public sealed class HomeViewModel : ViewModelBase
         static int Rank(Job job) => job.State switch
         {
             JobState.Processing => 0,
-            JobState.Waiting => 1,
+            JobState.Queued => 1,
             _ => 2,
         };
 
@@ -1048,7 +1048,7 @@ public sealed class HomeViewModel : ViewModelBase
         // Waiting jobs sort by priority, then enqueue time, then id. All other jobs sort by finish
         // time, newest first, because a and b are swapped. Ties fall back to id ascending, and a
         // missing finish time counts as the earliest.
-        return a.State == JobState.Waiting
+        return a.State == JobState.Queued
             ? (a.Priority, a.EnqueuedUtc, a.Id).CompareTo((b.Priority, b.EnqueuedUtc, b.Id))
             : (b.FinishedUtc ?? DateTime.MinValue, a.Id).CompareTo((a.FinishedUtc ?? DateTime.MinValue, b.Id));
     }

@@ -39,10 +39,10 @@ public partial class HomeView : ContentPage
         };
 
         // The order of these calls is the left-to-right order of the buttons in the row.
-        panel.Children.Add(CreateQueueRowAction(nameScope, "CancelButton", "CancelJobCommand", "CanCancel", "Loc.Queue.Job.Cancel", "\uF00D"));
-        panel.Children.Add(CreateQueueRowAction(nameScope, "RetryButton", "RetryJobCommand", "CanRetry", "Loc.Queue.Job.Retry", "\uF01E"));
-        panel.Children.Add(CreateQueueRowAction(nameScope, "RevealOutputButton", "RevealOutputCommand", "CanRevealOutput", "Loc.Queue.Job.RevealOutput", "\uF07C"));
-        panel.Children.Add(CreateQueueRowAction(nameScope, "RemoveButton", "RemoveJobCommand", "CanRemove", "Loc.Queue.Job.Remove", "\uF1F8"));
+        panel.Children.Add(CreateQueueRowAction(nameScope, "CancelButton", "CancelCommand", "CanCancel", "Loc.Queue.Job.Cancel", "\uF00D"));
+        panel.Children.Add(CreateQueueRowAction(nameScope, "RetryButton", "RetryCommand", "CanRetry", "Loc.Queue.Job.Retry", "\uF01E"));
+        panel.Children.Add(CreateQueueRowAction(nameScope, "RevealOutputButton", "RevealOutputCommand", "CanReveal", "Loc.Queue.Job.RevealOutput", "\uF07C"));
+        panel.Children.Add(CreateQueueRowAction(nameScope, "RemoveButton", "RemoveCommand", "CanRemove", "Loc.Queue.Job.Remove", "\uF1F8"));
 
         return panel;
     }

@@ -27,9 +27,9 @@ public partial class HomeView : ContentPage
 		// and so on) without clashing, and lets those names be found from this card.
 		NameScope.SetNameScope(card, names);
 		card.Classes.Add("jobCard");
-		card.BindClass("selected", new Binding("Selected"), null);
-		card.Bind(AutomationProperties.NameProperty, new Binding("DisplayName"));
-		card.Bind(AutomationProperties.ItemStatusProperty, new Binding("StatusText"));
+		card.BindClass("selected", new Binding("IsSelected"), null);
+		card.Bind(AutomationProperties.NameProperty, new Binding("FileName"));
+		card.Bind(AutomationProperties.ItemStatusProperty, new Binding("ItemStatus"));
 
 		// Row 0 takes the remaining height for the thumbnail; row 1 sizes to the text and progress
 		// rows.
@@ -89,13 +89,13 @@ public partial class HomeView : ContentPage
 			FontSize = 13,
 			TextTrimming = TextTrimming.CharacterEllipsis
 		};
-		title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
-		title.Bind(ToolTip.TipProperty, new Binding("DisplayName"));
+		title.Bind(TextBlock.TextProperty, new Binding("FileName"));
+		title.Bind(ToolTip.TipProperty, new Binding("FileName"));
 		details.Children.Add(title);
 
 		var statusLine = new DockPanel();
 		Grid.SetRow(statusLine, 1);
-		statusLine.Bind(ToolTip.TipProperty, new Binding("StatusToolTip"));
+		statusLine.Bind(ToolTip.TipProperty, new Binding("StateAndPagesText"));
 		// Children dock left in the order added: state, then the check group, then the detail text
 		// filling what is left.
 		details.Children.Add(statusLine);
@@ -109,14 +109,14 @@ public partial class HomeView : ContentPage
 		};
 		names.Register("JobState", state);
 		DockPanel.SetDock(state, Dock.Left);
-		state.Bind(TextBlock.TextProperty, new Binding("StateText"));
-		state.Bind(Visual.IsVisibleProperty, new Binding("ShowState"));
+		state.Bind(TextBlock.TextProperty, new Binding("StateOnlyText"));
+		state.Bind(Visual.IsVisibleProperty, new Binding("ShowsState"));
 		statusLine.Children.Add(state);
 
 		var check = new StackPanel { Name = "JobCheck", Orientation = Orientation.Horizontal, Spacing = 4 };
 		names.Register("JobCheck", check);
 		DockPanel.SetDock(check, Dock.Left);
-		check.Bind(Visual.IsVisibleProperty, new Binding("HasCheck"));
+		check.Bind(Visual.IsVisibleProperty, new Binding("HasCheckWords"));
 		statusLine.Children.Add(check);
 
 		var separator = new TextBlock
@@ -127,7 +127,7 @@ public partial class HomeView : ContentPage
 			Margin = new Thickness(4, 0, 0, 0)
 		};
 		// The dot sits between state and check text, so it is shown only when the state is shown.
-		separator.Bind(Visual.IsVisibleProperty, new Binding("ShowState"));
+		separator.Bind(Visual.IsVisibleProperty, new Binding("ShowsState"));
 		check.Children.Add(separator);
 
 		var warningIcon = new TextBlock { Text = "\uF071", FontSize = 11, VerticalAlignment = VerticalAlignment.Center };
@@ -145,7 +145,7 @@ public partial class HomeView : ContentPage
 			Opacity = 0.7,
 			TextTrimming = TextTrimming.CharacterEllipsis
 		};
-		detail.Bind(TextBlock.TextProperty, new Binding("DetailText"));
+		detail.Bind(TextBlock.TextProperty, new Binding("CardPagesText"));
 		statusLine.Children.Add(detail);
 
 		var progressText = new TextBlock
@@ -160,7 +160,7 @@ public partial class HomeView : ContentPage
 		Grid.SetRow(progressText, 2);
 		progressText.Bind(TextBlock.TextProperty, new Binding("ProgressText"));
 		progressText.Bind(ToolTip.TipProperty, new Binding("ProgressText"));
-		progressText.Bind(Visual.IsVisibleProperty, new Binding("IsRunning"));
+		progressText.Bind(Visual.IsVisibleProperty, new Binding("IsProcessing"));
 		details.Children.Add(progressText);
 
 		var error = new TextBlock
@@ -172,11 +172,11 @@ public partial class HomeView : ContentPage
 		// Progress text, error and the marker line share row 2 and overlap; their visibility
 		// bindings decide which shows.
 		Grid.SetRow(error, 2);
-		error.Bind(TextBlock.TextProperty, new Binding("Error"));
+		error.Bind(TextBlock.TextProperty, new Binding("FailureText"));
 		error.Bind(TextBlock.ForegroundProperty, error.GetResourceObservable("DangerTextBrush"));
-		error.Bind(ToolTip.TipProperty, new Binding("Error"));
+		error.Bind(ToolTip.TipProperty, new Binding("FailureText"));
 		error.Bind(Visual.IsVisibleProperty,
-			new Binding("Error") { Converter = StringConverters.IsNotNullOrEmpty });
+			new Binding("FailureText") { Converter = StringConverters.IsNotNullOrEmpty });
 		details.Children.Add(error);
 
 		// Clipping keeps long markers from spilling past the fixed 16 high row.
@@ -187,17 +187,18 @@ public partial class HomeView : ContentPage
 		var markers = new JobMarkers { Margin = new Thickness(0, 0, 10, 0) };
 		DockPanel.SetDock(markers, Dock.Left);
 		markers.Bind(JobMarkers.JobProperty, new Binding("Job"));
-		markers.Bind(JobMarkers.NotFilingSafeProperty, new Binding("NotFilingSafe"));
-		markers.Bind(JobMarkers.OversizeProperty, new Binding("Oversize"));
-		markers.Bind(JobMarkers.ExportsProperty, new Binding("Exports"));
-		markers.Bind(JobMarkers.CanShrinkProperty, new Binding("CanShrink"));
+		markers.Bind(JobMarkers.NotFilingSafeProperty, new Binding("NotFilingSafeText"));
+		markers.Bind(JobMarkers.OversizeProperty, new Binding("OversizeText"));
+		markers.Bind(JobMarkers.ExportsProperty, new Binding("ExportsText"));
+		markers.Bind(JobMarkers.CanShrinkProperty, new Binding("CanShrinkToFit"));
 		// The card's data context is the job, so the shrink command is taken from the HomeView's
 		// own data context.
-		markers.Bind(JobMarkers.ShrinkCommandProperty, new Binding("DataContext.ShrinkCommand")
+		markers.Bind(JobMarkers.ShrinkCommandProperty, new Binding("DataContext.ShrinkToFitCommand")
 		{
 			RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(HomeView) }
 		});
-		markers.Bind(JobMarkers.CompactProperty, new Binding("IsCompact"));
+		// A card is too narrow for the markers' labels, so it shows their icons only.
+		markers.Compact = true;
 		markerLine.Children.Add(markers);
 
 		// If the resource is missing or is not a data template, the cast yields null and no
@@ -219,8 +220,8 @@ public partial class HomeView : ContentPage
 		};
 		names.Register("JobProgress", progress);
 		progress.Classes.Add("job");
-		progress.Bind(RangeBase.ValueProperty, new Binding("Progress"));
-		progress.Bind(Visual.IsVisibleProperty, new Binding("IsRunning"));
+		progress.Bind(RangeBase.ValueProperty, new Binding("ProgressPercent"));
+		progress.Bind(Visual.IsVisibleProperty, new Binding("IsProcessing"));
 		progressArea.Children.Add(progress);
 
 		var actions = new ContentControl { ContentTemplate = this.FindResource("JobActions") as IDataTemplate };

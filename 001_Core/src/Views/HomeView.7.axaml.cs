@@ -21,31 +21,6 @@ public partial class HomeView : ContentPage
 	/// </summary>
 	private static readonly FuncDataTemplate<object> JobRowTemplate = new((_, scope) => BuildJobRow(scope));
 
-	public HomeView()
-	{
-		InitializeComponent();
-
-		PublishButton.Click += (_, _) => MainWindowViewModel.Instance!.ShowPublishModal();
-	}
-
-	protected override void OnLoaded(RoutedEventArgs e)
-	{
-		base.OnLoaded(e);
-		var mainVM = MainWindowViewModel.Instance;
-		// Instance may be null here, unlike in the click handler, so focus wiring is skipped when
-		// there is no main view model.
-		if(mainVM != null) mainVM.ContentFocusTarget = FocusTarget;
-	}
-
-	protected override void OnUnloaded(RoutedEventArgs e)
-	{
-		var mainVM = MainWindowViewModel.Instance;
-		// Only clears the focus target if it is still this view's, so a view that loaded after
-		// this one keeps its own target.
-		if(mainVM?.ContentFocusTarget == FocusTarget) mainVM.ContentFocusTarget = null;
-		base.OnUnloaded(e);
-	}
-
 	private static Control BuildJobRow(INameScope scope)
 	{
 		// Columns: tile, details taking spare width, status, actions.
@@ -79,7 +54,7 @@ public partial class HomeView : ContentPage
 		// Registering the name in the template scope lets code outside the row find these parts by
 		// name; Name alone does not make them findable across template boundaries.
 		scope.Register("JobThumbnail", thumbnail);
-		thumbnail.Bind(ThumbnailImage.FilePathProperty, new Binding("FilePath"));
+		thumbnail.Bind(ThumbnailImage.FilePathProperty, new Binding("ThumbnailPath"));
 		tilePanel.Children.Add(thumbnail);
 
 		// The placeholder icon shows only while the thumbnail has no Source, so it stays visible
@@ -88,7 +63,7 @@ public partial class HomeView : ContentPage
 
 		var hotFolderBadge = new Border { Margin = new Thickness(2) };
 		hotFolderBadge.Classes.Add("hotFolderBadge");
-		hotFolderBadge.Bind(Visual.IsVisibleProperty, new Binding("Job.IsHotFolder"));
+		hotFolderBadge.Bind(Visual.IsVisibleProperty, new Binding("Job.FromHotFolder"));
 		var badgeIcon = new TextBlock { Text = "\uF07B" };
 		badgeIcon.Classes.Add("icon");
 		hotFolderBadge.Child = badgeIcon;
@@ -100,29 +75,29 @@ public partial class HomeView : ContentPage
 		row.Children.Add(details);
 
 		var nameText = new TextBlock { FontWeight = FontWeight.SemiBold, FontSize = 15, TextTrimming = TextTrimming.CharacterEllipsis };
-		nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+		nameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
 		details.Children.Add(nameText);
 
 		var errorText = new TextBlock { FontSize = CardSpacing, TextTrimming = TextTrimming.CharacterEllipsis };
-		errorText.Bind(TextBlock.TextProperty, new Binding("Error"));
+		errorText.Bind(TextBlock.TextProperty, new Binding("FailureText"));
 		errorText.Bind(TextBlock.ForegroundProperty, errorText.GetResourceObservable("DangerTextBrush"));
-		errorText.Bind(Visual.IsVisibleProperty, new Binding("Error") { Converter = StringConverters.IsNotNullOrEmpty });
+		errorText.Bind(Visual.IsVisibleProperty, new Binding("FailureText") { Converter = StringConverters.IsNotNullOrEmpty });
 		details.Children.Add(errorText);
 
 		var markersPanel = new DockPanel();
-		markersPanel.Bind(Visual.IsVisibleProperty, new Binding("HasMarkers"));
+		markersPanel.Bind(Visual.IsVisibleProperty, new Binding("ShowsMarkers"));
 		details.Children.Add(markersPanel);
 
 		var markers = new JobMarkers { Margin = new Thickness(0, 0, 10, 0) };
 		DockPanel.SetDock(markers, Dock.Left);
 		markers.Bind(JobMarkers.JobProperty, new Binding("Job"));
-		markers.Bind(JobMarkers.NotFilingSafeProperty, new Binding("NotFilingSafe"));
-		markers.Bind(JobMarkers.OversizeProperty, new Binding("Oversize"));
-		markers.Bind(JobMarkers.ExportsProperty, new Binding("Exports"));
-		markers.Bind(JobMarkers.CanShrinkProperty, new Binding("CanShrink"));
+		markers.Bind(JobMarkers.NotFilingSafeProperty, new Binding("NotFilingSafeText"));
+		markers.Bind(JobMarkers.OversizeProperty, new Binding("OversizeText"));
+		markers.Bind(JobMarkers.ExportsProperty, new Binding("ExportsText"));
+		markers.Bind(JobMarkers.CanShrinkProperty, new Binding("CanShrinkToFit"));
 		// ShrinkCommand lives on the view's DataContext, not on the job item, so the binding
 		// climbs to the enclosing HomeView; a row rendered outside a HomeView gets no command.
-		markers.Bind(JobMarkers.ShrinkCommandProperty, new Binding("DataContext.ShrinkCommand")
+		markers.Bind(JobMarkers.ShrinkCommandProperty, new Binding("DataContext.ShrinkToFitCommand")
 		{
 			RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(HomeView) }
 		});
@@ -138,13 +113,13 @@ public partial class HomeView : ContentPage
 		var progressGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 10 };
 		// Bar and percentage text are shown only while the job runs; Progress keeps its last value
 		// otherwise.
-		progressGrid.Bind(Visual.IsVisibleProperty, new Binding("IsRunning"));
+		progressGrid.Bind(Visual.IsVisibleProperty, new Binding("IsProcessing"));
 		details.Children.Add(progressGrid);
 
 		var progressBar = new ProgressBar { Name = "JobProgress", VerticalAlignment = VerticalAlignment.Center };
 		scope.Register("JobProgress", progressBar);
 		progressBar.Classes.Add("job");
-		progressBar.Bind(ProgressBar.ValueProperty, new Binding("Progress"));
+		progressBar.Bind(ProgressBar.ValueProperty, new Binding("ProgressPercent"));
 		progressGrid.Children.Add(progressBar);
 
 		var progressText = new TextBlock { Name = "JobProgressText", FontSize = CardSpacing, Opacity = 0.7 };
@@ -162,23 +137,23 @@ public partial class HomeView : ContentPage
 			VerticalAlignment = VerticalAlignment.Center
 		};
 		Grid.SetColumn(statusPanel, 2);
-		statusPanel.Bind(ToolTip.TipProperty, new Binding("StateToolTip"));
+		statusPanel.Bind(ToolTip.TipProperty, new Binding("StateAndPagesText"));
 		row.Children.Add(statusPanel);
 
 		var stateText = new TextBlock { Name = "JobState", FontSize = CardSpacing, Opacity = 0.7 };
 		scope.Register("JobState", stateText);
-		stateText.Bind(TextBlock.TextProperty, new Binding("State"));
-		stateText.Bind(Visual.IsVisibleProperty, new Binding("ShowState"));
+		stateText.Bind(TextBlock.TextProperty, new Binding("StateOnlyText"));
+		stateText.Bind(Visual.IsVisibleProperty, new Binding("ShowsState"));
 		statusPanel.Children.Add(stateText);
 
 		var checkPanel = new StackPanel { Name = "JobCheck", Orientation = Orientation.Horizontal, Spacing = 4 };
 		scope.Register("JobCheck", checkPanel);
-		checkPanel.Bind(Visual.IsVisibleProperty, new Binding("HasCheck"));
+		checkPanel.Bind(Visual.IsVisibleProperty, new Binding("HasCheckWords"));
 		statusPanel.Children.Add(checkPanel);
 
 		var separator = new TextBlock { Text = "·", FontSize = CardSpacing, Opacity = 0.7, Margin = new Thickness(4, 0, 0, 0) };
 		// The dot separates state from check notes, so it is hidden together with the state text.
-		separator.Bind(Visual.IsVisibleProperty, new Binding("ShowState"));
+		separator.Bind(Visual.IsVisibleProperty, new Binding("ShowsState"));
 		checkPanel.Children.Add(separator);
 
 		var warningIcon = new TextBlock { Text = "\uF071", FontSize = 11, VerticalAlignment = VerticalAlignment.Center };
@@ -191,7 +166,7 @@ public partial class HomeView : ContentPage
 		checkPanel.Children.Add(checkText);
 
 		var timeText = new TextBlock { FontSize = CardSpacing, Opacity = 0.55 };
-		timeText.Bind(TextBlock.TextProperty, new Binding("TimeText"));
+		timeText.Bind(TextBlock.TextProperty, new Binding("CardPagesText"));
 		statusPanel.Children.Add(timeText);
 
 		// Per-job actions

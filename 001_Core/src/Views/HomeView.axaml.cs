@@ -6,6 +6,9 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Templates;
+using Avalonia.Interactivity;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Layout;
@@ -31,6 +34,276 @@ namespace Core.Views;
 /// <summary>The queue: scan files into Jobs, watch their pages come, watch each Job process.</summary>
 public partial class HomeView : ContentPage
 {
+    /// <summary>The space between cards, across and down; also the font size of a card's small text.</summary>
+    private const double CardSpacing = 12;
+
+    /// <summary>A card's padding and border across, which the thumbnail does not fill.</summary>
+    private const double CardChromeWidth = 28;
+
+    /// <summary>A card's padding, border and text rows below the thumbnail.</summary>
+    private const double CardChromeHeight = 128;
+
+    /// <summary>The thumbnail area's height over its width.</summary>
+    private const double ThumbnailAspect = 0.75;
+
+    /// <summary>The height of one row of the list.</summary>
+    private const double ListRowHeight = 64;
+
+    /// <summary>How near the end, in pixels, a scroll has to come before more Jobs load.</summary>
+    private const double NearEnd = 600;
+
+    /// <summary>How many viewports of Jobs one load brings.</summary>
+    private const double ViewportsPerChunk = 3;
+
+    /// <summary>How far one card size key or wheel notch widens or narrows the cards.</summary>
+    private const double CardWidthStep = 20;
+
+    private HomeViewModel? _viewModel;
+    private TopLevel? _window;
+    private INavigation? _navigation;
+    private IDisposable? _interactionHandlers;
+    private IDisposable? _selectionMirror;
+
+    /// <summary>The Job opened last, or clicked without Shift: where Shift+click ranges start.</summary>
+    private long? _current;
+
+    private bool _mirroring;
+    private double _wheelRest;
+
+    public HomeView()
+    {
+        InitializeComponent();
+        Resources["JobActions"] = new FuncDataTemplate<JobViewModel>((_, scope) => BuildQueueRowActions(scope));
+        JobCards.ItemTemplate = new FuncDataTemplate<JobViewModel>((_, _) => BuildJobCard());
+        JobList.ItemTemplate = JobRowTemplate;
+
+        // The job handlers tunnel, so the arrows, Space and modified clicks reach them before the
+        // list or a card's button acts on them.
+        QueueRoot.AddHandler(KeyDownEvent, OnQueueKeyDown, RoutingStrategies.Tunnel);
+        foreach (Control jobs in new Control[] { JobCards, JobList })
+        {
+            jobs.AddHandler(KeyDownEvent, OnJobsKeyDown, RoutingStrategies.Tunnel);
+            jobs.AddHandler(PointerPressedEvent, OnJobPointerPressed, RoutingStrategies.Tunnel);
+            jobs.AddHandler(TappedEvent, OnJobTapped);
+        }
+
+        JobList.AddHandler(KeyDownEvent, SwallowSpaceKey, RoutingStrategies.Tunnel);
+        JobList.SelectionChanged += OnCollectionChanged;
+        JobCards.AddHandler(Button.ClickEvent, OnCardClick);
+        CardScroll.AddHandler(PointerWheelChangedEvent, OnCardsWheel, RoutingStrategies.Tunnel);
+        AddHandler(ScrollViewer.ScrollChangedEvent, OnScrollChanged);
+
+        DragDrop.SetAllowDrop(DropGrid, true);
+        DropGrid.AddHandler(DragDrop.DragOverEvent, OnDragOver);
+        DropGrid.AddHandler(DragDrop.DragEnterEvent, (_, _) => DropGrid.Classes.Add("dragOver"));
+        DropGrid.AddHandler(DragDrop.DragLeaveEvent, (_, _) => DropGrid.Classes.Remove("dragOver"));
+        DropGrid.AddHandler(DragDrop.DropEvent, (_, _) => DropGrid.Classes.Remove("dragOver"), handledEventsToo: true);
+        DropGrid.AddHandler(DragDrop.DropEvent, OnDrop);
+    }
+
+    protected override void OnLoaded(RoutedEventArgs e)
+    {
+        base.OnLoaded(e);
+        _window = TopLevel.GetTopLevel(this);
+        _navigation = Navigation;
+        ApplyCardSize();
+        // The first chunk loads once the view has a size to count it from.
+        if (_viewModel is { } viewModel && viewModel.Jobs.Count == 0)
+        {
+            var scroll = viewModel.IsCardsView ? CardScroll : JobList.Scroll as ScrollViewer;
+            _ = scroll is null ? viewModel.LoadMoreAsync() : LoadMoreAsync(scroll, viewModel);
+        }
+    }
+
+    protected override void OnUnloaded(RoutedEventArgs e)
+    {
+        _window = null;
+        base.OnUnloaded(e);
+    }
+
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (_viewModel is { } old)
+        {
+            old.Jobs.CollectionChanged -= OnJobsChanged;
+            old.PropertyChanged -= OnViewModelPropertyChanged;
+        }
+
+        _selectionMirror?.Dispose();
+        _selectionMirror = null;
+        _viewModel = DataContext as HomeViewModel;
+        if (_viewModel is { } viewModel)
+        {
+            viewModel.Jobs.CollectionChanged += OnJobsChanged;
+            viewModel.PropertyChanged += OnViewModelPropertyChanged;
+            _selectionMirror = viewModel.SelectionChanged.Subscribe(OnMirrorRequested);
+            ApplyCardSize();
+        }
+
+        RegisterInteractionHandlers();
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        switch (e.PropertyName)
+        {
+            case nameof(HomeViewModel.IsCardsView):
+                KeepFirstShownJob();
+                // The card panel exists only once the cards have been shown.
+                Dispatcher.UIThread.Post(ApplyCardSize, DispatcherPriority.Loaded);
+                break;
+            case nameof(HomeViewModel.CardWidth):
+                ApplyCardSize();
+                break;
+        }
+    }
+
+    /// <summary>Handles the queue's own keys: those that act on the page rather than on one Job.</summary>
+    private void OnQueueKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (_viewModel is not { } vm)
+            return;
+        var command = AppKeyboardShortcuts.Current.CommandModifier;
+        if (e.KeyModifiers == command && e.Key == Key.F)
+        {
+            e.Handled = true;
+            SearchBox.Focus(NavigationMethod.Directional);
+            SearchBox.SelectAll();
+            return;
+        }
+
+        var action = QueueShortcuts.Match(e);
+        if (e.Source is TextBox)
+        {
+            // Escape in the search field clears the search; other keys typed in a field stay with
+            // it, except the shortcuts no field uses.
+            if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None && ReferenceEquals(e.Source, SearchBox) && vm.SearchText.Length > 0)
+            {
+                e.Handled = true;
+                vm.SearchText = "";
+                return;
+            }
+
+            if (action is not (QueueAction.ProcessFiles or QueueAction.Check or QueueAction.Combine
+                or QueueAction.LargerCards or QueueAction.SmallerCards or QueueAction.DefaultCards))
+                return;
+        }
+
+        e.Handled = action switch
+        {
+            QueueAction.ProcessFiles => Fire(vm.ProcessFilesCommand),
+            QueueAction.Scan => Fire(vm.ScanCommand),
+            QueueAction.Check => Fire(vm.CheckCommand),
+            QueueAction.CardsView => Fire(vm.ShowCardsCommand),
+            QueueAction.ListView => Fire(vm.ShowListCommand),
+            QueueAction.LargerCards => ResizeCards(vm, vm.CardWidth + CardWidthStep),
+            QueueAction.SmallerCards => ResizeCards(vm, vm.CardWidth - CardWidthStep),
+            QueueAction.DefaultCards => ResizeCards(vm, Core.Services.CardWidth.Default),
+            QueueAction.SelectAll => SelectAll(vm),
+            QueueAction.ClearSelection when vm.HasSelection => ClearSelection(vm),
+            QueueAction.ClearSelected => Fire(vm.ClearCommand),
+            QueueAction.Combine => Fire(vm.CombineCommand),
+            // Keys that move between Jobs start at the first one while no Job has the focus.
+            QueueAction.MoveToJob when (e.Source as StyledElement)?.DataContext is not JobViewModel && vm.Jobs.Count > 0
+                => FocusFirst(),
+            _ => false,
+        };
+
+        bool FocusFirst()
+        {
+            FocusJob(0, NavigationMethod.Directional);
+            return true;
+        }
+    }
+
+    private static bool SelectAll(HomeViewModel vm)
+    {
+        vm.SelectAll();
+        return true;
+    }
+
+    private static bool ClearSelection(HomeViewModel vm)
+    {
+        vm.ClearSelection();
+        return true;
+    }
+
+    /// <summary>Sets the card width, held within its bounds; false in the list, where cards have no size.</summary>
+    private static bool ResizeCards(HomeViewModel vm, double width)
+    {
+        if (!vm.IsCardsView)
+            return false;
+        vm.CardWidth = Math.Clamp(width, Core.Services.CardWidth.Min, Core.Services.CardWidth.Max);
+        return true;
+    }
+
+    /// <summary>Runs a command when it can run; false when it cannot, so the key stays unhandled.</summary>
+    private static bool Fire<TParam>(ReactiveCommand<TParam, RxVoid> command, TParam parameter = default!)
+    {
+        if (!((System.Windows.Input.ICommand)command).CanExecute(parameter))
+            return false;
+        command.Fire(parameter);
+        return true;
+    }
+
+    /// <summary>Ctrl and the wheel over the cards resize them.</summary>
+    private void OnCardsWheel(object? sender, PointerWheelEventArgs e)
+    {
+        if (_viewModel is not { IsCardsView: true } vm || e.KeyModifiers != AppKeyboardShortcuts.Current.CommandModifier)
+            return;
+        e.Handled = true;
+        var notches = ZoomShortcuts.WheelNotches(ref _wheelRest, e.Delta.Y);
+        if (notches != 0)
+            ResizeCards(vm, vm.CardWidth + notches * CardWidthStep);
+    }
+
+    /// <summary>Focuses a Job once the containers of a changed list exist — the opened Job when it is still listed.</summary>
+    private void FocusJobsLater(int index)
+    {
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (_viewModel is not { } vm || !IsVisible)
+                return;
+            var current = vm.Jobs.FirstOrDefault(IsCurrentJob);
+            FocusJob(current is null ? index : vm.Jobs.IndexOf(current), NavigationMethod.Unspecified);
+        }, DispatcherPriority.Loaded);
+    }
+
+    /// <summary>Makes the list's highlighted rows the view model's selection, which the cards show through their class.</summary>
+    private void MirrorSelection()
+    {
+        if (_viewModel is not { } vm || _mirroring)
+            return;
+        _mirroring = true;
+        var selection = JobList.Selection;
+        selection.BeginBatchUpdate();
+        try
+        {
+            selection.Clear();
+            for (var i = 0; i < vm.Jobs.Count; i++)
+            {
+                if (vm.Jobs[i].IsSelected)
+                    selection.Select(i);
+            }
+        }
+        finally
+        {
+            selection.EndBatchUpdate();
+            _mirroring = false;
+        }
+    }
+
+    /// <summary>Puts the keyboard back in the search field once its clear button has emptied it.</summary>
+    private void OnClearing()
+    {
+        SearchBox.Focus(NavigationMethod.Pointer);
+    }
+
+    /// <summary>The card at a position, once the layout has realized it.</summary>
+    private Control? CardAt(int index) =>
+        JobCards.ContainerFromIndex(index) is ContentPresenter presenter ? presenter.Child : null;
+
     /// <summary>Keeps the arrow keys on a row of the Jobs the cursor left.</summary>
     private void OnJobsChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
@@ -87,12 +360,12 @@ public partial class HomeView : ContentPage
             // and never past its top. A row already in view leaves the offset unchanged.
             CardScroll.Offset = new(0, Math.Min(Math.Max(offset, target + size.Height - CardScroll.Viewport.Height), target));
             JobCards.UpdateLayout();
-            container = JobCards.TryGetElement(index);
+            container = CardAt(index);
             if (container is null)
             {
                 // A card that the layout has not realized yet is focused after the next layout
                 // pass, once the scroll has taken effect.
-                Dispatcher.UIThread.Post(() => JobCards.TryGetElement(index)?.Focus(method), DispatcherPriority.Loaded);
+                Dispatcher.UIThread.Post(() => CardAt(index)?.Focus(method), DispatcherPriority.Loaded);
                 return;
             }
         }
@@ -218,10 +491,11 @@ public partial class HomeView : ContentPage
     /// <summary>Sizes the card layout's cells, which are what space the cards.</summary>
     private void ApplyCardSize()
     {
-        var size = CardSize(_viewModel!.CardWidth);
-        var layout = (UniformGridLayout)JobCards.Layout!;
-        layout.MinItemWidth = size.Width;
-        layout.MinItemHeight = size.Height;
+        if (_viewModel is null || JobCards.ItemsPanelRoot is not WrapPanel layout)
+            return;
+        var size = CardSize(_viewModel.CardWidth);
+        layout.ItemWidth = size.Width;
+        layout.ItemHeight = size.Height;
     }
 
     /// <summary>Keeps the first Job shown in view when the layout switches between cards and list.</summary>

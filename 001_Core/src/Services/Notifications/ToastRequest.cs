@@ -31,7 +31,7 @@ public sealed record ToastRequest
     /// </summary>
     public IReadOnlyList<ToastAction> Actions { get; init; } = [];
 
-    public ToastUrgency Urgency { get; init; } = ToastUrgency.Auto;
+    public ToastUrgency Urgency { get; init; } = ToastUrgency.Default;
 
     public Guid? ProgressId { get; init; }
 
