@@ -78,16 +78,6 @@ public partial class DialogWindow : Window
     /// </summary>
     public static DialogWindow Error(string title, string message) => Info(title, message);
 
-    /// <summary>
-    /// The welcome shown once when a trial starts: what the trial gives, with one button to begin.
-    /// </summary>
-    public static DialogWindow TrialWelcome()
-    {
-        var localizer = LocalizationService.Current;
-        return new(localizer.GetString("Trial.Welcome.Title"), localizer.GetString("Trial.Welcome.Heading"),
-            localizer.GetString("Trial.Welcome.Message"), localizer.GetString("Trial.Welcome.Start"), false, false);
-    }
-
     public static DialogWindow ChooseNumber(string title, string message, string label, string primaryButtonText, int minimum, int maximum, int value) =>
         new(title, title, message, primaryButtonText, true, false, (label, minimum, maximum, value));
 
