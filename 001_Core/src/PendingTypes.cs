@@ -14,7 +14,6 @@ namespace Core.Services.Feedback { public record ProblemReportReceipt; public re
 // ---- about, shortcuts
 namespace Core.Views { public record AttributionInfo; public record ShortcutGroup; public record ShortcutInfo; }
 // ---- document view
-namespace Core.Controls { public class PageView{} public class WordHighlights{} }
 // ---- home view
 namespace Core.Services.Notifications { public class ToastCard{} }
 // ---- AI

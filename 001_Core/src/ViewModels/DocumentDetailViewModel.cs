@@ -583,7 +583,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
                 // The replacement goes through the review history, so Undo can reverse it;
                 // reloading afterwards shows the new words and searches them again.
                 await _history.ReviewAsync(replaced.Select(word =>
-                    (new DocumentWord(Job.ContentHash!, page.Number, word.ordinal), word.text)).ToList());
+                    (new DocumentWord(Job.ContentHash!, page.Number, word.Ordinal), word.Word)).ToList());
                 await ShowReviewsAsync(() => { });
             });
     }
@@ -638,6 +638,9 @@ public sealed class DocumentDetailViewModel : ViewModelBase
             this.RaisePropertyChanged("IsEditing");
         }
     }
+
+    /// <summary>Whether a word is being edited: the page's keys are then left to the edit box.</summary>
+    public bool IsEditing => EditedWord is not null;
 
     public string? EditText { get => edittext; set => this.RaiseAndSetIfChanged(ref edittext, value); }
 
@@ -1228,7 +1231,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
     /// check's marks on its words; any other's are dropped. NET-823.
     /// </summary>
     private static DocumentPage Shown(DocumentPage page, Job? job) =>
-        job is not { State: JobState.Done, FromHotFolder: false } ? page with { CheckWords = [] } : page;
+        job is not { State: JobState.Done, FromHotFolder: false } ? page with { CheckWords = new HashSet<int>() } : page;
 
     private async Task ShowThumbnailAsync(DocumentPageViewModel page, DocumentPage stored, Bitmap? bitmap)
     {
