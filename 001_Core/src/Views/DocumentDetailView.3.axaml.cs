@@ -42,7 +42,7 @@ public partial class DocumentDetailView : ContentPage
             VerticalAlignment = VerticalAlignment.Center,
         };
         placeholder.Classes.Add("icon");
-        placeholder.Bind(Visual.IsVisibleProperty, new Binding("!HasThumbnail"));
+        placeholder.Bind(Visual.IsVisibleProperty, new Binding("Thumbnail") { Converter = ObjectConverters.IsNull });
         tileContent.Children.Add(placeholder);
 
         var thumbnail = new Image
@@ -63,12 +63,12 @@ public partial class DocumentDetailView : ContentPage
         var header = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
 
         var label = new TextBlock { FontSize = 12, Opacity = 0.7 };
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Description"));
         header.Children.Add(label);
 
         var warning = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
         Grid.SetColumn(warning, 1);
-        warning.Bind(Visual.IsVisibleProperty, new Binding("HasWarning"));
+        warning.Bind(Visual.IsVisibleProperty, new Binding("HasCheckWords"));
 
         var warningIcon = new TextBlock { Text = "\uF071", FontSize = 11 };
         warningIcon.Classes.Add("icon");
@@ -76,7 +76,7 @@ public partial class DocumentDetailView : ContentPage
         warning.Children.Add(warningIcon);
 
         var warningText = new TextBlock { FontSize = 12 };
-        warningText.Bind(TextBlock.TextProperty, new Binding("WarningText"));
+        warningText.Bind(TextBlock.TextProperty, new Binding("CheckCount"));
         warning.Children.Add(warningText);
 
         header.Children.Add(warning);
@@ -111,11 +111,11 @@ public partial class DocumentDetailView : ContentPage
             Opacity = 0.7,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
-        detail.Bind(ToolTip.TipProperty, new Binding("DetailToolTip"));
+        detail.Bind(TextBlock.TextProperty, new Binding("OriginText"));
+        detail.Bind(ToolTip.TipProperty, new Binding("OriginText"));
         // Hides the line when Detail is null or empty, so the StackPanel does not reserve spacing
         // for a blank row.
-        detail.Bind(Visual.IsVisibleProperty, new Binding("Detail") { Converter = StringConverters.IsNotNullOrEmpty });
+        detail.Bind(Visual.IsVisibleProperty, new Binding("OriginText") { Converter = StringConverters.IsNotNullOrEmpty });
         root.Children.Add(detail);
 
         return root;
