@@ -9,7 +9,6 @@ namespace Core.Services.Diagnostics { public record DiagnosticEnvelope; public r
 namespace Core.Services.Feedback { public record ProblemReportReceipt; public record ProblemReportRequest; public record ProblemDiagnosticRequest; }
 // ---- about, shortcuts
 // ---- document view
-namespace Core.Controls { public class PageView{} public class WordHighlights{} }
 // ---- home view
 // ---- AI
 namespace Core.Services.AI { public class OllamaModelMetadataClient{} }
