@@ -7,7 +7,6 @@ namespace Core.Services.Recognition { public class VulkanDevices{ public class D
 namespace Core.Services.Recognition.PpOcr { public class RapidOcrOptions{} public class RapidOcrModelSet{} public class RapidOcr{} public class TextBox{} }
 namespace Core.Services.Tesseract { public class TesseractEngine{} }
 // ---- licensing
-namespace Core.Services.Licensing { public class LicenseService{} }
 // ---- feedback
 namespace Core.Services.Diagnostics { public record DiagnosticEnvelope; public record DiagnosticEnvelopeRequest; }
 namespace Core.Services.Feedback { public record ProblemReportReceipt; public record ProblemReportRequest; public record ProblemDiagnosticRequest; }

@@ -10,6 +10,7 @@ using ReactiveUI;
 using ReactiveUI.Primitives;
 using ReactiveUI.Primitives.Signals;
 using Splat;
+using Disposables = ReactiveUI.Primitives.Disposables;
 
 namespace Core.ViewModels;
 
@@ -127,7 +128,7 @@ public sealed class LicensePreferencesViewModel : ViewModelBase
 
     public bool HasMachines => Machines.Count > 0;
 
-    public bool IsPaidTier => State.Tier != LicenseTier.Trial;
+    public bool IsPaidTier => State.Tier != LicenseTier.Free;
 
     public bool CanEnterLicenseKey => !IsPaidTier || State.IsTrial;
 
@@ -284,7 +285,7 @@ public sealed class LicensePreferencesViewModel : ViewModelBase
             // applied.
             result = state.ActivationFailure != LicenseFailure.None
                 ? new LicenseOperationResult(state.ActivationFailure)
-                : state.Tier == LicenseTier.Trial
+                : state.Tier == LicenseTier.Free || state.IsTrial
                     ? new LicenseOperationResult(LicenseFailure.ServerUnavailable)
                     : LicenseOperationResult.Success;
         }
@@ -316,7 +317,7 @@ public sealed class LicensePreferencesViewModel : ViewModelBase
         ClearFailure();
         ShowActivationSuccessToast();
         // Trial activations have no machine list to load.
-        if (_licenses.State.Tier != LicenseTier.Trial)
+        if (!_licenses.State.IsTrial)
         {
             await LoadMachinesAsync(preserveFailure: false);
         }

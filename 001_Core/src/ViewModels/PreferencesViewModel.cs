@@ -14,6 +14,7 @@ using ReactiveUI;
 using ReactiveUI.Primitives;
 using ReactiveUI.Primitives.Signals;
 using JobOutput = Core.Queue.JobOutput;
+using Disposables = ReactiveUI.Primitives.Disposables;
 
 namespace Core.ViewModels;
 

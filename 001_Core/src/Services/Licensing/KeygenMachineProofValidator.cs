@@ -10,7 +10,7 @@ using System.Text.Json;
 namespace Core.Services.Licensing;
 
 /// <summary>
-/// Validates a signed machine file and maps it to Valid, Expired, MachineMismatch or Invalid;
+/// Validates a signed machine file and maps it to Valid, Expired, WrongMachine or Invalid;
 /// malformed or unverifiable input yields Invalid rather than an exception.
 /// </summary>
 internal sealed class KeygenMachineProofValidator : IMachineProofValidator
@@ -130,7 +130,7 @@ internal sealed class KeygenMachineProofValidator : IMachineProofValidator
             // licence from a forged one.
             if (!string.Equals(machineFingerprint, expectedMachineFingerprint, StringComparison.Ordinal))
                 return new MachineProofValidation(
-                    MachineProofStatus.MachineMismatch,
+                    MachineProofStatus.WrongMachine,
                     certificateIssuedAt,
                     certificateExpiresAt);
 
@@ -181,7 +181,7 @@ internal sealed class KeygenMachineProofValidator : IMachineProofValidator
                 licenseId,
                 machineId,
                 policyId,
-                policyId == _paidPolicyId ? LicenseTier.Personal : LicenseTier.Trial);
+                policyId == _businessPolicyId ? LicenseTier.Business : LicenseTier.Personal);
         }
         catch (Exception exception) when (
             exception is ArgumentException
