@@ -36,7 +36,7 @@ public partial class PreferencesDialog : Window
         pinButton.Bind(ToggleButton.IsCheckedProperty, new Binding("IsPinned"));
         // The whole row is one radio button, so screen readers get the preset name here rather
         // than reading the nested text.
-        pinButton.Bind(AutomationProperties.NameProperty, new Binding("Preset.Name"));
+        pinButton.Bind(AutomationProperties.NameProperty, new Binding("State.AccessibleName"));
 
         var layout = new Grid
         {
@@ -62,7 +62,7 @@ public partial class PreferencesDialog : Window
         var modelName = new TextBlock();
         header.Children.Add(modelName);
         modelName.Classes.Add("modelName");
-        modelName.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        modelName.Bind(TextBlock.TextProperty, new Binding("Id"));
 
         var activePill = new Border
         {
@@ -71,7 +71,7 @@ public partial class PreferencesDialog : Window
         };
         header.Children.Add(activePill);
         activePill.Classes.Add("tagPill");
-        activePill.Bind(Visual.IsVisibleProperty, new Binding("Preset.IsActive"));
+        activePill.Bind(Visual.IsVisibleProperty, new Binding("State.IsActive"));
 
         var activeLabel = new TextBlock();
         activePill.Child = activeLabel;
@@ -83,17 +83,17 @@ public partial class PreferencesDialog : Window
         var modelDetail = new TextBlock();
         details.Children.Add(modelDetail);
         modelDetail.Classes.Add("modelDetail");
-        modelDetail.Bind(TextBlock.TextProperty, new Binding("Preset.Description"));
+        modelDetail.Bind(TextBlock.TextProperty, new Binding("State.Details"));
 
         var speed = new TextBlock();
         layout.Children.Add(speed);
         Grid.SetColumn(speed, 1);
         speed.Classes.Add("presetSpeed");
         // Both classes can apply at once if both flags are true; styles decide which wins.
-        speed.BindClass("measured", new Binding("Preset.IsMeasured"), null);
-        speed.BindClass("failed", new Binding("Preset.HasFailed"), null);
-        speed.Bind(TextBlock.TextProperty, new Binding("Preset.SpeedText"));
-        speed.Bind(ToolTip.TipProperty, new Binding("Preset.SpeedToolTip"));
+        speed.BindClass("measured", new Binding("State.Measured"), null);
+        speed.BindClass("failed", new Binding("State.Failed"), null);
+        speed.Bind(TextBlock.TextProperty, new Binding("State.Speed"));
+        speed.Bind(ToolTip.TipProperty, new Binding("State.Tip"));
 
         return row;
     }

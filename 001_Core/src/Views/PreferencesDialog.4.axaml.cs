@@ -10,7 +10,7 @@ public partial class PreferencesDialog : Window
 {
     /// <summary>
     /// Builds the visual for one licensed-machine entry; each part binds against the entry's
-    /// DataContext, which is expected to carry MachineName and IsCurrentMachine.
+    /// DataContext, which is a LicenseMachine (DisplayName, IsCurrent).
     /// </summary>
     private static Control BuildMachineItem()
     {
@@ -39,7 +39,7 @@ public partial class PreferencesDialog : Window
 
         var nameText = new TextBlock();
         nameText.Classes.Add("modelName");
-        nameText.Bind(TextBlock.TextProperty, new Binding("MachineName"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         details.Children.Add(nameText);
 
         var currentText = new TextBlock();
@@ -48,7 +48,7 @@ public partial class PreferencesDialog : Window
         // runtime.
         currentText.Bind(TextBlock.TextProperty, currentText.GetResourceObservable("Loc.Preferences.License.Machine.Current"));
         // The marker is always created but shown only for the current machine.
-        currentText.Bind(Visual.IsVisibleProperty, new Binding("IsCurrentMachine"));
+        currentText.Bind(Visual.IsVisibleProperty, new Binding("IsCurrent"));
         details.Children.Add(currentText);
 
         var deactivateButton = new Button

@@ -49,12 +49,12 @@ public partial class PreferencesDialog : Window
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         nameText.Classes.Add("modelName");
-        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("ModelId"));
         textPanel.Children.Add(nameText);
 
         var detailText = new TextBlock();
         detailText.Classes.Add("modelDetail");
-        detailText.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detailText.Bind(TextBlock.TextProperty, new Binding("ProviderName"));
         textPanel.Children.Add(detailText);
 
         var deregisterButton = new Button
@@ -68,7 +68,7 @@ public partial class PreferencesDialog : Window
         // The row's own DataContext is the chat model, so the command is found on the enclosing
         // Window's DataContext instead; a row not hosted in a Window gets no command and the
         // button stays disabled.
-        deregisterButton.Bind(Button.CommandProperty, new Binding("DataContext.Chat.DeregisterModelCommand")
+        deregisterButton.Bind(Button.CommandProperty, new Binding("DataContext.ChatModels.DeregisterCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
         });

@@ -1,7 +1,10 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Core.Localization;
+using Core.Services.Licensing;
 using Core.ViewModels;
 using ReactiveUI.Primitives.Disposables;
 using System.ComponentModel;
@@ -19,6 +22,7 @@ public partial class PreferencesDialog : Avalonia.Controls.Window
     public PreferencesDialog()
     {
         InitializeComponent();
+        AttachRowTemplates();
     }
 
     /// <summary>
@@ -30,8 +34,32 @@ public partial class PreferencesDialog : Avalonia.Controls.Window
         DataContext = viewModel;
         RegisterPromptHandlers(viewModel);
         InitializeComponent();
+        AttachRowTemplates();
         SubscribeLicenseKeyFocus(viewModel);
     }
+
+    /// <summary>
+    /// The preset, machine and chat model rows are built in code; each list gets its builder here.
+    /// </summary>
+    private void AttachRowTemplates()
+    {
+        RecognitionPresetList.ItemsPanel = new FuncTemplate<Panel?>(CreateRecognitionPresetsPanel);
+        RecognitionPresetList.ItemTemplate = new FuncDataTemplate<RecognitionPresetRow>((_, _) => CreateRecognitionPresetRow());
+        LicenseMachineList.ItemTemplate = new FuncDataTemplate<LicenseMachine>((_, _) => BuildMachineItem());
+        ChatModelList.ItemTemplate = new FuncDataTemplate<ChatModelCatalogEntryViewModel>((_, _) => BuildChatModelItem());
+    }
+
+    /// <summary>
+    /// The sidebar only reads the selection: a category outside the list (chat models) leaves the
+    /// list unselected without clearing the view model's choice.
+    /// </summary>
+    private void OnCategorySelectionChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (DataContext is PreferencesViewModel viewModel && CategoryList.SelectedItem is PreferencesCategory category)
+            viewModel.SelectedCategory = category;
+    }
+
+    private void OnDoneClick(object? sender, RoutedEventArgs e) => Close();
 
     private void SubscribeLicenseKeyFocus(PreferencesViewModel viewModel)
     {
