@@ -3,7 +3,6 @@
 
 // ---- recognition
 // ---- licensing
-namespace Core.Services.Licensing { public class LicenseService{} }
 // ---- feedback
 namespace Core.Services.Diagnostics { public record DiagnosticEnvelope; public record DiagnosticEnvelopeRequest; }
 namespace Core.Services.Feedback { public record ProblemReportReceipt; public record ProblemReportRequest; public record ProblemDiagnosticRequest; }
