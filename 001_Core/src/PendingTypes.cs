@@ -9,8 +9,6 @@ namespace Core.Services.Tesseract { public class TesseractEngine{} }
 // ---- licensing
 namespace Core.Services.Licensing { public class LicenseService{} }
 // ---- feedback
-namespace Core.Services.Diagnostics { public record DiagnosticEnvelope; public record DiagnosticEnvelopeRequest; }
-namespace Core.Services.Feedback { public record ProblemReportReceipt; public record ProblemReportRequest; public record ProblemDiagnosticRequest; }
 // ---- about, shortcuts
 namespace Core.Views { public record AttributionInfo; public record ShortcutGroup; public record ShortcutInfo; }
 // ---- document view
@@ -18,6 +16,4 @@ namespace Core.Controls { public class PageView{} public class WordHighlights{} 
 // ---- home view
 namespace Core.Services.Notifications { public class ToastCard{} }
 // ---- AI
-namespace Core.Services.AI { public class OllamaModelMetadataClient{} }
-namespace Core.Converters { public class EnumEqualsConverter{} }
 // ---- end

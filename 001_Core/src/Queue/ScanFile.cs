@@ -53,7 +53,7 @@ internal static class ScanFile
         // Only the claimed name is kept; the claim is disposed before Tiff.Open reopens the path
         // for writing.
         using (var output = JobOutput.Claim(
-            folder, $"Scan {now.ToString("yyyy-MM-dd HH.mm", CultureInfo.InvariantCulture)}", ".tiff")[0])
+            folder, $"Scan {now.ToString("yyyy-MM-dd HH.mm", CultureInfo.InvariantCulture)}", [".tiff"])[0])
         {
             path = output.Name;
         }

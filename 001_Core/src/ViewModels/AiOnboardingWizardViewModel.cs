@@ -116,7 +116,7 @@ public sealed class AiOnboardingWizardViewModel : ViewModelBase
             RunCloudTestAsync,
             tryAgainCanExecute));
         ClearModelFilterCommand = this.RegisterDisposable(ReactiveCommand.Create(
-            () => ModelFilter = string.Empty));
+            () => { ModelFilter = string.Empty; }));
         StepIndicators = new ObservableCollection<AiOnboardingStepIndicator>();
         RefreshStepIndicators();
 
@@ -781,8 +781,8 @@ public sealed class AiOnboardingWizardViewModel : ViewModelBase
         return order
             .Select((step, index) => new AiOnboardingStepIndicator(
                 LabelKeyFor(step),
-                stepNumber: index + 1,
-                stepsTotal: order.Length,
+                position: index + 1,
+                count: order.Length,
                 localizer: _localizer)
             {
                 IsCurrent = index == currentIndex,

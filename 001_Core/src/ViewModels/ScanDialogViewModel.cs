@@ -211,7 +211,7 @@ public sealed class ScanDialogViewModel : ViewModelBase
             // Settings are persisted only on scanning, so changes made and then abandoned last for
             // the session alone.
             _settings[scanner.Id] = settings;
-            _preferences.ScannerSettings = new(_settings);
+            _preferences.ScannerSettings = new Dictionary<string, ScanSettings>(_settings);
             _preferences.LastScannerId = scanner.Id;
 
             var (file, pages, stopped) = await ScanFile.WriteAsync(

@@ -59,8 +59,8 @@ public sealed class AiProviderReadinessService : IAiProviderReadinessService, IC
             return new AiProviderReadinessResult
             {
                 State = isHealthy
-                    ? AiProviderReadinessState.Provider
-                    : AiProviderReadinessState.NeedsRepair,
+                    ? AiProviderReadinessState.Ready
+                    : AiProviderReadinessState.Unreachable,
                 RuntimeName = LocalAiRuntimes.NameForEndpoint(configured.Endpoint)
             };
         }

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.Extensions.AI;
 using OpenAI.Chat;
 using ChatMessage = Microsoft.Extensions.AI.ChatMessage;
+using ChatFinishReason = Microsoft.Extensions.AI.ChatFinishReason;
 
 namespace Core.Services.AI;
 
@@ -258,7 +259,7 @@ internal static class ChatClientCompatibilityProbe
         || HasReasoningValue(update, "$.choices[0].delta.reasoning_content"u8);
 
     private static bool HasReasoningValue(StreamingChatCompletionUpdate update, ReadOnlySpan<byte> path) =>
-        update.Patch.TryGetValue(path, out var value) && !string.IsNullOrWhiteSpace(value);
+        update.Patch.TryGetValue(path, out string? value) && !string.IsNullOrWhiteSpace(value);
 
     private static ChatOptions ProbeOptions(string modelId, int maxOutputTokens = 128) => new()
     {

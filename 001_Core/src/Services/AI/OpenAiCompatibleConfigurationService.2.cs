@@ -644,7 +644,7 @@ public sealed class OpenAiCompatibleConfigurationService : IOpenAiCompatibleConf
         var location = _allowInsecurePresetEndpoints
                        && !string.Equals(endpointScheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
             ? AiProviderLocation.Local
-            : AiProviderLocation.Remote;
+            : AiProviderLocation.Cloud;
         var endpointValidation = await _endpointPolicy.ValidateAsync(endpoint, location, ct)
             .ConfigureAwait(false);
         if (!endpointValidation.IsValid)

@@ -27,4 +27,4 @@ public sealed record FeedbackSubmission(
     IReadOnlyList<FeedbackAttachment>? Attachments,
     Guid InstallId,
     Guid SessionId,
-    Guid? AssociatedEventId);
+    Guid? AssociatedEventId = null);

@@ -20,7 +20,7 @@ public sealed class SentryFeedbackTransport(ApplicationVersion? versionIdentity 
         foreach (var attachment in submission.Attachments)
         {
             hint.AddAttachment(attachment.Content, attachment.FileName,
-                mediaType: attachment.MediaType);
+                contentType: attachment.MediaType);
         }
 
         if (submission.DiagnosticDetails is { } details)
@@ -28,7 +28,7 @@ public sealed class SentryFeedbackTransport(ApplicationVersion? versionIdentity 
             var json = submission.DiagnosticEnvelope is not null;
             hint.AddAttachment(System.Text.Encoding.UTF8.GetBytes(details),
                 json ? "diagnostics.json" : "diagnostics.txt",
-                mediaType: json ? "application/json" : "text/plain");
+                contentType: json ? "application/json" : "text/plain");
         }
 
         var tags = BuildTags(submission);
