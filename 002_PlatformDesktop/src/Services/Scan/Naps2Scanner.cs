@@ -73,7 +73,7 @@ internal sealed class Naps2Scanner(params Driver[] drivers) : IScanner, IDisposa
             BitDepth = settings.Colour switch
             {
                 ScanColour.Colour => BitDepth.Color,
-                ScanColour.Grayscale => BitDepth.Grayscale,
+                ScanColour.Grey => BitDepth.Grayscale,
                 _ => BitDepth.BlackAndWhite,
             },
             Dpi = settings.Dpi,
@@ -128,12 +128,12 @@ internal sealed class Naps2Scanner(params Driver[] drivers) : IScanner, IDisposa
             {
                 PaperSourceCaps? sources = (await CapsAsync(controller, device, ct).ConfigureAwait(false))?.PaperSourceCaps;
                 var scanner = new Scanner(
-                    id: $"{device.Driver}:{device.ID}",
-                    name: device.Name,
-                    collectIn: Hint(device.Driver),
-                    hasFlatbed: sources?.SupportsFlatbed ?? true,
-                    hasFeeder: sources?.SupportsFeeder ?? false,
-                    hasDuplex: sources?.SupportsDuplex ?? false);
+                    Id: $"{device.Driver}:{device.ID}",
+                    Name: device.Name,
+                    Driver: Hint(device.Driver),
+                    Flatbed: sources?.SupportsFlatbed ?? true,
+                    Feeder: sources?.SupportsFeeder ?? false,
+                    Duplex: sources?.SupportsDuplex ?? false);
                 // Later listings overwrite earlier entries with the same id, keeping the newest
                 // device object for scans.
                 _devices[scanner.Id] = device;
@@ -144,7 +144,7 @@ internal sealed class Naps2Scanner(params Driver[] drivers) : IScanner, IDisposa
         {
             Log.Warn(error, "Listing {Driver} scanners failed", driver);
             // Only TWAIN turns a failure into a reason for the caller; other drivers just log it.
-            return (scanners, driver == Driver.Twain ? TwainUnavailable.Failed : null);
+            return (scanners, driver == Driver.Twain ? TwainUnavailable.WorkerFailed : null);
         }
         return (scanners, null);
     }
@@ -256,7 +256,7 @@ internal sealed class Naps2Scanner(params Driver[] drivers) : IScanner, IDisposa
         using IMemoryImage prepared = rendered.CopyWithPixelFormat(settings.Colour switch
         {
             ScanColour.Colour => ImagePixelFormat.RGB24,
-            ScanColour.Grayscale => ImagePixelFormat.Gray8,
+            ScanColour.Grey => ImagePixelFormat.Gray8,
             _ => ImagePixelFormat.BW1,
         });
         // Falls back to the requested DPI where the image carries no resolution.
@@ -266,7 +266,7 @@ internal sealed class Naps2Scanner(params Driver[] drivers) : IScanner, IDisposa
         int rowBytes = ScanPage.StrideOf(settings.Colour, prepared.Width);
         byte[] pixels = new byte[rowBytes * prepared.Height];
         BitwiseImageData bitmap = default;
-        using (prepared.Lock(LockMode.WriteOnly, out bitmap))
+        using (prepared.Lock(LockMode.ReadOnly, out bitmap))
         {
             // Colour rows are copied whole into a scratch buffer sized to the source stride,
             // because the source may pad pixels (bytesPerPixel can exceed 3) and order channels
@@ -293,7 +293,7 @@ internal sealed class Naps2Scanner(params Driver[] drivers) : IScanner, IDisposa
                             pixelRow[x * 3 + 2] = bgr[pixel + bitmap.bOff];
                         }
                         break;
-                    case ScanColour.Grayscale:
+                    case ScanColour.Grey:
                         // Copies only rowBytes, not the source stride, so padding past the last
                         // pixel never reaches the output.
                         Marshal.Copy(row, pixels, y * rowBytes, rowBytes);
