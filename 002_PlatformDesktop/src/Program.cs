@@ -25,6 +25,7 @@ using Splat.Microsoft.Extensions.DependencyInjection;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Avalonia.Logging;
+using Logger = NLog.Logger;
 using ReactiveUI;
 using ReactiveUI.Primitives.Concurrency;
 using ReactiveUI.Primitives.Disposables;
