@@ -357,6 +357,39 @@ public sealed class QueueTests : IDisposable
     }
 
     [Fact]
+    public async Task ABlankPageSplitsAStackWhenBlankSeparatorsAreOn()
+    {
+        _program.Preferences.BlankSeparators = true;
+        ScanPage text = TextPage();
+        ScanPage blank = text with { Pixels = Enumerable.Repeat((byte)255, text.Pixels.Length).ToArray() };
+        Job stack = await QueueAsync(await TiffAsync(text, blank, text));
+        _queue.Start();
+
+        await FinishedAsync(stack.Id);
+
+        IReadOnlyList<Job> jobs = await _queue.GetJobsAsync(0, 10);
+        Assert.Equal(2, jobs.Count);
+        Assert.All(jobs, job => Assert.Equal(1, job.OutputPageCount));
+    }
+
+    [Fact]
+    public async Task TheTextFileIsWrittenBesideAndALockedExportIsKeptLocked()
+    {
+        _program.Preferences.AlsoWrite = [ExportFormats.Text.Id, ExportFormats.Markdown.Id];
+        Job queued = await QueueAsync(Copy("page.png"));
+        _queue.Start();
+
+        Job done = await FinishedAsync(queued.Id);
+
+        Assert.Equal(Path.Combine(_folder.FullName, "page_ocr.txt"), done.TextPath);
+        Assert.Contains("Invoice", File.ReadAllText(done.TextPath!));
+        // Structured exports need a paid licence: on the Free tier the row stays, locked.
+        JobExport markdown = Assert.Single(done.Exports);
+        Assert.Equal((ExportFormats.Markdown.Id, ExportState.Locked), (markdown.Format, markdown.State));
+        Assert.False(File.Exists(Path.Combine(_folder.FullName, "page_ocr.md")));
+    }
+
+    [Fact]
     public async Task ATakenOutputNameIsNumberedAndTheNamePatternApplies()
     {
         _program.Preferences.OutputNamePattern = "{name}-searchable";
