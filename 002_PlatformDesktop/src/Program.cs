@@ -20,6 +20,7 @@ using Core.Versioning;
 using Core.Views;
 using Microsoft.Extensions.DependencyInjection;
 using NLog;
+using Logger = NLog.Logger;
 using Splat;
 using Splat.Microsoft.Extensions.DependencyInjection;
 using System.Diagnostics;
