@@ -20,7 +20,6 @@ using Core.Versioning;
 using Core.Views;
 using Microsoft.Extensions.DependencyInjection;
 using NLog;
-using Logger = NLog.Logger;
 using Splat;
 using Splat.Microsoft.Extensions.DependencyInjection;
 using System.Diagnostics;

@@ -1,5 +1,9 @@
 using System.IO;
 using System.Net.Http;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Core.Localization;
 using Core.Platform;
 using Core.Services;
@@ -7,6 +11,8 @@ using Core.Services.AI;
 using Core.Services.GPU;
 using Core.Services.Notifications;
 using Core.Services.Recognition;
+using Core.ViewModels;
+using Core.Views;
 using Platform.Desktop;
 using Platform.Desktop.Services.RuntimeEnvironment;
 using ReactiveUI;
@@ -93,6 +99,37 @@ public sealed class StartupTests : IDisposable
             Environment.SetEnvironmentVariable("APPIMAGE", appImage);
         }
     }
+
+    [Fact]
+    public Task TheMainWindowCarriesTheMenuAndItsCommandsOpenTheirScreens() =>
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(StartupTests).Assembly).Dispatch(async () =>
+        {
+            using var main = new MainViewModel(new UserPreferencesService(SettingsPath));
+            var window = new MainWindow { DataContext = main };
+            new X11MainWindowPlatform().AttachMenu(window);
+            window.Show();
+
+            var menu = window.GetVisualDescendants().OfType<Menu>().Single();
+            var roots = menu.Items.OfType<MenuItem>().ToList();
+            Assert.Equal(["Menu.File", "Menu.Help"], roots.Select(item => Key(item.Header)));
+            Assert.Contains("Menu.Quit", roots[0].Items.OfType<MenuItem>().Select(item => Key(item.Header)));
+            // Updates are not supported here, so the menu offers no check.
+            Assert.DoesNotContain("Menu.CheckForUpdates", roots[1].Items.OfType<MenuItem>().Select(item => Key(item.Header)));
+            Assert.Null(main.CheckForUpdatesCommand);
+            Assert.IsType<HomeView>(window.GetVisualDescendants().OfType<NavigationPage>().Single().NavigationStack.Single());
+
+            roots[1].Items.OfType<MenuItem>().Single(item => Key(item.Header) == "Menu.KeyboardShortcuts").Command!.Execute(null);
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+            var shortcuts = Assert.Single(window.OwnedWindows.OfType<KeyboardShortcutsDialog>());
+            shortcuts.Close();
+            window.Close();
+        }, CancellationToken.None);
+
+    /// <summary>The resource key a menu header was looked up from.</summary>
+    private static string Key(object? header) =>
+        new[] { "Menu.File", "Menu.Help", "Menu.Quit", "Menu.CheckForUpdates", "Menu.KeyboardShortcuts" }
+            .FirstOrDefault(key => LocalizationService.Current.GetString(key) == (string?)header) ?? (string?)header ?? string.Empty;
 
     [Fact]
     public void WithoutAVulkanLoaderNoAcceleratorIsFound()
