@@ -10,6 +10,7 @@ using Core.Services;
 using Core.Services.AI;
 using Core.Services.GPU;
 using Core.Services.Notifications;
+using Core.Services.Licensing;
 using Core.Services.Recognition;
 using Core.ViewModels;
 using Core.Views;
@@ -124,6 +125,17 @@ public sealed class StartupTests : IDisposable
             var shortcuts = Assert.Single(window.OwnedWindows.OfType<KeyboardShortcutsDialog>());
             shortcuts.Close();
             window.Close();
+
+            // A licence in its grace period puts the warning above the pages.
+            using var licenses = new LicenseService(new LicenseState(LicenseTier.Personal, LicenseProofState.GracePeriod));
+            using var graced = new MainViewModel(new UserPreferencesService(SettingsPath), licenses);
+            var gracedWindow = new MainWindow { DataContext = graced };
+            gracedWindow.Show();
+            var banner = gracedWindow.GetVisualDescendants().OfType<Border>().Single(border => border.Name == "LicenseBanner");
+            Assert.True(banner.IsVisible);
+            Assert.Contains(banner.GetVisualDescendants().OfType<Avalonia.Controls.TextBlock>(),
+                text => text.Text == LocalizationService.Current.GetString("License.Warning.GracePeriod"));
+            gracedWindow.Close();
         }, CancellationToken.None);
 
     /// <summary>The resource key a menu header was looked up from.</summary>
