@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Core.Services.Recognition;
 using SkiaSharp;
@@ -21,6 +20,10 @@ public sealed partial class TesseractEngine : IRecognitionEngine
     /// <param name="languages">The languages to load, <c>+</c>-joined (<c>eng</c>, <c>eng+deu</c>).</param>
     public TesseractEngine(string tessdata, string languages)
     {
+        // OpenMP reads its thread bound from the process environment when Tesseract loads; a
+        // bound set through Environment does not reach it on its own.
+        if (Environment.GetEnvironmentVariable("OMP_THREAD_LIMIT") is { } limit && !OperatingSystem.IsWindows())
+            Native.setenv("OMP_THREAD_LIMIT", limit, 1);
         api = Native.TessBaseAPICreate();
         if (Native.TessBaseAPIInit3(api, tessdata, languages) != 0)
         {
@@ -47,20 +50,21 @@ public sealed partial class TesseractEngine : IRecognitionEngine
         }
     }
 
+    /// <summary>
+    /// Reads one page. A cancelled token stops the read between pages, not inside one: Tesseract
+    /// would ask its cancel callback from its OpenMP threads, and attaching those to the runtime
+    /// costs more than a page takes to read.
+    /// </summary>
     unsafe RecognizedPage Read(PageImage image, CancellationToken cancellationToken)
     {
         var (gray, stride) = Gray(image);
-        var token = GCHandle.Alloc(new StrongBox<CancellationToken>(cancellationToken));
-        var monitor = Native.TessMonitorCreate();
         try
         {
             fixed (byte* pixels = gray)
             {
                 Native.TessBaseAPISetImage(api, pixels, image.Width, image.Height, 1, stride);
                 Native.TessBaseAPISetSourceResolution(api, Math.Max(1, (int)MathF.Round(image.Dpi)));
-                Native.TessMonitorSetCancelFunc(monitor, &Cancelled);
-                Native.TessMonitorSetCancelThis(monitor, GCHandle.ToIntPtr(token));
-                var failed = Native.TessBaseAPIRecognize(api, monitor) != 0;
+                var failed = Native.TessBaseAPIRecognize(api, 0) != 0;
                 cancellationToken.ThrowIfCancellationRequested();
                 if (failed) throw new InvalidOperationException("Tesseract could not read the page.");
                 return new RecognizedPage(image.Width, image.Height, Blocks());
@@ -69,15 +73,8 @@ public sealed partial class TesseractEngine : IRecognitionEngine
         finally
         {
             Native.TessBaseAPIClear(api);
-            Native.TessMonitorDelete(monitor);
-            token.Free();
         }
     }
-
-    /// <summary>Tesseract asks this between words whether to stop.</summary>
-    [UnmanagedCallersOnly]
-    static byte Cancelled(nint cancelThis, int words) =>
-        ((StrongBox<CancellationToken>)GCHandle.FromIntPtr(cancelThis).Target!).Value.IsCancellationRequested ? (byte)1 : (byte)0;
 
     /// <summary>The page as one byte per pixel, and its row length.</summary>
     static (byte[] Pixels, int Stride) Gray(PageImage image)
@@ -215,10 +212,6 @@ public sealed partial class TesseractEngine : IRecognitionEngine
         [LibraryImport(Library)] public static partial void TessBaseAPIClear(nint api);
         [LibraryImport(Library)] public static partial void TessBaseAPIEnd(nint api);
         [LibraryImport(Library)] public static partial void TessBaseAPIDelete(nint api);
-        [LibraryImport(Library)] public static partial nint TessMonitorCreate();
-        [LibraryImport(Library)] public static partial void TessMonitorDelete(nint monitor);
-        [LibraryImport(Library)] public static partial void TessMonitorSetCancelFunc(nint monitor, delegate* unmanaged<nint, int, byte> cancel);
-        [LibraryImport(Library)] public static partial void TessMonitorSetCancelThis(nint monitor, nint cancelThis);
         [LibraryImport(Library)] public static partial nint TessResultIteratorGetPageIterator(nint iterator);
         [LibraryImport(Library)] public static partial int TessResultIteratorNext(nint iterator, int level);
         [LibraryImport(Library)] public static partial nint TessResultIteratorGetUTF8Text(nint iterator, int level);
@@ -227,5 +220,7 @@ public sealed partial class TesseractEngine : IRecognitionEngine
         [LibraryImport(Library)] public static partial int TessPageIteratorIsAtBeginningOf(nint page, int level);
         [LibraryImport(Library)] public static partial int TessPageIteratorBoundingBox(nint page, int level, out int left, out int top, out int right, out int bottom);
         [LibraryImport(Library)] public static partial void TessDeleteText(nint text);
+        [LibraryImport("libc", StringMarshalling = StringMarshalling.Utf8)]
+        public static partial int setenv(string name, string value, int overwrite);
     }
 }
