@@ -25,6 +25,7 @@ using Splat.Microsoft.Extensions.DependencyInjection;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Avalonia.Logging;
+using Logger = NLog.Logger;
 using ReactiveUI;
 using ReactiveUI.Primitives.Concurrency;
 using ReactiveUI.Primitives.Disposables;
@@ -167,9 +168,9 @@ internal static class Program
             preferences,
             toasts,
             localization,
-            appImageUpdateInstaller: Locator.Current.GetService<IAppImageUpdateInstaller>(),
-            openUriAsync: uri => Locator.Current.GetService<IFileLauncher>().OpenUriAsync(uri),
-            requestRestartAsync: App.RequestRestartAsync));
+            installer: Locator.Current.GetService<IAppImageUpdateInstaller>(),
+            launchUri: uri => Locator.Current.GetService<IFileLauncher>().OpenUriAsync(uri),
+            restart: App.RequestRestartAsync));
         services.RegisterConstant<IDiagnosticEnvelopeCollector>(new DiagnosticEnvelopeCollector(
             reporterIdentity,
             LoggingConfigurator.RecentLogs,
