@@ -1,0 +1,335 @@
+using System.Windows.Input;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Core.Data;
+using Core.Queue;
+using Core.Services;
+using Core.Services.Licensing;
+using Core.Services.Notifications;
+using Core.ViewModels;
+using Core.Views;
+using ReactiveUI;
+using ReactiveUI.Primitives;
+using Xunit;
+
+namespace Core.Tests;
+
+/// <summary>
+/// The queue page as a user works it: files in, per-job commands, selection, clearing, search and
+/// the review filter, paging, cards and list, the upgrade prompt and toasts; About and the keyboard
+/// shortcuts. The queue is the real one over a scratch database, not started, so its Jobs stay
+/// Queued until a test moves them.
+/// </summary>
+public sealed class HomeTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("home-tests").FullName;
+    private readonly UserPreferencesService _settings;
+    private readonly ProcessingQueue _queue;
+
+    public HomeTests()
+    {
+        _settings = new UserPreferencesService(Path.Combine(_folder, "settings.json"));
+        var connections = new SqliteConnectionFactory(Path.Combine(_folder, "app.db"), pooling: false);
+        using (var connection = connections.Open())
+            TranscriptionSchemaUpgrader.Apply(connection);
+        _queue = new ProcessingQueue(connections,
+            (_, _) => throw new InvalidOperationException("The queue is not started in these tests."),
+            _settings, new LicenseService());
+    }
+
+    public void Dispose()
+    {
+        _queue.Dispose();
+        Directory.Delete(_folder, recursive: true);
+    }
+
+    [Fact]
+    public async Task ProcessFilesQueuesThePickedDocumentsAndShowsThem()
+    {
+        using var home = await HomeAsync();
+        home.OpenFiles.RegisterHandler(context => context.SetOutput([File("a.pdf"), File("b.png"), File("notes.txt")]));
+
+        Run(home.ProcessFilesCommand);
+
+        await Until(() => home.Jobs.Count == 2);
+        Assert.Equal(["a.pdf", "b.png"], home.Jobs.Select(row => row.FileName).Order());
+        Assert.All(home.Jobs, row => Assert.Equal(JobState.Queued, row.Job!.State));
+    }
+
+    [Fact]
+    public async Task CancelRetryAndRemoveActOnTheirJob()
+    {
+        using var home = await HomeAsync();
+        await home.AddFilesAsync([File("a.pdf")]);
+        await Until(() => home.Jobs.Count == 1);
+        var row = home.Jobs[0];
+
+        Run(home.CancelCommand, row);
+        await Until(() => row.Job!.State == JobState.Cancelled);
+        Assert.True(row.CanRetry);
+
+        Run(home.RetryCommand, row);
+        await Until(() => row.Job!.State == JobState.Queued);
+
+        Run(home.CancelCommand, row);
+        await Until(() => row.CanRemove);
+        Run(home.RemoveCommand, row);
+        await Until(() => home.Jobs.Count == 0);
+        Assert.Empty(await _queue.GetJobsAsync(0, 10));
+    }
+
+    [Fact]
+    public async Task ClearRemovesTheSelectedJobsEvenWhileTheyWait()
+    {
+        using var home = await HomeAsync();
+        await home.AddFilesAsync([File("a.pdf"), File("b.pdf"), File("c.pdf")]);
+        await Until(() => home.Jobs.Count == 3);
+        Assert.False(home.CanClear);
+
+        home.Toggle(home.Jobs[0]);
+        home.SelectRange(home.Jobs[1], null);
+        Assert.True(home.CanClear);
+        Assert.True(home.CanCombine);
+        Run(home.ClearCommand);
+
+        await Until(() => home.Jobs.Count == 1);
+        Assert.Equal("c.pdf", home.Jobs[0].FileName);
+        Assert.False(home.HasSelection);
+        Assert.Single(await _queue.GetJobsAsync(0, 10));
+    }
+
+    [Fact]
+    public async Task SearchAndTheReviewFilterNarrowTheJobs()
+    {
+        using var home = await HomeAsync();
+        await home.AddFilesAsync([File("alpha.pdf"), File("beta.pdf"), File("alphabet.png")]);
+        await Until(() => home.Jobs.Count == 3);
+
+        home.SearchText = "alpha";
+        await Until(() => home.Jobs.Count == 2);
+        Assert.All(home.Jobs, row => Assert.StartsWith("alpha", row.FileName));
+
+        // No Job is done, so none needs review.
+        home.NeedsReview = true;
+        await Until(() => home.HasNoMatches);
+        Assert.Empty(home.Jobs);
+        Assert.True(_settings.QueueNeedsReview);
+
+        home.NeedsReview = false;
+        Run(home.ClearSearchCommand);
+        await Until(() => home.Jobs.Count == 3);
+    }
+
+    [Fact]
+    public async Task JobsLoadAChunkAtATime()
+    {
+        await _queue.EnqueueAsync([File("a.pdf"), File("b.pdf"), File("c.pdf")], JobPriority.User);
+        using var home = Home();
+        home.Chunk = 2;
+
+        await home.LoadMoreAsync();
+        Assert.Equal(2, home.Jobs.Count);
+        await home.LoadMoreAsync();
+        Assert.Equal(3, home.Jobs.Count);
+    }
+
+    [Fact]
+    public async Task UpgradeOpensTheCheckoutOfTheChosenTier()
+    {
+        var upsell = new Upsell();
+        using var home = Home(upsell);
+        home.ConfirmUpgradePurchase.RegisterHandler(context => context.SetOutput(LicenseTier.Business));
+
+        Run(home.UpgradeCommand);
+
+        await Until(() => upsell.Tiers.Count == 1);
+        Assert.Equal(LicenseTier.Business, upsell.Tiers[0]);
+        Assert.True(home.ShowsUpgrade);
+    }
+
+    [Fact]
+    public Task TheQueueShowsThreeJobsAsCardsAndAsRowsAndItsKeysSelectAndResize() => Ui(async () =>
+    {
+        using var home = Home();
+        await home.AddFilesAsync([File("a.pdf"), File("b.pdf"), File("c.pdf")]);
+        var view = new HomeView { DataContext = home };
+        var window = new Window { Width = 1000, Height = 700, Content = view };
+        window.Show();
+        await Until(() => home.Jobs.Count == 3);
+        Layout(window);
+
+        var cards = view.GetVisualDescendants().OfType<Button>().Where(button => button.Classes.Contains("jobCard")).ToList();
+        Assert.Equal(3, cards.Count);
+        Assert.Equal(home.Jobs.Select(row => row.FileName), cards.Select(card => ((JobViewModel)card.DataContext!).FileName));
+
+        cards[0].Focus();
+        window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+        Assert.True(home.Jobs[0].IsSelected);
+        window.KeyPress(Key.Right, RawInputModifiers.Shift, PhysicalKey.ArrowRight, null);
+        Layout(window);
+        Assert.Equal([true, true, false], home.Jobs.Select(row => row.IsSelected));
+        window.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
+        Assert.All(home.Jobs, row => Assert.True(row.IsSelected));
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.False(home.HasSelection);
+
+        window.KeyPress(Key.OemMinus, RawInputModifiers.Control, PhysicalKey.Minus, "-");
+        Assert.Equal(CardWidth.Default - 20, home.CardWidth);
+        window.KeyPress(Key.D0, RawInputModifiers.Control, PhysicalKey.Digit0, "0");
+        Assert.Equal(CardWidth.Default, home.CardWidth);
+
+        window.KeyPress(Key.D2, RawInputModifiers.None, PhysicalKey.Digit2, "2");
+        Layout(window);
+        Assert.False(home.IsCardsView);
+        Assert.Equal(QueueViewMode.List, _settings.QueueViewMode);
+        var rows = view.GetVisualDescendants().OfType<ListBoxItem>().ToList();
+        Assert.Equal(3, rows.Count);
+        Assert.Contains(rows[0].GetVisualDescendants().OfType<TextBlock>(), text => text.Text == "a.pdf"
+            || text.Text == home.Jobs[0].FileName);
+        window.Close();
+    });
+
+    [Fact]
+    public Task TheUpsellPromptOffersOnlyTheTierThatUnlocksTheToolAndReturnsTheChoice() => Ui(async () =>
+    {
+        var owner = new Window();
+        owner.Show();
+        var dialog = new ProUpsellDialog(GatedFeature.HotFolders, Localization.LocalizationService.Current);
+        var shown = dialog.ShowDialog<ProUpsellAction>(owner);
+        Layout(dialog);
+
+        var buttons = dialog.GetVisualDescendants().OfType<Button>().Where(button => button.Tag is ProUpsellAction).ToList();
+        Assert.DoesNotContain(buttons, button => (ProUpsellAction)button.Tag! == ProUpsellAction.BuyPersonal);
+        buttons.Single(button => (ProUpsellAction)button.Tag! == ProUpsellAction.BuyBusiness)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+        Assert.Equal(ProUpsellAction.BuyBusiness, await shown);
+        owner.Close();
+    });
+
+    [Fact]
+    public Task AToastShowsItsBuyActionAndRunsIt() => Ui(async () =>
+    {
+        var window = new Window { Width = 800, Height = 600 };
+        window.Show();
+        var toasts = new AvaloniaToastService(Localization.LocalizationService.Current, new MessageBus());
+        toasts.Attach(window);
+        var bought = false;
+
+        toasts.Show(new ToastRequest
+        {
+            Title = "Watermarked",
+            Message = "Buy to remove the watermark",
+            Duration = null,
+            Actions = [new ToastAction("Buy", () => bought = true)],
+        });
+        await Until(() => Buttons(window).Any(button => Equals(button.Content, "Buy")));
+
+        Buttons(window).Single(button => Equals(button.Content, "Buy"))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.True(bought);
+        await Until(() => !Buttons(window).Any(button => Equals(button.Content, "Buy")));
+        window.Close();
+
+        static IEnumerable<Button> Buttons(Window window)
+        {
+            Layout(window);
+            return window.GetVisualDescendants().OfType<Button>();
+        }
+    });
+
+    [Fact]
+    public Task AboutListsTheShippedComponentsAndItsNoticesSitBesideTheBinaries() => Ui(() =>
+    {
+        var about = new AboutDialog();
+        about.Show();
+
+        Assert.Contains(about.Attributions, attribution => attribution.Name == "ONNX Runtime" && attribution.License == "MIT");
+        Assert.True(System.IO.File.Exists(AboutDialog.NoticesPath));
+        Assert.Contains("RapidOcrNet", System.IO.File.ReadAllText(AboutDialog.NoticesPath));
+        about.Close();
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task TheShortcutsDialogGroupsEveryQueueAndDocumentAction() => Ui(() =>
+    {
+        var shortcuts = new KeyboardShortcutsDialog();
+        shortcuts.Show();
+
+        Assert.Equal(4, shortcuts.Groups.Count);
+        // The queue group has the search keys, one row per queue action and the wheel and click rows.
+        Assert.Equal(Enum.GetValues<QueueAction>().Length + 4, shortcuts.Groups[0].Items.Count);
+        Assert.Equal(Enum.GetValues<DetailAction>().Length, shortcuts.Groups[1].Items.Count);
+        Assert.Contains(shortcuts.Groups[0].Items, item => item.Gesture == "Ctrl+K");
+        shortcuts.Close();
+        return Task.CompletedTask;
+    });
+
+    private HomeViewModel Home(IProUpsellService? upsell = null) =>
+        new(_queue, null, null, null, _settings, upsell, Inline, new MessageBus(), licenses: new LicenseService());
+
+    /// <summary>A page with its first (empty) chunk loaded, as the view loads it, so new Jobs join it.</summary>
+    private async Task<HomeViewModel> HomeAsync()
+    {
+        var home = Home();
+        await home.LoadMoreAsync();
+        return home;
+    }
+
+    private static Task Inline(Action action)
+    {
+        action();
+        return Task.CompletedTask;
+    }
+
+    private string File(string name)
+    {
+        var path = Path.Combine(_folder, name);
+        System.IO.File.WriteAllBytes(path, [0]);
+        return path;
+    }
+
+    private static void Run<TParam>(ReactiveCommand<TParam, RxVoid> command, TParam parameter = default!) =>
+        ((ICommand)command).Execute(parameter);
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            Assert.True(waited < 5000, "The condition did not come true in time.");
+            if (Dispatcher.UIThread.CheckAccess())
+                Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+
+    private static void Layout(TopLevel topLevel)
+    {
+        Dispatcher.UIThread.RunJobs();
+        topLevel.UpdateLayout();
+        Dispatcher.UIThread.RunJobs();
+        topLevel.UpdateLayout();
+    }
+
+    private static Task Ui(Func<Task> test) =>
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HomeTests).Assembly).Dispatch(test, CancellationToken.None);
+
+    private sealed class Upsell : IProUpsellService
+    {
+        public List<LicenseTier> Tiers { get; } = [];
+
+        public Task ShowAsync(GatedFeature feature) => Task.CompletedTask;
+
+        public Task OpenCheckoutAsync(LicenseTier tier = LicenseTier.Personal)
+        {
+            Tiers.Add(tier);
+            return Task.CompletedTask;
+        }
+    }
+}
