@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Headless;
-using Core.Localization;
 
 [assembly: AvaloniaTestApplication(typeof(Core.Tests.HeadlessApp))]
 
@@ -8,13 +7,12 @@ namespace Core.Tests;
 
 /// <summary>
 /// The application the window tests run in: the program's own App on the headless platform, drawn
-/// with Skia so a frame can be looked at, with the localized texts published as resources.
+/// with Skia so a frame can be looked at.
 /// </summary>
 public static class HeadlessApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>()
             .UseSkia()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-            .AfterSetup(_ => LocalizationService.Current.RefreshApplicationResources());
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }

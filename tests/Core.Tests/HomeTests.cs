@@ -317,8 +317,15 @@ public sealed class HomeTests : IDisposable
         topLevel.UpdateLayout();
     }
 
-    private static Task Ui(Func<Task> test) =>
-        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HomeTests).Assembly).Dispatch(test, CancellationToken.None);
+    /// <summary>Runs a test on the headless UI thread, until its last await.</summary>
+    private static Task<bool> Ui(Func<Task> test) =>
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HomeTests).Assembly).Dispatch(async () =>
+        {
+            // No localization service is registered here, so the texts are published by one of its own.
+            new Localization.LocalizationService().RefreshApplicationResources();
+            await test();
+            return true;
+        }, CancellationToken.None);
 
     private sealed class Upsell : IProUpsellService
     {
