@@ -1,14 +1,15 @@
 // Stand-in of a local AI runtime (an Ollama-style host) for local runs: serves the OpenAI-compatible
 // routes and the native metadata routes the program probes, on 127.0.0.1. There is no language
-// model behind it: a chat reply repeats the last user message, word by word, up to the token limit;
-// a required tool call is built from the tool's JSON schema, taking values the user message gives
-// as "<name> set to <value>". Usage: LocalAiRuntime [--port 11434] [--model id[=contextTokens]]...
+// model behind it: a chat reply repeats the last user message, word by word (one every 40 ms), up to
+// the token limit; a required tool call is built from the tool's JSON schema, taking values the user
+// message gives as "<name> set to <value>". Usage: LocalAiRuntime [--port 11434] [--model id[=contextTokens]]...
 using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
+TimeSpan TokenPause = TimeSpan.FromMilliseconds(40);
 int port = 11434;
 var models = new Dictionary<string, int>(StringComparer.Ordinal);
 for (int i = 0; i < args.Length - 1; i += 2)
@@ -173,6 +174,9 @@ async Task ChatAsync(HttpListenerRequest httpRequest, HttpListenerResponse respo
     {
         for (int i = 0; i < said.Length; i++)
         {
+            // Paced like a model generating tokens, so a client can stop the stream midway.
+            if (i > 0)
+                await Task.Delay(TokenPause);
             var delta = new JsonObject { ["content"] = i == 0 ? said[i] : " " + said[i] };
             if (i == 0)
                 delta["role"] = "assistant";

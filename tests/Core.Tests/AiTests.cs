@@ -30,7 +30,8 @@ public sealed class AiTests
         Assert.Equal(new Uri("http://127.0.0.1:11434/"), saved.Endpoint);
         // Ollama's own window (from /api/show) wins over the bundled catalog's 131072.
         Assert.Equal(6144, saved.ContextWindowTokens);
-        Assert.Equal(2, runtime.Requests.Count(request => request == "POST /v1/chat/completions"));
+        // The readiness probes: a streamed reply, a stream cancelled midway, the forced tool call.
+        Assert.Equal(3, runtime.Requests.Count(request => request == "POST /v1/chat/completions"));
     }
 
     [Fact]
@@ -89,8 +90,9 @@ public sealed class AiTests
     }
 
     /// <summary>
-    /// Ollama's routes for one model with a 6144-token window; the chat route streams the first
-    /// word of the request back, or the required tool call when <paramref name="callsTools"/>.
+    /// Ollama's routes for one model with a 6144-token window; the chat route streams the words of
+    /// the request back one event at a time, or the required tool call when
+    /// <paramref name="callsTools"/>.
     /// </summary>
     private sealed class RuntimeHandler(bool callsTools) : HttpMessageHandler
     {
@@ -115,28 +117,69 @@ public sealed class AiTests
         private HttpResponseMessage Chat(JsonNode request)
         {
             string? tool = request["tool_choice"]?["function"]?["name"]?.GetValue<string>();
-            string reply = request["messages"]!.AsArray().Last()!["content"]!.ToString().Split(' ')[0];
-            var events = new StringBuilder();
-            void Event(string delta, string? finish) => events.Append(
+            string[] words = request["messages"]!.AsArray().Last()!["content"]!.ToString().Split(' ');
+            var events = new List<string>();
+            void Event(string delta, string? finish) => events.Add(
                 $$"""data: {"id":"c1","object":"chat.completion.chunk","created":0,"model":"{{Model}}","choices":[{"index":0,"delta":{{delta}},"finish_reason":{{(finish is null ? "null" : $"\"{finish}\"")}}}]}""" + "\n\n");
             if (tool is not null && callsTools)
             {
-                Event($$"""{"role":"assistant","tool_calls":[{"index":0,"id":"call_1","type":"function","function":{"name":"{{tool}}","arguments":"{\"ready\":true}"}}]}""", null);
+                Event($$$"""{"role":"assistant","tool_calls":[{"index":0,"id":"call_1","type":"function","function":{"name":"{{{tool}}}","arguments":"{\"ready\":true}"}}]}""", null);
                 Event("{}", "tool_calls");
             }
             else
             {
-                Event($$"""{"role":"assistant","content":"{{reply}}"}""", null);
+                foreach (string word in words)
+                    Event($$"""{"role":"assistant","content":"{{word}} "}""", null);
                 Event("{}", "stop");
             }
-            events.Append("data: [DONE]\n\n");
+            events.Add("data: [DONE]\n\n");
             return new HttpResponseMessage(HttpStatusCode.OK)
             {
-                Content = new StringContent(events.ToString(), Encoding.UTF8, "text/event-stream"),
+                Content = new StreamContent(new TrickleStream(events)) { Headers = { { "Content-Type", "text/event-stream" } } },
             };
         }
 
         private static HttpResponseMessage Json(string json) =>
             new(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+    }
+
+    /// <summary>
+    /// Hands out one event per read, the later ones after a pause, as a runtime generating tokens
+    /// does; a read ends early when its token is cancelled.
+    /// </summary>
+    private sealed class TrickleStream(IEnumerable<string> events) : Stream
+    {
+        private readonly Queue<byte[]> _events = new(events.Select(Encoding.UTF8.GetBytes));
+        private bool _started;
+
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
+        {
+            if (!_events.TryPeek(out byte[]? next))
+                return 0;
+            if (_started)
+                await Task.Delay(20, ct);
+            _started = true;
+            int count = Math.Min(buffer.Length, next.Length);
+            next.AsSpan(0, count).CopyTo(buffer.Span);
+            _events.Dequeue();
+            if (count < next.Length)
+                _events.Enqueue(next[count..]);
+            return count;
+        }
+
+        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct) =>
+            ReadAsync(buffer.AsMemory(offset, count), ct).AsTask();
+
+        public override int Read(byte[] buffer, int offset, int count) => ReadAsync(buffer, offset, count, default).GetAwaiter().GetResult();
+
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 }

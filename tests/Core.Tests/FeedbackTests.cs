@@ -82,7 +82,9 @@ public sealed class FeedbackTests
     public void Diagnostics_RedactPersonalPathsInTheRecentLogLines()
     {
         var identity = new ReporterIdentityService(new IdentityStore());
-        NLog.LogManager.Setup().LoadConfiguration(builder => builder.ForLogger().WriteTo(LoggingConfigurator.RecentLogs));
+        var logging = new NLog.Config.LoggingConfiguration();
+        logging.AddRuleForAllLevels(LoggingConfigurator.RecentLogs);
+        NLog.LogManager.Configuration = logging;
         NLog.LogManager.GetLogger("FeedbackTests").Info("Opened /home/ann/private/letter.pdf for ann@example.org");
         var collector = new DiagnosticEnvelopeCollector(identity, LoggingConfigurator.RecentLogs);
 
