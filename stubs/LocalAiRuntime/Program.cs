@@ -90,6 +90,11 @@ async Task ServeAsync(HttpListenerContext context)
                 break;
         }
     }
+    catch (HttpListenerException)
+    {
+        // The client went away, as the readiness probe's cancelled stream does.
+        Console.WriteLine("  client closed the connection");
+    }
     catch (Exception error)
     {
         Console.Error.WriteLine(error);
