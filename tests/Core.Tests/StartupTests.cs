@@ -102,6 +102,61 @@ public sealed class StartupTests : IDisposable
     }
 
     [Fact]
+    public async Task FromAnAppImageAnUpdateIsCheckedStagedAndRestartedIntoThroughTheExternalUpdater()
+    {
+        string appImage = Path.Combine(_folder, "Program.AppImage");
+        string updater = Path.Combine(_folder, "appimageupdatetool");
+        File.WriteAllBytes(appImage, [0x7F]);
+        File.WriteAllBytes(updater, []);
+        // What the updater keeps of the replaced AppImage until the new one has shown its window.
+        File.WriteAllBytes(appImage + ".zs-old", []);
+        var calls = new List<string>();
+        Task<AppImageUpdateProcessResult> RunUpdater(System.Diagnostics.ProcessStartInfo start, Action<string>? line, CancellationToken ct)
+        {
+            calls.Add(string.Join(' ', start.ArgumentList));
+            line?.Invoke("42.5% done");
+            // --check-for-update exits 1 when a newer file is there.
+            return Task.FromResult(new AppImageUpdateProcessResult(start.ArgumentList[0] == "--check-for-update" ? 1 : 0, false));
+        }
+
+        string? previous = Environment.GetEnvironmentVariable("APPIMAGE");
+        Environment.SetEnvironmentVariable("APPIMAGE", appImage);
+        try
+        {
+            var runtime = new LinuxRuntimeEnvironmentService();
+            var installer = new LinuxAppImageUpdateInstaller(runtime, updater, null, RunUpdater);
+            var restarts = 0;
+            var preferences = new UserPreferencesService(SettingsPath);
+            using var coordinator = new AppUpdateCoordinator(
+                new LinuxAppUpdateService(new NoHttp(), updater, null, runtime, null, RunUpdater, _ => null),
+                preferences, new RecordingToasts(), new LocalizationService(preferences),
+                installer: installer,
+                restart: () => Task.FromResult(++restarts == 1),
+                bus: new MessageBus());
+
+            await coordinator.CheckManuallyAsync();
+            Assert.Equal(AppUpdatePhase.Available, coordinator.State.Phase);
+            Assert.Equal(AppImageUpdateStageOutcome.Staged, (await coordinator.StageAsync()).Outcome);
+            for (int wait = 0; wait < 50 && !coordinator.CanRestart; wait++)
+            {
+                await Task.Delay(50);
+            }
+
+            await coordinator.RestartAsync();
+            await installer.CompleteAfterUiReadyAsync();
+
+            Assert.Equal(1, restarts);
+            Assert.Equal(AppUpdatePhase.Restarting, coordinator.State.Phase);
+            Assert.Equal(["--check-for-update " + appImage, "--overwrite " + appImage], calls);
+            Assert.False(File.Exists(appImage + ".zs-old"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("APPIMAGE", previous);
+        }
+    }
+
+    [Fact]
     public Task TheMainWindowCarriesTheMenuAndItsCommandsOpenTheirScreens() =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(StartupTests).Assembly).Dispatch(async () =>
         {
