@@ -22,11 +22,12 @@ internal sealed class LinuxSecretServiceAiCredentialStore(string label) : IAiCre
             return false;
         }
 
-        // A search that finds nothing still exits 0 where the service answers.
+        // The service answers a search with its matches, or with a plain exit code 1 when there is
+        // none; anything it prints on the error stream means it could not be reached.
         try
         {
-            var result = await RunAsync(["search", "application", AppConstants.StorageFolderName, "credential", "-"], null, ct).ConfigureAwait(false);
-            return result.ExitCode is 0 or 1 && !result.Error.Contains("Cannot autolaunch", StringComparison.OrdinalIgnoreCase);
+            var result = await RunAsync(["search", "application", AppConstants.StorageFolderName], null, ct).ConfigureAwait(false);
+            return result.ExitCode == 0 || (result.ExitCode == 1 && result.Error.Length == 0);
         }
         catch (AiCredentialStoreUnavailableException)
         {
