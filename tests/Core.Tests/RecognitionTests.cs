@@ -1,6 +1,8 @@
 using System.Drawing;
 using System.Text;
 using System.Text.Json.Nodes;
+using Core.Queue;
+using Core.Services.HardwareProbe;
 using Core.Services.Recognition;
 using Core.Services.Recognition.Catalog;
 using Core.Services.Recognition.Models;
@@ -57,6 +59,26 @@ public sealed class RecognitionTests : IDisposable
             AssertCovers(word, printed.Bounds);
     }
 
+    [Theory]
+    [MemberData(nameof(Presets))]
+    public async Task The_queue_s_starter_runs_the_pinned_preset(string id)
+    {
+        var catalog = RecognitionCatalogReader.ReadBundled();
+        var models = Install(catalog.Presets);
+        var factory = new RecognitionEngineFactory(models, new RecognitionHost("", 1));
+        var machine = new HardwareProfile { LogicalCores = 1, TotalPhysicalMemoryBytes = 1L << 30, Accelerators = [] };
+        var activator = new RecognitionActivator(() => machine, () => null, catalog, factory.IsRunnable, factory.CreateAsync,
+            () => id, (_, _, _) => Task.CompletedTask);
+        using var http = new HttpClient();
+
+        using var pipeline = await new RecognitionStarter(activator, new ModelStore(catalog, models, http), unattended: true)
+            .StartAsync(_ => { }, CancellationToken.None);
+
+        Assert.Equal(id, activator.Active?.Id.Value);
+        var (image, expected) = Render(Lines[..1], halfTurn: false);
+        Assert.Equal(expected.Select(word => word.Text), Words(await pipeline.RecognizeAsync(image, CancellationToken.None)).Select(word => word.Text));
+    }
+
     [Fact]
     public async Task An_empty_page_is_dropped_when_asked_and_a_page_with_one_line_is_kept()
     {
@@ -103,16 +125,22 @@ public sealed class RecognitionTests : IDisposable
     async Task<RecognitionPipeline> StartAsync(string id)
     {
         var preset = RecognitionCatalogReader.ReadBundled().Find(PresetId.Parse(id))!;
+        return await new RecognitionEngineFactory(Install([preset]), new RecognitionHost("", 1)).CreateAsync(preset, CancellationToken.None);
+    }
+
+    /// <summary>A model store holding the presets' files, as .ci/install-models lays them out.</summary>
+    ModelFiles Install(IEnumerable<RecognitionPreset> presets)
+    {
         var models = new ModelFiles(root);
         var packaged = Path.Combine(Environment.GetEnvironmentVariable("NUGET_PACKAGES")
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".nuget", "packages"),
             "rapidocrnet", "4.2.0", "models", "v5");
-        foreach (var file in preset.Engine.Files)
+        foreach (var file in presets.SelectMany(preset => preset.Engine.Files))
         {
             Directory.CreateDirectory(Path.GetDirectoryName(models.PathOf(file))!);
             File.Copy(Path.Combine(packaged, file.Name), models.PathOf(file), overwrite: true);
         }
-        return await new RecognitionEngineFactory(models, new RecognitionHost("", 1)).CreateAsync(preset, CancellationToken.None);
+        return models;
     }
 
     /// <summary>
