@@ -35,7 +35,15 @@ internal static class RapidOcrExtensions
     /// The orientation classifier each pipeline was given, for <see cref="ClassifyBoxes"/>; it goes
     /// with its pipeline.
     /// </summary>
-    static readonly ConditionalWeakTable<RapidOcr, TextClassifier> Classifiers = new();
+    static readonly ConditionalWeakTable<RapidOcr, Classifier> Classifiers = new();
+
+    /// <summary>A classifier released once its pipeline is gone.</summary>
+    sealed class Classifier(TextClassifier model)
+    {
+        public TextClassifier Model { get; } = model;
+
+        ~Classifier() => Model.Dispose();
+    }
 
     /// <summary>
     /// Loads the models. The package runs detection, its per-line turn check and recognition on
@@ -59,7 +67,7 @@ internal static class RapidOcrExtensions
                 classifier.InitModel(models.ClsModelPath, options.NumThread);
         }
         catch { classifier.Dispose(); throw; }
-        Classifiers.AddOrUpdate(ocr, classifier);
+        Classifiers.AddOrUpdate(ocr, new Classifier(classifier));
     }
 
     /// <summary>
@@ -97,7 +105,7 @@ internal static class RapidOcrExtensions
                 cancellationToken.ThrowIfCancellationRequested();
                 pieces[i] = Cut(source, boxes[i].BoxPoints);
             }
-            return classifier.GetAngles(pieces, true, false, preserveAspectRatio, cancellationToken);
+            return classifier.Model.GetAngles(pieces, true, false, preserveAspectRatio, cancellationToken);
         }
         finally
         {
