@@ -1,11 +1,16 @@
 using System.Drawing;
 using System.Text;
 using System.Text.Json.Nodes;
+using Core.Localization;
 using Core.Queue;
+using Core.Services;
 using Core.Services.HardwareProbe;
 using Core.Services.Recognition;
 using Core.Services.Recognition.Catalog;
 using Core.Services.Recognition.Models;
+using Core.Services.Recognition.Selection;
+using Core.ViewModels;
+using ReactiveUI.Primitives;
 using SkiaSharp;
 using Xunit;
 
@@ -77,6 +82,34 @@ public sealed class RecognitionTests : IDisposable
         Assert.Equal(id, activator.Active?.Id.Value);
         var (image, expected) = Render(Lines[..1], halfTurn: false);
         Assert.Equal(expected.Select(word => word.Text), Words(await pipeline.RecognizeAsync(image, CancellationToken.None)).Select(word => word.Text));
+    }
+
+    [Fact]
+    public async Task The_recognition_preferences_list_the_presets_pin_one_and_measure_them_again()
+    {
+        var catalog = RecognitionCatalogReader.ReadBundled();
+        var factory = new RecognitionEngineFactory(Install(catalog.Presets), new RecognitionHost("", 1));
+        var machine = new HardwareProfile { LogicalCores = 1, TotalPhysicalMemoryBytes = 1L << 30, Accelerators = [] };
+        var store = new SpeedProbeStore(Path.Combine(root, "speed-probe.json"));
+        var probe = new SpeedProbeService(factory.CreateAsync, store, work => work(CancellationToken.None));
+        var preferences = new UserPreferencesService(Path.Combine(root, "settings.json"));
+        var activator = new RecognitionActivator(() => machine, store.Load, catalog, factory.IsRunnable, factory.CreateAsync,
+            () => preferences.RecognitionPresetId, probe.RunAsync);
+        using var page = new RecognitionPreferencesViewModel(activator, probe, preferences, new LocalizationService(preferences));
+
+        Assert.Equal(catalog.Presets.Select(preset => preset.Id.Value), page.Presets.Select(row => row.Id));
+        Assert.True(page.IsAutomatic);
+        page.Presets[^1].IsPinned = true;
+        Assert.Equal(page.Presets[^1].Id, preferences.RecognitionPresetId);
+        Assert.False(page.IsAutomatic);
+
+        await page.RerunProbeCommand.Execute().ToTask();
+        await probe.Completion;
+        page.Refresh();
+
+        Assert.All(page.Presets, row => Assert.True(row.State.Measured, row.State.Tip));
+        Assert.All(activator.ProbeResults(), result => Assert.True(result.PagesPerSecond > 0));
+        Assert.Equal(page.Presets[^1].Id, activator.Plan().Candidates[0].Id.Value);
     }
 
     [Fact]
