@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
@@ -104,6 +105,47 @@ public sealed class HomeTests : IDisposable
     }
 
     [Fact]
+    public async Task CombineMergesTheSelectedDocumentsIntoOneJob()
+    {
+        using var home = await HomeAsync();
+        await home.AddFilesAsync([Text("first.pdf"), Text("second.pdf"), Text("third.pdf")]);
+        await Until(() => home.Jobs.Count == 3);
+
+        home.Toggle(home.Jobs.Single(row => row.FileName == "first.pdf"));
+        Assert.False(home.CanCombine);
+        home.Toggle(home.Jobs.Single(row => row.FileName == "second.pdf"));
+        Run(home.CombineCommand);
+
+        await Until(() => home.Jobs.Count == 2 && home.Jobs.All(row => row.FileName != "first.pdf"));
+        var combined = home.Jobs.Single(row => row.FileName != "third.pdf");
+        Assert.Equal(2, combined.Job!.PageCount);
+        Assert.Equal(2, (await _queue.GetJobsAsync(0, 10)).Count);
+    }
+
+    [Fact]
+    public Task EnterOpensTheFocusedDocumentOnTopOfTheQueue() => Ui(async () =>
+    {
+        using var home = Home();
+        var job = Assert.Single(await _queue.EnqueueAsync([Text("invoice.pdf")], JobPriority.User));
+        _queue.Start();
+        var view = new HomeView { DataContext = home };
+        var navigation = new NavigationPage();
+        var window = new Window { Width = 1000, Height = 700, Content = navigation };
+        window.Show();
+        await navigation.PushAsync(view);
+        await Until(() => home.Jobs.Count == 1 && home.Jobs[0].Job!.State == JobState.AlreadySearchable);
+        Layout(window);
+
+        view.GetVisualDescendants().OfType<Button>().Single(button => button.Classes.Contains("jobCard")).Focus();
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+
+        await Until(() => navigation.NavigationStack.LastOrDefault() is DocumentDetailView);
+        var detail = (DocumentDetailView)navigation.NavigationStack[^1];
+        Assert.Equal(job.Id, ((DocumentDetailViewModel)detail.DataContext!).Job.Id);
+        window.Close();
+    });
+
+    [Fact]
     public async Task SearchAndTheReviewFilterNarrowTheJobs()
     {
         using var home = await HomeAsync();
@@ -189,8 +231,12 @@ public sealed class HomeTests : IDisposable
         Assert.Equal(QueueViewMode.List, _settings.QueueViewMode);
         var rows = view.GetVisualDescendants().OfType<ListBoxItem>().ToList();
         Assert.Equal(3, rows.Count);
-        Assert.Contains(rows[0].GetVisualDescendants().OfType<TextBlock>(), text => text.Text == "a.pdf"
-            || text.Text == home.Jobs[0].FileName);
+        Assert.Contains(rows[0].GetVisualDescendants().OfType<TextBlock>(), text => text.Text == home.Jobs[0].FileName);
+
+        // The page's own picker handler is overridden by one that picks a file.
+        home.OpenFiles.RegisterHandler(context => context.SetOutput([File("d.pdf")]));
+        window.KeyPress(Key.F1, RawInputModifiers.None, PhysicalKey.F1, null);
+        await Until(() => home.Jobs.Count == 4);
         window.Close();
     });
 
@@ -292,6 +338,14 @@ public sealed class HomeTests : IDisposable
     {
         var path = Path.Combine(_folder, name);
         System.IO.File.WriteAllBytes(path, [0]);
+        return path;
+    }
+
+    /// <summary>A copy of the queue tests' one-page PDF that carries its own text.</summary>
+    private string Text(string name, [CallerFilePath] string source = "")
+    {
+        var path = Path.Combine(_folder, name);
+        System.IO.File.Copy(Path.Combine(Path.GetDirectoryName(source)!, "QueueData", "text.pdf"), path);
         return path;
     }
 

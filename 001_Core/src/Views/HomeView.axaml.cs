@@ -107,6 +107,10 @@ public partial class HomeView : ContentPage
         _window = TopLevel.GetTopLevel(this);
         _navigation = Navigation;
         ApplyCardSize();
+        // The queue's keys, such as F1, reach it only from within; with the focus nowhere it
+        // starts at the queue root.
+        if (_window?.FocusManager?.GetFocusedElement() is null)
+            QueueRoot.Focus();
         // The first chunk loads once the view has a size to count it from.
         if (_viewModel is { } viewModel && viewModel.Jobs.Count == 0)
         {
@@ -149,9 +153,20 @@ public partial class HomeView : ContentPage
         switch (e.PropertyName)
         {
             case nameof(HomeViewModel.IsCardsView):
+                // A Job focused in the layout that leaves hands the focus on to the layout that
+                // comes in, so the keys keep working.
+                var focused = _window?.FocusManager?.GetFocusedElement() as Visual;
+                var refocus = focused is null || !focused.IsEffectivelyVisible
+                              || JobCards.IsKeyboardFocusWithin || JobList.IsKeyboardFocusWithin;
                 KeepFirstShownJob();
                 // The card panel exists only once the cards have been shown.
                 Dispatcher.UIThread.Post(ApplyCardSize, DispatcherPriority.Loaded);
+                if (refocus)
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        if (_viewModel is { } vm)
+                            FocusJob(vm.IsCardsView ? FirstCardedJob() : FirstListedJob(), NavigationMethod.Unspecified);
+                    }, DispatcherPriority.Loaded);
                 break;
             case nameof(HomeViewModel.CardWidth):
                 ApplyCardSize();
