@@ -73,8 +73,6 @@ public sealed class PreferencesTests : IDisposable
     [Fact]
     public void FilingSizeLimitIsCutToWholeMegabytesAndAnnouncedOnlyWhenItChanges()
     {
-        // The bus logs each listener through Splat, as it does in the program, where logging is set up at startup.
-        Locator.CurrentMutable.RegisterConstant<ILogManager>(new FuncLogManager(_ => new WrappingFullLogger(new NullLogger())));
         var announced = new List<int>();
         using IDisposable listening = _bus.Listen<FilingSizeLimitChanged>().Subscribe(change => announced.Add(change.LimitMb));
         using PreferencesViewModel preferences = Preferences(new UserPreferencesService(SettingsPath));
