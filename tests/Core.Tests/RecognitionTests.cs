@@ -64,22 +64,24 @@ public sealed class RecognitionTests : IDisposable
             AssertCovers(word, printed.Bounds);
     }
 
-    [Theory]
-    [MemberData(nameof(Presets))]
-    public async Task The_queue_s_starter_runs_the_pinned_preset(string id)
+    [Fact]
+    public async Task The_queue_s_starter_runs_the_pinned_preset_rather_than_the_one_ranked_first()
     {
         var catalog = RecognitionCatalogReader.ReadBundled();
         var models = Install(catalog.Presets);
         var factory = new RecognitionEngineFactory(models, new RecognitionHost("", 1));
         var machine = new HardwareProfile { LogicalCores = 1, TotalPhysicalMemoryBytes = 1L << 30, Accelerators = [] };
+        var ranked = RecognitionSelection.Plan([], catalog, catalog.Presets.Select(preset => preset.Id).ToHashSet(), null).Candidates;
+        var pinned = ranked[^1].Id.Value;
         var activator = new RecognitionActivator(() => machine, () => null, catalog, factory.IsRunnable, factory.CreateAsync,
-            () => id, (_, _, _) => Task.CompletedTask);
+            () => pinned, (_, _, _) => Task.CompletedTask);
         using var http = new HttpClient();
 
         using var pipeline = await new RecognitionStarter(activator, new ModelStore(catalog, models, http), unattended: true)
             .StartAsync(_ => { }, CancellationToken.None);
 
-        Assert.Equal(id, activator.Active?.Id.Value);
+        Assert.NotEqual(ranked[0].Id.Value, pinned);
+        Assert.Equal(pinned, activator.Active?.Id.Value);
         var (image, expected) = Render(Lines[..1], halfTurn: false);
         Assert.Equal(expected.Select(word => word.Text), Words(await pipeline.RecognizeAsync(image, CancellationToken.None)).Select(word => word.Text));
     }
