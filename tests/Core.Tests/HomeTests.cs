@@ -290,32 +290,74 @@ public sealed class HomeTests : IDisposable
     });
 
     [Fact]
-    public Task AboutListsTheShippedComponentsAndItsNoticesSitBesideTheBinaries() => Ui(() =>
+    public Task AboutOpensFromTheMenuWithTheShippedComponentsAndItsNoticesBesideTheBinaries() => Ui(async () =>
     {
-        var about = new AboutDialog();
-        about.Show();
+        var (window, main) = Main(new LicenseService());
 
+        var about = await OpenedAsync<AboutDialog>(window, main.AboutCommand);
         Assert.Contains(about.Attributions, attribution => attribution.Name == "ONNX Runtime" && attribution.License == "MIT");
         Assert.True(System.IO.File.Exists(AboutDialog.NoticesPath));
         Assert.Contains("RapidOcrNet", System.IO.File.ReadAllText(AboutDialog.NoticesPath));
+
         about.Close();
-        return Task.CompletedTask;
+        await Until(() => window.OwnedWindows.Count == 0);
+        Assert.True(window.IsVisible);
+        window.Close();
     });
 
     [Fact]
-    public Task TheShortcutsDialogGroupsEveryQueueAndDocumentAction() => Ui(() =>
+    public Task TheShortcutsOpenFromTheMenuGroupingEveryQueueAndDocumentAction() => Ui(async () =>
     {
-        var shortcuts = new KeyboardShortcutsDialog();
-        shortcuts.Show();
+        var (window, main) = Main(new LicenseService());
 
+        var shortcuts = await OpenedAsync<KeyboardShortcutsDialog>(window, main.KeyboardShortcutsCommand);
         Assert.Equal(4, shortcuts.Groups.Count);
         // The queue group has the search keys, one row per queue action and the wheel and click rows.
         Assert.Equal(Enum.GetValues<QueueAction>().Length + 4, shortcuts.Groups[0].Items.Count);
         Assert.Equal(Enum.GetValues<DetailAction>().Length, shortcuts.Groups[1].Items.Count);
         Assert.Contains(shortcuts.Groups[0].Items, item => item.Gesture == "Ctrl+K");
+
         shortcuts.Close();
-        return Task.CompletedTask;
+        await Until(() => window.OwnedWindows.Count == 0);
+        window.Close();
     });
+
+    [Fact]
+    public Task ATrialThatStartsIsWelcomedOnce() => Ui(async () =>
+    {
+        var trial = LicenseState.Personal with { TrialExpiresAt = DateTimeOffset.UtcNow.AddDays(14), TrialLicenseId = "trial" };
+        var (window, main) = Main(new LicenseService(trial));
+
+        var ready = main.OnUiReadyAsync();
+        await Until(() => window.OwnedWindows.OfType<DialogWindow>().Any());
+        var welcome = window.OwnedWindows.OfType<DialogWindow>().Single();
+        Assert.Equal(Localization.LocalizationService.Current.GetString("Trial.Welcome.Title"), welcome.Heading);
+        Assert.NotEqual("Trial.Welcome.Message", welcome.Message);
+
+        welcome.Close(true);
+        await ready;
+        Assert.True(_settings.HasShownTrialWelcome);
+        await main.OnUiReadyAsync();
+        Assert.Empty(window.OwnedWindows);
+        window.Close();
+    });
+
+    /// <summary>The main window over these tests' settings and a licence.</summary>
+    private (MainWindow Window, MainViewModel Main) Main(ILicenseService licenses)
+    {
+        var main = new MainViewModel(_settings, licenses);
+        var window = new MainWindow { Width = 1000, Height = 700, DataContext = main };
+        window.Show();
+        return (window, main);
+    }
+
+    /// <summary>Runs a menu command and waits for the window it opens over the main window.</summary>
+    private static async Task<TWindow> OpenedAsync<TWindow>(Window owner, ICommand command) where TWindow : Window
+    {
+        command.Execute(null);
+        await Until(() => owner.OwnedWindows.OfType<TWindow>().Any());
+        return owner.OwnedWindows.OfType<TWindow>().Single();
+    }
 
     private HomeViewModel Home(IProUpsellService? upsell = null) =>
         new(_queue, null, null, null, _settings, upsell, Inline, new MessageBus(), licenses: new LicenseService());
