@@ -5,6 +5,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Core.Data;
@@ -181,18 +183,45 @@ public sealed class HomeTests : IDisposable
     }
 
     [Fact]
-    public async Task UpgradeOpensTheCheckoutOfTheChosenTier()
+    public Task UpgradeAsksWhichLicenceAndOpensItsCheckout() => Ui(async () =>
     {
         var upsell = new Upsell();
         using var home = Home(upsell);
-        home.ConfirmUpgradePurchase.RegisterHandler(context => context.SetOutput(LicenseTier.Business));
+        var window = new Window { Content = new HomeView { DataContext = home } };
+        window.Show();
+        Layout(window);
+        Assert.True(home.ShowsUpgrade);
 
         Run(home.UpgradeCommand);
+        await Until(() => window.OwnedWindows.OfType<ProUpsellDialog>().Any());
+        var prompt = window.OwnedWindows.OfType<ProUpsellDialog>().Single();
+        Layout(prompt);
+        prompt.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Tag, ProUpsellAction.BuyPersonal))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
 
         await Until(() => upsell.Tiers.Count == 1);
-        Assert.Equal(LicenseTier.Business, upsell.Tiers[0]);
-        Assert.True(home.ShowsUpgrade);
-    }
+        Assert.Equal(LicenseTier.Personal, upsell.Tiers[0]);
+        window.Close();
+    });
+
+    [Fact]
+    public Task DroppedFilesAreQueued() => Ui(async () =>
+    {
+        using var home = Home();
+        var window = new Window { Width = 800, Height = 600, Content = new HomeView { DataContext = home } };
+        window.Show();
+        Layout(window);
+        var data = new DataTransfer();
+        foreach (var path in new[] { File("dropped.pdf"), File("notes.txt") })
+            data.Add(DataTransferItem.CreateFile((await window.StorageProvider.TryGetFileFromPathAsync(path))!));
+
+        window.DragDrop(new Point(400, 300), RawDragEventType.DragEnter, data, DragDropEffects.Copy, RawInputModifiers.None);
+        window.DragDrop(new Point(400, 300), RawDragEventType.Drop, data, DragDropEffects.Copy, RawInputModifiers.None);
+
+        await Until(() => home.Jobs.Count == 1);
+        Assert.Equal("dropped.pdf", home.Jobs[0].FileName);
+        window.Close();
+    });
 
     [Fact]
     public Task TheQueueShowsThreeJobsAsCardsAndAsRowsAndItsKeysSelectAndResize() => Ui(async () =>
