@@ -1,6 +1,9 @@
 using System.IO;
 using System.Net.Http;
 using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Threading;
 using Core.Localization;
 using Core.Platform;
 using Core.Queue;
@@ -8,6 +11,7 @@ using Core.Services;
 using Core.Services.AI;
 using Core.Services.Licensing;
 using Core.ViewModels;
+using Core.Views;
 using ReactiveUI;
 using ReactiveUI.Primitives;
 using Splat;
@@ -172,6 +176,44 @@ public sealed class PreferencesTests : IDisposable
         Assert.Equal(localizer.GetString("Preferences.License.Error.NotConfigured"), preferences.License.ErrorMessage);
         Assert.Equal("AAAA-BBBB-CCCC-DDDD", preferences.License.LicenseKey);
     }
+
+    [Fact]
+    public async Task TheDialogOpensAtTheLicencePanelAndFollowsTheSidebar()
+    {
+        Assert.True(await Session.Dispatch(async () =>
+        {
+            var settings = new UserPreferencesService(SettingsPath);
+            var localizer = new LocalizationService(settings);
+            localizer.RefreshApplicationResources();
+            PreferencesViewModel preferences = Preferences(settings, localizer: localizer, section: PreferencesSection.License);
+            var dialog = new PreferencesDialog(preferences);
+            dialog.Show();
+            Dispatcher.UIThread.RunJobs();
+
+            var key = dialog.FindControl<TextBox>("LicenseKeyTextBox")!;
+            var categories = dialog.FindControl<ListBox>("CategoryList")!;
+            Assert.True(key.IsEffectivelyVisible);
+            Assert.Equal(localizer.GetString("Preferences.License.State.Free"), dialog.FindControl<TextBlock>("LicenseStateText")!.Text);
+            Assert.Same(preferences.SelectedCategory, categories.SelectedItem);
+
+            key.Text = "AAAA-BBBB";
+            await preferences.License.ActivateCommand.Execute().ToTask();
+            Dispatcher.UIThread.RunJobs();
+            var error = dialog.FindControl<TextBlock>("LicenseErrorText")!;
+            Assert.True(error.IsEffectivelyVisible);
+            Assert.Equal(localizer.GetString("Preferences.License.Error.NotConfigured"), error.Text);
+
+            categories.SelectedItem = preferences.Categories[1];
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(preferences.IsOutputSelected);
+            Assert.True(dialog.FindControl<TextBox>("OutputNamePatternTextBox")!.IsEffectivelyVisible);
+            Assert.False(key.IsEffectivelyVisible);
+            dialog.Close();
+            return true;
+        }, CancellationToken.None));
+    }
+
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App));
 
     private PreferencesViewModel Preferences(
         UserPreferencesService settings,

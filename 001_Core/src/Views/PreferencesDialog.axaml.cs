@@ -55,7 +55,7 @@ public partial class PreferencesDialog : Avalonia.Controls.Window
     /// </summary>
     private void OnCategorySelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
-        if (DataContext is PreferencesViewModel viewModel && CategoryList.SelectedItem is PreferencesCategory category)
+        if (DataContext is PreferencesViewModel viewModel && sender is ListBox { SelectedItem: PreferencesCategory category })
             viewModel.SelectedCategory = category;
     }
 
