@@ -6,6 +6,7 @@ using Avalonia.Headless;
 using Avalonia.Threading;
 using Core.Localization;
 using Core.Platform;
+using Core.Data;
 using Core.Queue;
 using Core.Services;
 using Core.Services.AI;
@@ -32,7 +33,11 @@ public sealed class PreferencesTests : IDisposable
 
     private string SettingsPath => Path.Combine(_folder, "settings.json");
 
-    public void Dispose() => Directory.Delete(_folder, recursive: true);
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, recursive: true);
+    }
 
     [Fact]
     public async Task SettingsAreKeptAfterARestartAndTheNamePatternNamesTheNextOutput()
@@ -178,6 +183,34 @@ public sealed class PreferencesTests : IDisposable
     }
 
     [Fact]
+    public async Task OnTheFreeTierAddingAHotFolderShowsTheUpsellInsteadOfThePicker()
+    {
+        var settings = new UserPreferencesService(SettingsPath);
+        var licenses = new LicenseService();
+        string database = Path.Combine(_folder, "app.db");
+        TranscriptionDatabase.Initialize(database);
+        var connections = new SqliteConnectionFactory(database);
+        using var queue = new ProcessingQueue(connections, (_, _) => throw new InvalidOperationException("Nothing is recognized here."),
+            settings, licenses);
+        using var watcher = new HotFolderWatcher(connections, queue);
+        using PreferencesViewModel preferences = Preferences(settings, licenses, section: PreferencesSection.HotFolders, hotFolders: watcher);
+        bool picked = false;
+        preferences.HotFolders!.PickFolder.RegisterHandler(context =>
+        {
+            picked = true;
+            context.SetOutput(_folder);
+        });
+
+        await preferences.HotFolders.AddCommand.Execute().ToTask();
+
+        Assert.True(preferences.IsHotFoldersSelected);
+        Assert.True(preferences.HotFolders.IsLocked);
+        Assert.False(picked);
+        Assert.Equal(new[] { GatedFeature.HotFolders }, _upsell.Shown);
+        Assert.Empty(await watcher.GetFoldersAsync());
+    }
+
+    [Fact]
     public async Task TheDialogOpensAtTheLicencePanelAndFollowsTheSidebar()
     {
         Assert.True(await Session.Dispatch(async () =>
@@ -219,7 +252,8 @@ public sealed class PreferencesTests : IDisposable
         UserPreferencesService settings,
         ILicenseService? licenses = null,
         ILocalizationService? localizer = null,
-        PreferencesSection? section = null) => new(
+        PreferencesSection? section = null,
+        HotFolderWatcher? hotFolders = null) => new(
         _menu,
         settings,
         localizer ?? new LocalizationService(settings),
@@ -227,7 +261,8 @@ public sealed class PreferencesTests : IDisposable
         new OpenAiCompatibleConfigurationService(settings, new LoopbackEndpointPolicy(), new ExternalModelCapabilityCatalog([]), new Http()),
         licenses: licenses ?? new LicenseService(),
         upsell: _upsell,
-        initialSection: section);
+        initialSection: section,
+        hotFolders: hotFolders);
 
     private sealed class Menu : IMenuCommandSource
     {
