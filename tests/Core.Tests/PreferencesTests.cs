@@ -246,6 +246,32 @@ public sealed class PreferencesTests : IDisposable
         }, CancellationToken.None));
     }
 
+    [Fact]
+    public async Task TheHotFolderDialogShowsAndEditsTheFoldersSettings()
+    {
+        Assert.True(await Session.Dispatch(() =>
+        {
+            using var settings = new HotFolderSettingsViewModel("/in", null,
+                new HotFolderOutput(HotFolderPlacement.Folder, "/out", "{name}_filed"), JobOutput.DefaultNamePattern);
+            var dialog = new HotFolderDialog(settings);
+            dialog.Show();
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.True(dialog.FindControl<RadioButton>("HotFolderOutputFolderRadio")!.IsChecked);
+            Assert.Equal("/out", dialog.FindControl<TextBlock>("HotFolderOutputFolderPath")!.Text);
+            Assert.Equal("{name}_filed", dialog.FindControl<TextBox>("HotFolderNamePatternTextBox")!.Text);
+            dialog.FindControl<RadioButton>("HotFolderMoveRadio")!.IsChecked = true;
+            dialog.FindControl<RadioButton>("HotFolderOutputGlobalRadio")!.IsChecked = true;
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal(HotFolderAfterSuccess.Move, settings.Output.AfterSuccess);
+            Assert.Equal(HotFolderPlacement.Global, settings.Output.Placement);
+            Assert.False(dialog.FindControl<TextBox>("HotFolderNamePatternTextBox")!.IsEffectivelyVisible);
+            dialog.Close();
+            return true;
+        }, CancellationToken.None));
+    }
+
     private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App));
 
     private PreferencesViewModel Preferences(
