@@ -270,7 +270,7 @@ public sealed class PreferencesTests : IDisposable
         }, CancellationToken.None));
     }
 
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App));
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(PreferencesTests).Assembly);
 
     private PreferencesViewModel Preferences(
         UserPreferencesService settings,
