@@ -357,6 +357,28 @@ public sealed class QueueTests : IDisposable
     }
 
     [Fact]
+    public async Task AReviewedWordIsWrittenIntoTheOutput()
+    {
+        Job queued = await QueueAsync(Copy("page.png"));
+        _queue.Start();
+        Job done = await FinishedAsync(queued.Id);
+        DocumentPage page = Assert.Single(await _queue.GetDocumentPagesAsync(done.ContentHash!));
+        Assert.Equal("Invoice", page.Layout.TextLines().First().Words[0].Text);
+
+        await _queue.ReviewAsync([new DocumentWord(done.ContentHash!, 1, 0)], "Rechnung");
+
+        Stopwatch waited = Stopwatch.StartNew();
+        while (!TextOf(done.OutputPath!).Contains("Rechnung", StringComparison.Ordinal))
+        {
+            Assert.True(waited.Elapsed < Patience, "The output was not written again");
+            await Task.Delay(100);
+        }
+
+        Assert.Equal("Rechnung", (await _queue.GetPagesAsync(done.ContentHash!))[0].TextLines().First().Words[0].Text);
+        Assert.True((await JobAsync(done.Id)).OutputWatermarked);
+    }
+
+    [Fact]
     public async Task ABlankPageSplitsAStackWhenBlankSeparatorsAreOn()
     {
         _program.Preferences.BlankSeparators = true;
