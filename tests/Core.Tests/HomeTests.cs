@@ -5,6 +5,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Core.Data;
@@ -181,18 +183,45 @@ public sealed class HomeTests : IDisposable
     }
 
     [Fact]
-    public async Task UpgradeOpensTheCheckoutOfTheChosenTier()
+    public Task UpgradeAsksWhichLicenceAndOpensItsCheckout() => Ui(async () =>
     {
         var upsell = new Upsell();
         using var home = Home(upsell);
-        home.ConfirmUpgradePurchase.RegisterHandler(context => context.SetOutput(LicenseTier.Business));
+        var window = new Window { Content = new HomeView { DataContext = home } };
+        window.Show();
+        Layout(window);
+        Assert.True(home.ShowsUpgrade);
 
         Run(home.UpgradeCommand);
+        await Until(() => window.OwnedWindows.OfType<ProUpsellDialog>().Any());
+        var prompt = window.OwnedWindows.OfType<ProUpsellDialog>().Single();
+        Layout(prompt);
+        prompt.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Tag, ProUpsellAction.BuyPersonal))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
 
         await Until(() => upsell.Tiers.Count == 1);
-        Assert.Equal(LicenseTier.Business, upsell.Tiers[0]);
-        Assert.True(home.ShowsUpgrade);
-    }
+        Assert.Equal(LicenseTier.Personal, upsell.Tiers[0]);
+        window.Close();
+    });
+
+    [Fact]
+    public Task DroppedFilesAreQueued() => Ui(async () =>
+    {
+        using var home = Home();
+        var window = new Window { Width = 800, Height = 600, Content = new HomeView { DataContext = home } };
+        window.Show();
+        Layout(window);
+        var data = new DataTransfer();
+        foreach (var path in new[] { File("dropped.pdf"), File("notes.txt") })
+            data.Add(DataTransferItem.CreateFile((await window.StorageProvider.TryGetFileFromPathAsync(path))!));
+
+        window.DragDrop(new Point(400, 300), RawDragEventType.DragEnter, data, DragDropEffects.Copy, RawInputModifiers.None);
+        window.DragDrop(new Point(400, 300), RawDragEventType.Drop, data, DragDropEffects.Copy, RawInputModifiers.None);
+
+        await Until(() => home.Jobs.Count == 1);
+        Assert.Equal("dropped.pdf", home.Jobs[0].FileName);
+        window.Close();
+    });
 
     [Fact]
     public Task TheQueueShowsThreeJobsAsCardsAndAsRowsAndItsKeysSelectAndResize() => Ui(async () =>
@@ -290,32 +319,74 @@ public sealed class HomeTests : IDisposable
     });
 
     [Fact]
-    public Task AboutListsTheShippedComponentsAndItsNoticesSitBesideTheBinaries() => Ui(() =>
+    public Task AboutOpensFromTheMenuWithTheShippedComponentsAndItsNoticesBesideTheBinaries() => Ui(async () =>
     {
-        var about = new AboutDialog();
-        about.Show();
+        var (window, main) = Main(new LicenseService());
 
+        var about = await OpenedAsync<AboutDialog>(window, main.AboutCommand);
         Assert.Contains(about.Attributions, attribution => attribution.Name == "ONNX Runtime" && attribution.License == "MIT");
         Assert.True(System.IO.File.Exists(AboutDialog.NoticesPath));
         Assert.Contains("RapidOcrNet", System.IO.File.ReadAllText(AboutDialog.NoticesPath));
+
         about.Close();
-        return Task.CompletedTask;
+        await Until(() => window.OwnedWindows.Count == 0);
+        Assert.True(window.IsVisible);
+        window.Close();
     });
 
     [Fact]
-    public Task TheShortcutsDialogGroupsEveryQueueAndDocumentAction() => Ui(() =>
+    public Task TheShortcutsOpenFromTheMenuGroupingEveryQueueAndDocumentAction() => Ui(async () =>
     {
-        var shortcuts = new KeyboardShortcutsDialog();
-        shortcuts.Show();
+        var (window, main) = Main(new LicenseService());
 
+        var shortcuts = await OpenedAsync<KeyboardShortcutsDialog>(window, main.KeyboardShortcutsCommand);
         Assert.Equal(4, shortcuts.Groups.Count);
         // The queue group has the search keys, one row per queue action and the wheel and click rows.
         Assert.Equal(Enum.GetValues<QueueAction>().Length + 4, shortcuts.Groups[0].Items.Count);
         Assert.Equal(Enum.GetValues<DetailAction>().Length, shortcuts.Groups[1].Items.Count);
         Assert.Contains(shortcuts.Groups[0].Items, item => item.Gesture == "Ctrl+K");
+
         shortcuts.Close();
-        return Task.CompletedTask;
+        await Until(() => window.OwnedWindows.Count == 0);
+        window.Close();
     });
+
+    [Fact]
+    public Task ATrialThatStartsIsWelcomedOnce() => Ui(async () =>
+    {
+        var trial = LicenseState.Personal with { TrialExpiresAt = DateTimeOffset.UtcNow.AddDays(14), TrialLicenseId = "trial" };
+        var (window, main) = Main(new LicenseService(trial));
+
+        var ready = main.OnUiReadyAsync();
+        await Until(() => window.OwnedWindows.OfType<DialogWindow>().Any());
+        var welcome = window.OwnedWindows.OfType<DialogWindow>().Single();
+        Assert.Equal(Localization.LocalizationService.Current.GetString("Trial.Welcome.Title"), welcome.Heading);
+        Assert.NotEqual("Trial.Welcome.Message", welcome.Message);
+
+        welcome.Close(true);
+        await ready;
+        Assert.True(_settings.HasShownTrialWelcome);
+        await main.OnUiReadyAsync();
+        Assert.Empty(window.OwnedWindows);
+        window.Close();
+    });
+
+    /// <summary>The main window over these tests' settings and a licence.</summary>
+    private (MainWindow Window, MainViewModel Main) Main(ILicenseService licenses)
+    {
+        var main = new MainViewModel(_settings, licenses);
+        var window = new MainWindow { Width = 1000, Height = 700, DataContext = main };
+        window.Show();
+        return (window, main);
+    }
+
+    /// <summary>Runs a menu command and waits for the window it opens over the main window.</summary>
+    private static async Task<TWindow> OpenedAsync<TWindow>(Window owner, ICommand command) where TWindow : Window
+    {
+        command.Execute(null);
+        await Until(() => owner.OwnedWindows.OfType<TWindow>().Any());
+        return owner.OwnedWindows.OfType<TWindow>().Single();
+    }
 
     private HomeViewModel Home(IProUpsellService? upsell = null) =>
         new(_queue, null, null, null, _settings, upsell, Inline, new MessageBus(), licenses: new LicenseService());

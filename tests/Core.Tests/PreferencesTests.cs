@@ -1,13 +1,18 @@
 using System.IO;
 using System.Net.Http;
 using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Threading;
 using Core.Localization;
 using Core.Platform;
+using Core.Data;
 using Core.Queue;
 using Core.Services;
 using Core.Services.AI;
 using Core.Services.Licensing;
 using Core.ViewModels;
+using Core.Views;
 using ReactiveUI;
 using ReactiveUI.Primitives;
 using Splat;
@@ -28,7 +33,11 @@ public sealed class PreferencesTests : IDisposable
 
     private string SettingsPath => Path.Combine(_folder, "settings.json");
 
-    public void Dispose() => Directory.Delete(_folder, recursive: true);
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, recursive: true);
+    }
 
     [Fact]
     public async Task SettingsAreKeptAfterARestartAndTheNamePatternNamesTheNextOutput()
@@ -73,8 +82,6 @@ public sealed class PreferencesTests : IDisposable
     [Fact]
     public void FilingSizeLimitIsCutToWholeMegabytesAndAnnouncedOnlyWhenItChanges()
     {
-        // The bus logs each listener through Splat, as it does in the program, where logging is set up at startup.
-        Locator.CurrentMutable.RegisterConstant<ILogManager>(new FuncLogManager(_ => new WrappingFullLogger(new NullLogger())));
         var announced = new List<int>();
         using IDisposable listening = _bus.Listen<FilingSizeLimitChanged>().Subscribe(change => announced.Add(change.LimitMb));
         using PreferencesViewModel preferences = Preferences(new UserPreferencesService(SettingsPath));
@@ -173,11 +180,104 @@ public sealed class PreferencesTests : IDisposable
         Assert.Equal("AAAA-BBBB-CCCC-DDDD", preferences.License.LicenseKey);
     }
 
+    [Fact]
+    public async Task OnTheFreeTierAddingAHotFolderShowsTheUpsellInsteadOfThePicker()
+    {
+        var settings = new UserPreferencesService(SettingsPath);
+        var licenses = new LicenseService();
+        string database = Path.Combine(_folder, "app.db");
+        TranscriptionDatabase.Initialize(database);
+        var connections = new SqliteConnectionFactory(database);
+        using var queue = new ProcessingQueue(connections, (_, _) => throw new InvalidOperationException("Nothing is recognized here."),
+            settings, licenses);
+        using var watcher = new HotFolderWatcher(connections, queue);
+        using PreferencesViewModel preferences = Preferences(settings, licenses, section: PreferencesSection.HotFolders, hotFolders: watcher);
+        bool picked = false;
+        preferences.HotFolders!.PickFolder.RegisterHandler(context =>
+        {
+            picked = true;
+            context.SetOutput(_folder);
+        });
+
+        await preferences.HotFolders.AddCommand.Execute().ToTask();
+
+        Assert.True(preferences.IsHotFoldersSelected);
+        Assert.True(preferences.HotFolders.IsLocked);
+        Assert.False(picked);
+        Assert.Equal(new[] { GatedFeature.HotFolders }, _upsell.Shown);
+        Assert.Empty(await watcher.GetFoldersAsync());
+    }
+
+    [Fact]
+    public async Task TheDialogOpensAtTheLicencePanelAndFollowsTheSidebar()
+    {
+        Assert.True(await Session.Dispatch(async () =>
+        {
+            var settings = new UserPreferencesService(SettingsPath);
+            var localizer = new LocalizationService(settings);
+            localizer.RefreshApplicationResources();
+            PreferencesViewModel preferences = Preferences(settings, localizer: localizer, section: PreferencesSection.License);
+            var dialog = new PreferencesDialog(preferences);
+            dialog.Show();
+            Dispatcher.UIThread.RunJobs();
+
+            var key = dialog.FindControl<TextBox>("LicenseKeyTextBox")!;
+            var categories = dialog.FindControl<ListBox>("CategoryList")!;
+            Assert.True(key.IsEffectivelyVisible);
+            Assert.Equal(localizer.GetString("Preferences.License.State.Free"), dialog.FindControl<TextBlock>("LicenseStateText")!.Text);
+            Assert.Same(preferences.SelectedCategory, categories.SelectedItem);
+
+            key.Text = "AAAA-BBBB";
+            await preferences.License.ActivateCommand.Execute().ToTask();
+            Dispatcher.UIThread.RunJobs();
+            var error = dialog.FindControl<TextBlock>("LicenseErrorText")!;
+            Assert.True(error.IsEffectivelyVisible);
+            Assert.Equal(localizer.GetString("Preferences.License.Error.NotConfigured"), error.Text);
+
+            categories.SelectedItem = preferences.Categories[1];
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(preferences.IsOutputSelected);
+            Assert.True(dialog.FindControl<TextBox>("OutputNamePatternTextBox")!.IsEffectivelyVisible);
+            Assert.False(key.IsEffectivelyVisible);
+            dialog.Close();
+            return true;
+        }, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task TheHotFolderDialogShowsAndEditsTheFoldersSettings()
+    {
+        Assert.True(await Session.Dispatch(() =>
+        {
+            using var settings = new HotFolderSettingsViewModel("/in", null,
+                new HotFolderOutput(HotFolderPlacement.Folder, "/out", "{name}_filed"), JobOutput.DefaultNamePattern);
+            var dialog = new HotFolderDialog(settings);
+            dialog.Show();
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.True(dialog.FindControl<RadioButton>("HotFolderOutputFolderRadio")!.IsChecked);
+            Assert.Equal("/out", dialog.FindControl<TextBlock>("HotFolderOutputFolderPath")!.Text);
+            Assert.Equal("{name}_filed", dialog.FindControl<TextBox>("HotFolderNamePatternTextBox")!.Text);
+            dialog.FindControl<RadioButton>("HotFolderMoveRadio")!.IsChecked = true;
+            dialog.FindControl<RadioButton>("HotFolderOutputGlobalRadio")!.IsChecked = true;
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal(HotFolderAfterSuccess.Move, settings.Output.AfterSuccess);
+            Assert.Equal(HotFolderPlacement.Global, settings.Output.Placement);
+            Assert.False(dialog.FindControl<TextBox>("HotFolderNamePatternTextBox")!.IsEffectivelyVisible);
+            dialog.Close();
+            return true;
+        }, CancellationToken.None));
+    }
+
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(PreferencesTests).Assembly);
+
     private PreferencesViewModel Preferences(
         UserPreferencesService settings,
         ILicenseService? licenses = null,
         ILocalizationService? localizer = null,
-        PreferencesSection? section = null) => new(
+        PreferencesSection? section = null,
+        HotFolderWatcher? hotFolders = null) => new(
         _menu,
         settings,
         localizer ?? new LocalizationService(settings),
@@ -185,7 +285,8 @@ public sealed class PreferencesTests : IDisposable
         new OpenAiCompatibleConfigurationService(settings, new LoopbackEndpointPolicy(), new ExternalModelCapabilityCatalog([]), new Http()),
         licenses: licenses ?? new LicenseService(),
         upsell: _upsell,
-        initialSection: section);
+        initialSection: section,
+        hotFolders: hotFolders);
 
     private sealed class Menu : IMenuCommandSource
     {
