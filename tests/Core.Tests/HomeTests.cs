@@ -183,6 +183,30 @@ public sealed class HomeTests : IDisposable
     }
 
     [Fact]
+    public Task TheListLoadsMoreJobsAsItScrollsToItsEnd() => Ui(async () =>
+    {
+        await _queue.EnqueueAsync(Enumerable.Range(1, 80).Select(number => File($"page{number:00}.pdf")), JobPriority.User);
+        _settings.QueueViewMode = QueueViewMode.List;
+        using var home = Home();
+        var view = new HomeView { DataContext = home };
+        var window = new Window { Width = 800, Height = 500, Content = view };
+        window.Show();
+        await Until(() => home.Jobs.Count > 0);
+        Layout(window);
+        var loaded = home.Jobs.Count;
+        Assert.InRange(loaded, 1, 79);
+
+        var scroll = view.GetVisualDescendants().OfType<ListBox>().Single().Scroll as ScrollViewer;
+        scroll!.Offset = new Vector(0, scroll.Extent.Height);
+        await Until(() =>
+        {
+            Layout(window);
+            return home.Jobs.Count > loaded;
+        });
+        window.Close();
+    });
+
+    [Fact]
     public Task UpgradeAsksWhichLicenceAndOpensItsCheckout() => Ui(async () =>
     {
         var upsell = new Upsell();
@@ -251,6 +275,8 @@ public sealed class HomeTests : IDisposable
 
         window.KeyPress(Key.OemMinus, RawInputModifiers.Control, PhysicalKey.Minus, "-");
         Assert.Equal(CardWidth.Default - 20, home.CardWidth);
+        window.MouseWheel(new Point(300, 300), new Vector(0, 2), RawInputModifiers.Control);
+        Assert.Equal(CardWidth.Default + 20, home.CardWidth);
         window.KeyPress(Key.D0, RawInputModifiers.Control, PhysicalKey.Digit0, "0");
         Assert.Equal(CardWidth.Default, home.CardWidth);
 
