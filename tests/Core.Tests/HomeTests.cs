@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using Avalonia;
@@ -10,6 +11,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Core.Data;
+using Core.Platform;
 using Core.Queue;
 using Core.Services;
 using Core.Services.Licensing;
@@ -489,5 +491,145 @@ public sealed class HomeTests : IDisposable
             Tiers.Add(tier);
             return Task.CompletedTask;
         }
+    }
+}
+
+/// <summary>
+/// The queue page's commands that need finished documents: the queue runs with the program's own
+/// recognition, as the queue tests run it, over a scratch database.
+/// </summary>
+[Collection("Queue")]
+public sealed class HomeFinishedTests : IDisposable
+{
+    private readonly QueueProgram _program;
+    private readonly DirectoryInfo _folder = Directory.CreateTempSubdirectory("home-finished-");
+    private readonly ProcessingQueue _queue;
+    private readonly Launcher _launcher = new();
+    private readonly object _ui = new();
+
+    public HomeFinishedTests(QueueProgram program)
+    {
+        _program = program;
+        program.Preferences.OutputFolder = "";
+        program.Preferences.OutputNamePattern = JobOutput.DefaultNamePattern;
+        program.Preferences.AlsoWrite = [];
+        program.Preferences.ReplaceOriginal = false;
+        program.Preferences.DropBlankPages = false;
+        program.Preferences.BlankSeparators = false;
+        string database = Path.Combine(_folder.FullName, "data", "app.db");
+        TranscriptionDatabase.Initialize(database);
+        _queue = new ProcessingQueue(new SqliteConnectionFactory(database), program.Recognition.StartAsync, program.Preferences, program.Licenses);
+    }
+
+    public void Dispose()
+    {
+        _queue.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        _folder.Delete(recursive: true);
+    }
+
+    [Fact]
+    public async Task RotateAllTurnsEveryPageOfTheSelectedDocument()
+    {
+        using var home = await FinishedAsync("page.png");
+        var row = home.Jobs[0];
+
+        home.Toggle(row);
+        Assert.True(home.CanRotateAll);
+        Run(home.RotateAllCommand);
+
+        await Until(async () => (await _queue.GetOutputPagesAsync(row.Job!.Id))?.All(page => page.Rotation == 1) == true);
+    }
+
+    [Fact]
+    public async Task SplitAsksAfterWhichPageAndFilesTwoDocuments()
+    {
+        using var home = await FinishedAsync("page.png", "page2.png");
+        home.SelectAll();
+        Run(home.CombineCommand);
+        await Until(() => Task.FromResult(home.Jobs.Count == 1 && home.Jobs[0].Job!.State == JobState.Done));
+        (string File, int Pages)? asked = null;
+        home.ChooseSplitPage.RegisterHandler(context =>
+        {
+            asked = context.Input;
+            // The second part starts at page 2, the first the dialog offers.
+            context.SetOutput(2);
+        });
+
+        home.Toggle(home.Jobs[0]);
+        Assert.True(home.CanSplit);
+        Run(home.SplitCommand);
+
+        await Until(() => Task.FromResult(home.Jobs.Count == 2));
+        Assert.Equal(2, asked?.Pages);
+        Assert.All(home.Jobs, part => Assert.Equal(1, part.Job!.OutputPageCount ?? part.Job.PageCount));
+    }
+
+    [Fact]
+    public async Task RevealShowsTheOutputFile()
+    {
+        using var home = await FinishedAsync("page.png");
+        var row = home.Jobs[0];
+        Assert.True(row.CanReveal);
+
+        Run(home.RevealOutputCommand, row);
+
+        await Until(() => Task.FromResult(_launcher.Revealed.Count == 1));
+        Assert.Equal(row.Job!.OutputPath, _launcher.Revealed[0]);
+    }
+
+    /// <summary>A page that finished processing, shown on a page of its own.</summary>
+    private async Task<HomeViewModel> FinishedAsync(params string[] names)
+    {
+        var home = new HomeViewModel(_queue, null, null, _launcher, _program.Preferences, null,
+            action =>
+            {
+                // Queue events arrive on the queue's threads; one at a time stands in for the UI thread.
+                lock (_ui)
+                    action();
+                return Task.CompletedTask;
+            }, new MessageBus());
+        await home.LoadMoreAsync();
+        var paths = names.Select(name =>
+        {
+            var path = Path.Combine(_folder.FullName, name);
+            System.IO.File.Copy(Data("page.png"), path);
+            return path;
+        }).ToList();
+        await home.AddFilesAsync(paths);
+        _queue.Start();
+        await Until(() => Task.FromResult(home.Jobs.Count == names.Length && home.Jobs.All(row => row.Job!.State == JobState.Done)));
+        return home;
+    }
+
+    private static string Data(string name, [CallerFilePath] string source = "") =>
+        Path.Combine(Path.GetDirectoryName(source)!, "QueueData", name);
+
+    private static void Run<TParam>(ReactiveCommand<TParam, RxVoid> command, TParam parameter = default!) =>
+        ((ICommand)command).Execute(parameter);
+
+    private static async Task Until(Func<Task<bool>> condition)
+    {
+        var waited = Stopwatch.StartNew();
+        while (!await condition())
+        {
+            Assert.True(waited.Elapsed < TimeSpan.FromMinutes(2), "The condition did not come true in time.");
+            await Task.Delay(50);
+        }
+    }
+
+    private sealed class Launcher : IFileLauncher
+    {
+        public List<string> Revealed { get; } = [];
+
+        public Task<bool> OpenAsync(string file) => Task.FromResult(false);
+
+        public Task<bool> RevealAsync(string file)
+        {
+            Revealed.Add(file);
+            return Task.FromResult(true);
+        }
+
+        public Task<bool> OpenUriAsync(Uri uri) => Task.FromResult(false);
     }
 }
