@@ -578,6 +578,32 @@ public sealed class HomeFinishedTests : IDisposable
         Assert.Equal(row.Job!.OutputPath, _launcher.Revealed[0]);
     }
 
+    [Fact]
+    public async Task ShrinkToFitRewritesAnOversizeOutputSmaller()
+    {
+        using var home = await FinishedAsync("page.png");
+        var row = home.Jobs[0];
+        var before = row.Job!.OutputLength;
+        var limit = _program.Preferences.FilingSizeLimitMb;
+        // Under a limit of 0 MB every output is too large, and the shrink goes down every rung.
+        _program.Preferences.FilingSizeLimitMb = 0;
+        try
+        {
+            row.RefreshTexts();
+            Assert.True(row.CanShrinkToFit);
+            Assert.NotNull(row.OversizeText);
+
+            Run(home.ShrinkToFitCommand, row);
+
+            await Until(() => Task.FromResult(home.Jobs[0].Job!.ShrinkSizes is { Count: > 0 }));
+            Assert.True(home.Jobs[0].Job!.OutputLength < before);
+        }
+        finally
+        {
+            _program.Preferences.FilingSizeLimitMb = limit;
+        }
+    }
+
     /// <summary>A page that finished processing, shown on a page of its own.</summary>
     private async Task<HomeViewModel> FinishedAsync(params string[] names)
     {
