@@ -104,6 +104,8 @@ public partial class HomeView : ContentPage
     protected override void OnLoaded(RoutedEventArgs e)
     {
         base.OnLoaded(e);
+        // The window is kept while a page pushed over the queue hides it, so the queue's dialogs,
+        // such as the model download's, still have an owner then.
         _window = TopLevel.GetTopLevel(this);
         _navigation = Navigation;
         ApplyCardSize();
@@ -117,12 +119,6 @@ public partial class HomeView : ContentPage
             var scroll = viewModel.IsCardsView ? CardScroll : JobList.Scroll as ScrollViewer;
             _ = scroll is null ? viewModel.LoadMoreAsync() : LoadMoreAsync(scroll, viewModel);
         }
-    }
-
-    protected override void OnUnloaded(RoutedEventArgs e)
-    {
-        _window = null;
-        base.OnUnloaded(e);
     }
 
     protected override void OnDataContextChanged(EventArgs e)
