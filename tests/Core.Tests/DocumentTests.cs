@@ -1,0 +1,348 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Core.Data;
+using Core.Queue;
+using Core.Services.Export;
+using Core.Services.Notifications;
+using Core.Services.Recognition;
+using Core.ViewModels;
+using Core.Views;
+using ReactiveUI;
+using ReactiveUI.Primitives;
+using SkiaSharp;
+using Xunit;
+
+namespace Core.Tests;
+
+/// <summary>
+/// The document page and Check as a user works them, over a two-page document the real queue has
+/// recognized: page 1 is the queue tests' invoice page, page 2 a line with an IBAN whose check
+/// digits are wrong, so Check has a word to show. The view models run on the headless UI thread,
+/// as the program runs them.
+/// </summary>
+[Collection("Queue")]
+public sealed class DocumentTests : IDisposable
+{
+    private static readonly TimeSpan Patience = TimeSpan.FromMinutes(3);
+
+    private readonly DirectoryInfo _folder = Directory.CreateTempSubdirectory("document-");
+    private readonly ProcessingQueue _queue;
+    private readonly Toasts _toasts = new();
+
+    public DocumentTests(QueueProgram program)
+    {
+        program.Preferences.OutputFolder = "";
+        program.Preferences.OutputNamePattern = JobOutput.DefaultNamePattern;
+        program.Preferences.AlsoWrite = [];
+        program.Preferences.ReplaceOriginal = false;
+        program.Preferences.DropBlankPages = false;
+        program.Preferences.BlankSeparators = false;
+        string database = Path.Combine(_folder.FullName, "data", "app.db");
+        TranscriptionDatabase.Initialize(database);
+        _queue = new ProcessingQueue(new SqliteConnectionFactory(database), program.Recognition.StartAsync,
+            program.Preferences, program.Licenses);
+    }
+
+    public void Dispose()
+    {
+        _queue.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        _folder.Delete(recursive: true);
+    }
+
+    [Fact]
+    public Task AnEditedWordIsStoredAndTheOutputRewritten() => Ui(async () =>
+    {
+        var job = await RecognizedAsync();
+        using var detail = await DetailAsync(job);
+
+        detail.EditedWord = 0;
+        Assert.True(detail.IsEditing);
+        Assert.Equal("Invoice", detail.EditText);
+        detail.EditText = "Receipt";
+        Run(detail.SaveWordCommand);
+
+        await Until(() => !detail.IsEditing && detail.PageText.StartsWith("Receipt"));
+        var stored = await _queue.GetDocumentPagesAsync(job);
+        Assert.Equal("Receipt", Words(stored[0])[0]);
+        await Until(() => TextOf(job.OutputPath!).Contains("Receipt"));
+
+        // Undo puts the recognized word back, and Redo the edit.
+        Run(detail.UndoCommand);
+        await Until(() => detail.PageText.StartsWith("Invoice"));
+        Run(detail.RedoCommand);
+        await Until(() => detail.PageText.StartsWith("Receipt"));
+        Assert.Empty(_toasts.Errors);
+    });
+
+    [Fact]
+    public Task FindStepsThroughTheMatchesAndReplaceAllChangesThem() => Ui(async () =>
+    {
+        var job = await RecognizedAsync();
+        using var detail = await DetailAsync(job);
+
+        // Find works on the page's text, which the image view does not show.
+        Assert.False(((ICommand)detail.ShowFindCommand).CanExecute(true));
+        Run(detail.ShowViewCommand, PageViewMode.Text);
+        Run(detail.ShowFindCommand, true);
+        Assert.True(detail.IsFindOpen && detail.IsReplaceOpen);
+        detail.FindText = "invoice";
+        Assert.Equal(2, detail.MatchCount);
+        Assert.Equal(0, detail.CurrentMatch);
+        Assert.NotNull(detail.Highlights);
+        Run(detail.FindNextCommand);
+        Assert.Equal(1, detail.CurrentMatch);
+        Run(detail.FindNextCommand);
+        Assert.Equal(0, detail.CurrentMatch);
+
+        detail.ReplaceText = "bill";
+        Run(detail.ReplaceAllCommand);
+
+        await Until(() => detail.PageText.Contains("bill") && detail.MatchCount == 0);
+        var words = Words((await _queue.GetDocumentPagesAsync(job))[0]);
+        Assert.Equal(["bill", "bill"], words.Where(word => word.StartsWith("bill")));
+        Run(detail.CloseFindCommand);
+        Assert.Null(detail.Highlights);
+    });
+
+    [Fact]
+    public Task PagesTurnGoAndComeBackWithUndo() => Ui(async () =>
+    {
+        var job = await RecognizedAsync();
+        using var detail = await DetailAsync(job);
+
+        Run(detail.RotateRightCommand);
+        await Until(() => detail.Pages[0].Page is { Rotation: not 0 } && detail.CanUndoPages);
+        Assert.NotEqual(0, (await _queue.GetOutputPagesAsync(job.Id))![0].Rotation);
+
+        Run(detail.NextPageCommand);
+        Assert.Equal(2, detail.SelectedPage!.Number);
+        Run(detail.DeletePageCommand);
+        await Until(() => detail.Pages.Count == 1 && detail.CanUndoPages);
+        Assert.False(detail.CanDeletePage);
+
+        Run(detail.UndoPagesCommand);
+        await Until(() => detail.Pages.Count == 2 && !detail.CanUndoPages);
+        using DocumentPages output = DocumentPages.Open((await JobAsync(job.Id)).OutputPath!);
+        Assert.Equal(2, output.Count);
+        Assert.Empty(_toasts.Errors);
+    });
+
+    [Fact]
+    public Task SplitHereMakesTheRestADocumentOfItsOwn() => Ui(async () =>
+    {
+        var job = await RecognizedAsync();
+        using var detail = await DetailAsync(job);
+        Assert.False(detail.CanSplitHere);
+
+        Run(detail.NextPageCommand);
+        Run(detail.SplitHereCommand);
+
+        await Until(() => _toasts.Shown.Any(toast => toast.Severity == ToastSeverity.Success));
+        var jobs = await _queue.GetJobsAsync(0, 10);
+        Assert.Equal(2, jobs.Count);
+        Assert.All(jobs.Where(other => other.OutputPath is not null), other =>
+        {
+            using DocumentPages pages = DocumentPages.Open(other.OutputPath!);
+            Assert.Equal(1, pages.Count);
+        });
+    });
+
+    [Fact]
+    public Task CheckDecidesWithTheTypedTextAndUndoes() => Ui(async () =>
+    {
+        var job = await RecognizedAsync();
+        Assert.True(job.NeedsReview);
+        using var check = new CheckViewModel(job, _queue, _toasts);
+        await check.Started;
+        var group = Assert.IsType<CheckGroup>(check.Current);
+        Assert.True(check.ChecksumFails);
+        var word = group.Members[0].Key;
+
+        check.EditText = "DE89";
+        Run(check.DecideCommand, check.EditText);
+        await Until(() => check.CanUndo);
+        Assert.Equal("DE89", Words((await _queue.GetDocumentPagesAsync(job)).Single(page => page.Number == word.Page))[word.Ordinal]);
+
+        Run(check.UndoCommand);
+        await Until(() => !check.CanUndo && check.CanDecide);
+        Assert.Same(group, check.Current);
+        Run(check.SkipCommand);
+        await Until(() => check.Index == 1);
+        Assert.Empty(_toasts.Errors);
+    });
+
+    [Fact]
+    public Task ThePageAnswersItsKeysAndBackLeavesIt() => Ui(async () =>
+    {
+        var job = await RecognizedAsync();
+        var detail = new DocumentDetailViewModel(job, _queue, toasts: _toasts);
+        var home = new ContentPage();
+        var navigation = new NavigationPage();
+        var window = new Window { Width = 1100, Height = 800, Content = navigation };
+        window.Show();
+        await navigation.PushAsync(home);
+        var interaction = new Interaction<DocumentDetailViewModel, RxVoid>();
+        using var handler = interaction.RegisterHandler(context =>
+            PageNavigation.PushAsync(context, navigation, new DocumentDetailView()));
+        var shown = interaction.Handle(detail);
+        await Until(() => navigation.NavigationStack.LastOrDefault() is DocumentDetailView && detail.ShownPage is not null);
+        var view = (DocumentDetailView)navigation.NavigationStack[^1];
+        Layout(window);
+
+        window.KeyPress(Key.D2, RawInputModifiers.None, PhysicalKey.Digit2, "2");
+        Assert.Equal(PageViewMode.Text, detail.ViewMode);
+        window.KeyPress(Key.D3, RawInputModifiers.None, PhysicalKey.Digit3, "3");
+        Assert.Equal(PageViewMode.Both, detail.ViewMode);
+        window.KeyPress(Key.OemPlus, RawInputModifiers.Control, PhysicalKey.Equal, "+");
+        Assert.Equal(1.25, detail.Zoom);
+        window.KeyPress(Key.PageDown, RawInputModifiers.Control, PhysicalKey.PageDown, null);
+        Assert.Equal(2, detail.SelectedPage!.Number);
+        window.KeyPress(Key.F, RawInputModifiers.Control, PhysicalKey.F, "f");
+        Assert.True(detail.IsFindOpen);
+        Layout(window);
+        window.KeyTextInput("days");
+        await Until(() => detail.FindText == "days");
+
+        // Escape closes Find first, then leaves the page, which lets its view model go.
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.False(detail.IsFindOpen);
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        await shown.WaitAsync(Patience);
+        Assert.Same(home, navigation.NavigationStack[^1]);
+        Assert.True(detail.Stopped.IsCompleted || await Task.WhenAny(detail.Stopped, Task.Delay(5000)) == detail.Stopped);
+        window.Close();
+    });
+
+    /// <summary>The two-page document, queued and recognized.</summary>
+    private async Task<Job> RecognizedAsync()
+    {
+        string path = Path.Combine(_folder.FullName, "letter.pdf");
+        using (SKBitmap invoice = SKBitmap.Decode(Data("page.png")))
+        using (SKBitmap iban = Lines(invoice.Width, invoice.Height, "Pay to DE12 3456 7890 1234 5678 90 now."))
+        using (SKFileWStream stream = new(path))
+        using (SKDocument document = SKDocument.CreatePdf(stream))
+        {
+            foreach (var page in new[] { invoice, iban })
+            {
+                // Drawn as images, so the PDF has no text of its own and is recognized.
+                SKCanvas canvas = document.BeginPage(page.Width * 72f / 150, page.Height * 72f / 150);
+                canvas.Scale(72f / 150);
+                canvas.DrawBitmap(page, 0, 0);
+                document.EndPage();
+            }
+        }
+
+        Job queued = Assert.Single(await _queue.EnqueueAsync([path], JobPriority.User));
+        _queue.Start();
+        Stopwatch waited = Stopwatch.StartNew();
+        while (true)
+        {
+            Job job = await JobAsync(queued.Id);
+            if (job.IsFinished)
+            {
+                Assert.Equal(JobState.Done, job.State);
+                return job;
+            }
+
+            Assert.True(waited.Elapsed < Patience, $"{job.FileName} is still {job.State}");
+            await Task.Delay(100);
+        }
+    }
+
+    /// <summary>A page of black text on white, in the size of the other.</summary>
+    private static SKBitmap Lines(int width, int height, string text)
+    {
+        var bitmap = new SKBitmap(width, height);
+        using var canvas = new SKCanvas(bitmap);
+        canvas.Clear(SKColors.White);
+        using var font = new SKFont(SKTypeface.Default, 44);
+        using var ink = new SKPaint { Color = SKColors.Black, IsAntialias = true };
+        canvas.DrawText(text, 84, 230, font, ink);
+        return bitmap;
+    }
+
+    /// <summary>The view model of the document's page, once it shows the first page.</summary>
+    private async Task<DocumentDetailViewModel> DetailAsync(Job job)
+    {
+        var detail = new DocumentDetailViewModel(job, _queue, toasts: _toasts);
+        await Until(() => detail.ShownPage is { Number: 1 } && detail.Pages.Count == 2);
+        return detail;
+    }
+
+    private async Task<Job> JobAsync(long id) =>
+        (await _queue.GetJobsAsync(0, 1000)).Single(job => job.Id == id);
+
+    private static string[] Words(DocumentPage page) =>
+        [.. page.Layout.TextLines().SelectMany(line => line.Words).Select(word => word.Text)];
+
+    private static string TextOf(string pdf)
+    {
+        using DocumentPages document = DocumentPages.Open(pdf);
+        return string.Join('\n', Enumerable.Range(0, document.Count).Select(index => JobText.Page(document.ReadTextLayer(index))));
+    }
+
+    private static string Data(string name, [CallerFilePath] string source = "") =>
+        Path.Combine(Path.GetDirectoryName(source)!, "QueueData", name);
+
+    private static void Run<TParam, TResult>(ReactiveCommand<TParam, TResult> command, TParam parameter = default!)
+    {
+        Assert.True(((ICommand)command).CanExecute(parameter));
+        ((ICommand)command).Execute(parameter);
+    }
+
+    private static Task Until(Func<bool> condition) => Until(() => Task.FromResult(condition()));
+
+    private static async Task Until(Func<Task<bool>> condition)
+    {
+        Stopwatch waited = Stopwatch.StartNew();
+        while (!await condition())
+        {
+            Assert.True(waited.Elapsed < TimeSpan.FromSeconds(60), "The condition did not come true in time.");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+
+    private static void Layout(TopLevel topLevel)
+    {
+        Dispatcher.UIThread.RunJobs();
+        topLevel.UpdateLayout();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Runs a test on the headless UI thread, with the texts published as the program publishes them.</summary>
+    private static Task Ui(Func<Task> test) =>
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(DocumentTests).Assembly).Dispatch(async () =>
+        {
+            new Localization.LocalizationService().RefreshApplicationResources();
+            await test();
+            return true;
+        }, CancellationToken.None);
+
+    private sealed class Toasts : IToastService
+    {
+        public List<ToastRequest> Shown { get; } = [];
+
+        public IEnumerable<ToastRequest> Errors => Shown.Where(toast => toast.Severity == ToastSeverity.Error);
+
+        public ToastHandle Show(ToastRequest request)
+        {
+            Shown.Add(request);
+            return ToastHandle.New();
+        }
+
+        public void Dismiss(ToastHandle handle)
+        {
+        }
+
+        public void DismissPersistent()
+        {
+        }
+    }
+}
