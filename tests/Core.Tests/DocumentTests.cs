@@ -154,7 +154,7 @@ public sealed class DocumentTests : IDisposable
     });
 
     [Fact]
-    public Task CheckDecidesWithTheTypedTextAndUndoes() => Ui(async () =>
+    public Task CheckDecidesForThePlacesLeftInAndUndoes() => Ui(async () =>
     {
         var job = await RecognizedAsync();
         Assert.True(job.NeedsReview);
@@ -162,19 +162,52 @@ public sealed class DocumentTests : IDisposable
         await check.Started;
         var group = Assert.IsType<CheckGroup>(check.Current);
         Assert.True(check.ChecksumFails);
-        var word = group.Members[0].Key;
+        var other = Assert.Single(check.Others);
+        other.IsIncluded = false;
 
         check.EditText = "DE89";
         Run(check.DecideCommand, check.EditText);
         await Until(() => check.CanUndo);
-        Assert.Equal("DE89", Words((await _queue.GetDocumentPagesAsync(job)).Single(page => page.Number == word.Page))[word.Ordinal]);
+        var stored = await _queue.GetDocumentPagesAsync(job);
+        Assert.Equal("DE89", WordOf(stored, group.Members[0].Key));
+        Assert.Equal(group.Text, WordOf(stored, other.Member.Key));
+        // The place left out comes next, on its own.
+        Assert.Equal([other.Member], check.Current!.Members);
 
         Run(check.UndoCommand);
         await Until(() => !check.CanUndo && check.CanDecide);
         Assert.Same(group, check.Current);
+        Assert.False(Assert.Single(check.Others).IsIncluded);
+        Assert.Equal(group.Text, WordOf(await _queue.GetDocumentPagesAsync(job), group.Members[0].Key));
         Run(check.SkipCommand);
         await Until(() => check.Index == 1);
         Assert.Empty(_toasts.Errors);
+    });
+
+    [Fact]
+    public Task CheckAnswersItsKeysAndBackLeavesIt() => Ui(async () =>
+    {
+        var job = await RecognizedAsync();
+        var check = new CheckViewModel(job, _queue, _toasts);
+        var (navigation, window, shown) = await ShowAsync(check, new CheckView());
+        await check.Started;
+        Layout(window);
+
+        // Space switches the other places off, Tab skips, typing and Enter decide.
+        window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+        Assert.False(check.Others[0].IsIncluded);
+        window.KeyPress(Key.Tab, RawInputModifiers.None, PhysicalKey.Tab, null);
+        await Until(() => check.Index == 1 && check.CanDecide);
+        Layout(window);
+        window.KeyTextInput("9999");
+        await Until(() => check.EditText == "9999");
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await Until(() => check.Index == 2 && check.CanUndo);
+
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        await shown.WaitAsync(Patience);
+        Assert.IsNotType<CheckView>(navigation.NavigationStack[^1]);
+        window.Close();
     });
 
     [Fact]
@@ -182,17 +215,9 @@ public sealed class DocumentTests : IDisposable
     {
         var job = await RecognizedAsync();
         var detail = new DocumentDetailViewModel(job, _queue, toasts: _toasts);
-        var home = new ContentPage();
-        var navigation = new NavigationPage();
-        var window = new Window { Width = 1100, Height = 800, Content = navigation };
-        window.Show();
-        await navigation.PushAsync(home);
-        var interaction = new Interaction<DocumentDetailViewModel, RxVoid>();
-        using var handler = interaction.RegisterHandler(context =>
-            PageNavigation.PushAsync(context, navigation, new DocumentDetailView()));
-        var shown = interaction.Handle(detail);
-        await Until(() => navigation.NavigationStack.LastOrDefault() is DocumentDetailView && detail.ShownPage is not null);
-        var view = (DocumentDetailView)navigation.NavigationStack[^1];
+        var (navigation, window, shown) = await ShowAsync(detail, new DocumentDetailView());
+        var home = navigation.NavigationStack[0];
+        await Until(() => detail.ShownPage is not null);
         Layout(window);
 
         window.KeyPress(Key.D2, RawInputModifiers.None, PhysicalKey.Digit2, "2");
@@ -219,12 +244,33 @@ public sealed class DocumentTests : IDisposable
         window.Close();
     });
 
+    /// <summary>
+    /// A window whose navigation shows <paramref name="page"/> for <paramref name="viewModel"/> on top
+    /// of a root page, as the home page shows its pages; the task ends when the page is left.
+    /// </summary>
+    private static async Task<(NavigationPage Navigation, Window Window, Task Shown)> ShowAsync<TViewModel>(
+        TViewModel viewModel, Page page)
+    {
+        var navigation = new NavigationPage();
+        var window = new Window { Width = 1100, Height = 800, Content = navigation };
+        window.Show();
+        await navigation.PushAsync(new ContentPage());
+        var interaction = new Interaction<TViewModel, RxVoid>();
+        interaction.RegisterHandler(context => PageNavigation.PushAsync(context, navigation, page));
+        Task shown = interaction.Handle(viewModel);
+        await Until(() => navigation.NavigationStack.LastOrDefault() == page);
+        return (navigation, window, shown);
+    }
+
+    private static string WordOf(IReadOnlyList<DocumentPage> pages, DocumentWord word) =>
+        Words(pages.Single(page => page.Number == word.Page))[word.Ordinal];
+
     /// <summary>The two-page document, queued and recognized.</summary>
     private async Task<Job> RecognizedAsync()
     {
         string path = Path.Combine(_folder.FullName, "letter.pdf");
         using (SKBitmap invoice = SKBitmap.Decode(Data("page.png")))
-        using (SKBitmap iban = Lines(invoice.Width, invoice.Height, "Pay to DE12 3456 7890 1234 5678 90 now."))
+        using (SKBitmap iban = Lines(invoice.Width, invoice.Height, "Pay to DE12 3456 7890 1234 5678 90", "Paid by DE12 3456 7890 1234 5678 90"))
         using (SKFileWStream stream = new(path))
         using (SKDocument document = SKDocument.CreatePdf(stream))
         {
@@ -255,15 +301,18 @@ public sealed class DocumentTests : IDisposable
         }
     }
 
-    /// <summary>A page of black text on white, in the size of the other.</summary>
-    private static SKBitmap Lines(int width, int height, string text)
+    /// <summary>A page of black lines on white, in the size of the other.</summary>
+    private static SKBitmap Lines(int width, int height, params string[] lines)
     {
         var bitmap = new SKBitmap(width, height);
         using var canvas = new SKCanvas(bitmap);
         canvas.Clear(SKColors.White);
         using var font = new SKFont(SKTypeface.Default, 44);
         using var ink = new SKPaint { Color = SKColors.Black, IsAntialias = true };
-        canvas.DrawText(text, 84, 230, font, ink);
+        for (var line = 0; line < lines.Length; line++)
+        {
+            canvas.DrawText(lines[line], 84, 230 + line * 70, font, ink);
+        }
         return bitmap;
     }
 
@@ -292,6 +341,8 @@ public sealed class DocumentTests : IDisposable
 
     private static void Run<TParam, TResult>(ReactiveCommand<TParam, TResult> command, TParam parameter = default!)
     {
+        // A command that just ran is ready again once the UI thread has seen it end.
+        Dispatcher.UIThread.RunJobs();
         Assert.True(((ICommand)command).CanExecute(parameter));
         ((ICommand)command).Execute(parameter);
     }
