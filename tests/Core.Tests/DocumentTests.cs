@@ -4,6 +4,7 @@ using System.Windows.Input;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using Core.Data;
 using Core.Queue;
@@ -228,6 +229,9 @@ public sealed class DocumentTests : IDisposable
         Assert.Equal(1.25, detail.Zoom);
         window.KeyPress(Key.PageDown, RawInputModifiers.Control, PhysicalKey.PageDown, null);
         Assert.Equal(2, detail.SelectedPage!.Number);
+        // With nothing selected, the shown page's text is copied.
+        window.KeyPress(Key.C, RawInputModifiers.Control, PhysicalKey.C, "c");
+        Assert.Equal(detail.PageText, await window.Clipboard!.TryGetTextAsync());
         window.KeyPress(Key.F, RawInputModifiers.Control, PhysicalKey.F, "f");
         Assert.True(detail.IsFindOpen);
         Layout(window);
