@@ -15,6 +15,7 @@ using Core.ViewModels;
 using Core.Views;
 using ReactiveUI;
 using ReactiveUI.Primitives;
+using ReactiveUI.Primitives.Concurrency;
 using Splat;
 using Xunit;
 
@@ -82,8 +83,11 @@ public sealed class PreferencesTests : IDisposable
     [Fact]
     public void FilingSizeLimitIsCutToWholeMegabytesAndAnnouncedOnlyWhenItChanges()
     {
-        // The bus logs each listener through Splat, as it does in the program, where logging is set up at startup.
-        Locator.CurrentMutable.RegisterConstant<ILogManager>(new FuncLogManager(_ => new WrappingFullLogger(new NullLogger())));
+        // The bus logs each listener through Splat, set up at startup in the program (and by a startup
+        // test, when one ran first); messages are delivered at once, not on a window test's thread.
+        if (Locator.Current.GetService<ILogManager>() is null)
+            Locator.CurrentMutable.RegisterConstant<ILogManager>(new FuncLogManager(_ => new WrappingFullLogger(new NullLogger())));
+        _bus.RegisterScheduler<FilingSizeLimitChanged>(ImmediateSequencer.Instance);
         var announced = new List<int>();
         using IDisposable listening = _bus.Listen<FilingSizeLimitChanged>().Subscribe(change => announced.Add(change.LimitMb));
         using PreferencesViewModel preferences = Preferences(new UserPreferencesService(SettingsPath));
@@ -272,7 +276,7 @@ public sealed class PreferencesTests : IDisposable
         }, CancellationToken.None));
     }
 
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App));
+    private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(PreferencesTests).Assembly);
 
     private PreferencesViewModel Preferences(
         UserPreferencesService settings,
