@@ -83,10 +83,7 @@ public sealed class PreferencesTests : IDisposable
     [Fact]
     public void FilingSizeLimitIsCutToWholeMegabytesAndAnnouncedOnlyWhenItChanges()
     {
-        // The bus logs each listener through Splat, set up at startup in the program (and by a startup
-        // test, when one ran first); messages are delivered at once, not on a window test's thread.
-        if (Locator.Current.GetService<ILogManager>() is null)
-            Locator.CurrentMutable.RegisterConstant<ILogManager>(new FuncLogManager(_ => new WrappingFullLogger(new NullLogger())));
+        // Delivered at once, not on the thread of a window test that may have run first.
         _bus.RegisterScheduler<FilingSizeLimitChanged>(ImmediateSequencer.Instance);
         var announced = new List<int>();
         using IDisposable listening = _bus.Listen<FilingSizeLimitChanged>().Subscribe(change => announced.Add(change.LimitMb));
@@ -276,7 +273,7 @@ public sealed class PreferencesTests : IDisposable
         }, CancellationToken.None));
     }
 
-    private static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(PreferencesTests).Assembly);
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(PreferencesTests).Assembly);
 
     private PreferencesViewModel Preferences(
         UserPreferencesService settings,
