@@ -8,7 +8,7 @@ namespace Core.Services.Export;
 
 /// <summary>One page in the order it ships, and how far it is turned.</summary>
 /// <param name="Number">One-based number of the page in the recognized document.</param>
-/// <param name="Rotation">Degrees, clockwise: 0, 90, 180 or 270.</param>
+/// <param name="Rotation">Quarter turns, clockwise: 0 to 3.</param>
 public readonly record struct OutputPage(int Number, int Rotation = 0)
 {
   /// <summary>Every page of a document, in order, unturned.</summary>
