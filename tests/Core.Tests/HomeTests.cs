@@ -275,6 +275,22 @@ public sealed class HomeTests : IDisposable
         window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         Assert.False(home.HasSelection);
 
+        Click(cards[2], RawInputModifiers.Control);
+        Assert.Equal([false, false, true], home.Jobs.Select(row => row.IsSelected));
+        Click(cards[0], RawInputModifiers.Shift);
+        Assert.All(home.Jobs, row => Assert.True(row.IsSelected));
+        Click(cards[1], RawInputModifiers.Control);
+        Assert.Equal([true, false, true], home.Jobs.Select(row => row.IsSelected));
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+
+        void Click(Control card, RawInputModifiers modifiers)
+        {
+            var centre = card.TranslatePoint(new Point(card.Bounds.Width / 2, card.Bounds.Height / 4), window)!.Value;
+            window.MouseDown(centre, MouseButton.Left, modifiers);
+            window.MouseUp(centre, MouseButton.Left, modifiers);
+            Layout(window);
+        }
+
         window.KeyPress(Key.OemMinus, RawInputModifiers.Control, PhysicalKey.Minus, "-");
         Assert.Equal(CardWidth.Default - 20, home.CardWidth);
         window.MouseWheel(new Point(300, 300), new Vector(0, 2), RawInputModifiers.Control);
