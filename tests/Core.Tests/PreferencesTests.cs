@@ -15,6 +15,7 @@ using Core.ViewModels;
 using Core.Views;
 using ReactiveUI;
 using ReactiveUI.Primitives;
+using ReactiveUI.Primitives.Concurrency;
 using Splat;
 using Xunit;
 
@@ -82,6 +83,8 @@ public sealed class PreferencesTests : IDisposable
     [Fact]
     public void FilingSizeLimitIsCutToWholeMegabytesAndAnnouncedOnlyWhenItChanges()
     {
+        // Delivered at once, not on the thread of a window test that may have run first.
+        _bus.RegisterScheduler<FilingSizeLimitChanged>(ImmediateSequencer.Instance);
         var announced = new List<int>();
         using IDisposable listening = _bus.Listen<FilingSizeLimitChanged>().Subscribe(change => announced.Add(change.LimitMb));
         using PreferencesViewModel preferences = Preferences(new UserPreferencesService(SettingsPath));
