@@ -310,6 +310,10 @@ public sealed class HomeTests : IDisposable
         home.OpenFiles.RegisterHandler(context => context.SetOutput([File("d.pdf")]));
         window.KeyPress(Key.F1, RawInputModifiers.None, PhysicalKey.F1, null);
         await Until(() => home.Jobs.Count == 4);
+
+        window.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
+        window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+        await Until(() => home.Jobs.Count == 0);
         window.Close();
     });
 
@@ -496,7 +500,7 @@ public sealed class HomeTests : IDisposable
             return true;
         }, CancellationToken.None);
 
-    private sealed class Upsell : IProUpsellService
+    internal sealed class Upsell : IProUpsellService
     {
         public List<LicenseTier> Tiers { get; } = [];
 
@@ -522,6 +526,8 @@ public sealed class HomeFinishedTests : IDisposable
     private readonly ProcessingQueue _queue;
     private readonly Launcher _launcher = new();
     private readonly object _ui = new();
+    private readonly Toasts _toasts = new();
+    private readonly HomeTests.Upsell _upsell = new();
 
     public HomeFinishedTests(QueueProgram program)
     {
@@ -620,10 +626,24 @@ public sealed class HomeFinishedTests : IDisposable
         }
     }
 
+    [Fact]
+    public async Task AWatermarkedOutputIsToldOnceWithABuyAction()
+    {
+        _program.Preferences.HasShownWatermarkNotice = false;
+        using var home = await FinishedAsync("page.png");
+
+        var notice = Assert.Single(_toasts.Shown);
+        Assert.True(_program.Preferences.HasShownWatermarkNotice);
+        var buy = Assert.Single(notice.Actions);
+        buy.Execute();
+        await Until(() => Task.FromResult(_upsell.Tiers.Count == 1));
+        Assert.Equal(LicenseTier.Personal, _upsell.Tiers[0]);
+    }
+
     /// <summary>A page that finished processing, shown on a page of its own.</summary>
     private async Task<HomeViewModel> FinishedAsync(params string[] names)
     {
-        var home = new HomeViewModel(_queue, null, null, _launcher, _program.Preferences, null,
+        var home = new HomeViewModel(_queue, null, _toasts, _launcher, _program.Preferences, _upsell,
             action =>
             {
                 // Queue events arrive on the queue's threads; one at a time stands in for the UI thread.
@@ -657,6 +677,25 @@ public sealed class HomeFinishedTests : IDisposable
         {
             Assert.True(waited.Elapsed < TimeSpan.FromMinutes(2), "The condition did not come true in time.");
             await Task.Delay(50);
+        }
+    }
+
+    private sealed class Toasts : IToastService
+    {
+        public List<ToastRequest> Shown { get; } = [];
+
+        public ToastHandle Show(ToastRequest request)
+        {
+            Shown.Add(request);
+            return ToastHandle.New();
+        }
+
+        public void Dismiss(ToastHandle handle)
+        {
+        }
+
+        public void DismissPersistent()
+        {
         }
     }
 
