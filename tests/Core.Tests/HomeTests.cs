@@ -490,12 +490,20 @@ public sealed class HomeTests : IDisposable
         topLevel.UpdateLayout();
     }
 
+    private static bool _textsPublished;
+
     /// <summary>Runs a test on the headless UI thread, until its last await.</summary>
     private static Task<bool> Ui(Func<Task> test) =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HomeTests).Assembly).Dispatch(async () =>
         {
-            // No localization service is registered here, so the texts are published by one of its own.
-            new Localization.LocalizationService().RefreshApplicationResources();
+            // No localization service is registered here, so the texts are published, once, by one
+            // of its own.
+            if (!_textsPublished)
+            {
+                new Localization.LocalizationService().RefreshApplicationResources();
+                _textsPublished = true;
+            }
+
             await test();
             return true;
         }, CancellationToken.None);
