@@ -64,7 +64,7 @@ public partial class HomeView : ContentPage
     private IDisposable? _interactionHandlers;
     private IDisposable? _selectionMirror;
 
-    /// <summary>The Job opened last, or clicked without Shift: where Shift+click ranges start.</summary>
+    /// <summary>The Job opened last: where a Shift+click range starts when the selection has no anchor.</summary>
     private long? _current;
 
     private bool _mirroring;
