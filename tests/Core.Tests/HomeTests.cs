@@ -275,6 +275,22 @@ public sealed class HomeTests : IDisposable
         window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         Assert.False(home.HasSelection);
 
+        Click(cards[2], RawInputModifiers.Control);
+        Assert.Equal([false, false, true], home.Jobs.Select(row => row.IsSelected));
+        Click(cards[0], RawInputModifiers.Shift);
+        Assert.All(home.Jobs, row => Assert.True(row.IsSelected));
+        Click(cards[1], RawInputModifiers.Control);
+        Assert.Equal([true, false, true], home.Jobs.Select(row => row.IsSelected));
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+
+        void Click(Control card, RawInputModifiers modifiers)
+        {
+            var centre = card.TranslatePoint(new Point(card.Bounds.Width / 2, card.Bounds.Height / 4), window)!.Value;
+            window.MouseDown(centre, MouseButton.Left, modifiers);
+            window.MouseUp(centre, MouseButton.Left, modifiers);
+            Layout(window);
+        }
+
         window.KeyPress(Key.OemMinus, RawInputModifiers.Control, PhysicalKey.Minus, "-");
         Assert.Equal(CardWidth.Default - 20, home.CardWidth);
         window.MouseWheel(new Point(300, 300), new Vector(0, 2), RawInputModifiers.Control);
@@ -294,6 +310,10 @@ public sealed class HomeTests : IDisposable
         home.OpenFiles.RegisterHandler(context => context.SetOutput([File("d.pdf")]));
         window.KeyPress(Key.F1, RawInputModifiers.None, PhysicalKey.F1, null);
         await Until(() => home.Jobs.Count == 4);
+
+        window.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
+        window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+        await Until(() => home.Jobs.Count == 0);
         window.Close();
     });
 
@@ -470,17 +490,25 @@ public sealed class HomeTests : IDisposable
         topLevel.UpdateLayout();
     }
 
+    private static bool _textsPublished;
+
     /// <summary>Runs a test on the headless UI thread, until its last await.</summary>
     private static Task<bool> Ui(Func<Task> test) =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HomeTests).Assembly).Dispatch(async () =>
         {
-            // No localization service is registered here, so the texts are published by one of its own.
-            new Localization.LocalizationService().RefreshApplicationResources();
+            // No localization service is registered here, so the texts are published, once, by one
+            // of its own.
+            if (!_textsPublished)
+            {
+                new Localization.LocalizationService().RefreshApplicationResources();
+                _textsPublished = true;
+            }
+
             await test();
             return true;
         }, CancellationToken.None);
 
-    private sealed class Upsell : IProUpsellService
+    internal sealed class Upsell : IProUpsellService
     {
         public List<LicenseTier> Tiers { get; } = [];
 
@@ -506,6 +534,8 @@ public sealed class HomeFinishedTests : IDisposable
     private readonly ProcessingQueue _queue;
     private readonly Launcher _launcher = new();
     private readonly object _ui = new();
+    private readonly Toasts _toasts = new();
+    private readonly HomeTests.Upsell _upsell = new();
 
     public HomeFinishedTests(QueueProgram program)
     {
@@ -604,10 +634,24 @@ public sealed class HomeFinishedTests : IDisposable
         }
     }
 
+    [Fact]
+    public async Task AWatermarkedOutputIsToldOnceWithABuyAction()
+    {
+        _program.Preferences.HasShownWatermarkNotice = false;
+        using var home = await FinishedAsync("page.png");
+
+        var notice = Assert.Single(_toasts.Shown);
+        Assert.True(_program.Preferences.HasShownWatermarkNotice);
+        var buy = Assert.Single(notice.Actions);
+        buy.Execute();
+        await Until(() => Task.FromResult(_upsell.Tiers.Count == 1));
+        Assert.Equal(LicenseTier.Personal, _upsell.Tiers[0]);
+    }
+
     /// <summary>A page that finished processing, shown on a page of its own.</summary>
     private async Task<HomeViewModel> FinishedAsync(params string[] names)
     {
-        var home = new HomeViewModel(_queue, null, null, _launcher, _program.Preferences, null,
+        var home = new HomeViewModel(_queue, null, _toasts, _launcher, _program.Preferences, _upsell,
             action =>
             {
                 // Queue events arrive on the queue's threads; one at a time stands in for the UI thread.
@@ -641,6 +685,25 @@ public sealed class HomeFinishedTests : IDisposable
         {
             Assert.True(waited.Elapsed < TimeSpan.FromMinutes(2), "The condition did not come true in time.");
             await Task.Delay(50);
+        }
+    }
+
+    private sealed class Toasts : IToastService
+    {
+        public List<ToastRequest> Shown { get; } = [];
+
+        public ToastHandle Show(ToastRequest request)
+        {
+            Shown.Add(request);
+            return ToastHandle.New();
+        }
+
+        public void Dismiss(ToastHandle handle)
+        {
+        }
+
+        public void DismissPersistent()
+        {
         }
     }
 
