@@ -129,8 +129,16 @@ public sealed class DocumentTests : IDisposable
 
         Run(detail.UndoPagesCommand);
         await Until(() => detail.Pages.Count == 2 && !detail.CanUndoPages);
-        using DocumentPages output = DocumentPages.Open((await JobAsync(job.Id)).OutputPath!);
-        Assert.Equal(2, output.Count);
+        using (DocumentPages output = DocumentPages.Open((await JobAsync(job.Id)).OutputPath!))
+        {
+            Assert.Equal(2, output.Count);
+        }
+
+        // The second page moved up becomes the first, and stays the one shown.
+        Run(detail.NextPageCommand);
+        Run(detail.MovePageUpCommand);
+        await Until(() => detail.Pages[0].Number == 2 && detail.Pages[1].Number == 1);
+        Assert.Equal(2, detail.SelectedPage!.Number);
         Assert.Empty(_toasts.Errors);
     });
 
