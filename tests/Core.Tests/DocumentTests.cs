@@ -354,7 +354,12 @@ public sealed class DocumentTests : IDisposable
     private static void Run<TParam, TResult>(ReactiveCommand<TParam, TResult> command, TParam parameter = default!)
     {
         // A command that just ran is ready again once the UI thread has seen it end.
-        Dispatcher.UIThread.RunJobs();
+        for (int wait = 0; wait < 500 && !((ICommand)command).CanExecute(parameter); wait++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+        }
+
         Assert.True(((ICommand)command).CanExecute(parameter));
         ((ICommand)command).Execute(parameter);
     }
