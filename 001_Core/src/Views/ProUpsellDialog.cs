@@ -65,7 +65,7 @@ public sealed class ProUpsellDialog : Window
         content.Children.Add(Section(localizer.GetString("License.Tier.Personal"), personal));
         content.Children.Add(Section(localizer.GetString("License.Tier.Business"), business));
 
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8 };
+        var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, ItemsAlignment = WrapPanelItemsAlignment.End, ItemSpacing = 8, LineSpacing = 8 };
         buttons.Children.Add(ActionButton(localizer.GetString("Pro.Upsell.EnterLicense"), ProUpsellAction.EnterLicense, null));
         if (personalUnlocks)
             buttons.Children.Add(ActionButton(localizer.GetString("Pro.Upsell.BuyPersonal"), ProUpsellAction.BuyPersonal, "primary"));
