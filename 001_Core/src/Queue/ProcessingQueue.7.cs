@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Core.Data;
+using Core.Services.Recognition;
 using Microsoft.Data.Sqlite;
 
 namespace Core.Queue;
@@ -31,6 +32,8 @@ SELECT {Columns} FROM "Jobs" WHERE {conds} ORDER BY "EnqueuedUtc", "Id";
 		Job? job4 = null;
 		try {
 			var hash = await HashAsync(dst, ct).ConfigureAwait(false);
+			// The new job comes with its hash, so its card looks for the thumbnail at once.
+			using (DocumentPages document = DocumentPages.Open(dst)) TryWriteThumbnail(document, hash);
 			// The origins hold one file name per page, in job order. For jobs of 2 and 3 pages
 			// that makes 5 entries, stored as page numbers 1 to 5.
 			var origins = JsonSerializer.Serialize(jobs.Zip(pages).SelectMany(
