@@ -45,6 +45,12 @@ public partial class App : Application
 
             Locator.Current.GetService<ProcessingQueue>()?.Start();
             Locator.Current.GetService<HotFolderWatcher>()?.Start();
+            // Both loops stop with the window, before Program disposes the licence service they read.
+            desktop.Exit += (_, _) =>
+            {
+                Locator.Current.GetService<HotFolderWatcher>()?.Dispose();
+                Locator.Current.GetService<ProcessingQueue>()?.Dispose();
+            };
 
             var main = new MainViewModel();
             var window = new MainWindow { DataContext = main };
