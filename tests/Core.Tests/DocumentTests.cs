@@ -208,7 +208,12 @@ public sealed class DocumentTests : IDisposable
         window.KeyPress(Key.Tab, RawInputModifiers.None, PhysicalKey.Tab, null);
         await Until(() => check.Index == 1 && check.CanDecide);
         Layout(window);
-        window.KeyTextInput("9999");
+        // Typed a key at a time, as a reader types: each key adds to the box rather than replacing it.
+        foreach (char key in "9999")
+        {
+            window.KeyTextInput(key.ToString());
+            Layout(window);
+        }
         await Until(() => check.EditText == "9999");
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         await Until(() => check.Index == 2 && check.CanUndo);

@@ -48,7 +48,7 @@ public partial class CheckView : ContentPage
     private void OnViewModelChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Each new word is put in the box selected, so typing replaces it at once.
-        if (e.PropertyName == nameof(CheckViewModel.EditText))
+        if (e.PropertyName == nameof(CheckViewModel.Text))
         {
             FocusWord();
         }
