@@ -79,6 +79,41 @@ public sealed class FeedbackTests
     }
 
     [Fact]
+    public async Task Feedback_ArrivesWithItsScreenshotAndNoDiagnostics()
+    {
+        using var server = new EnvelopeServer();
+        var identity = new ReporterIdentityService(new IdentityStore());
+        var reporter = new FeedbackReporterService(
+            new SentryFeedbackTransport(),
+            identity,
+            new DiagnosticEnvelopeCollector(identity, LoggingConfigurator.RecentLogs));
+        FeedbackDeliveryResult result;
+        using (SentrySdk.Init(options =>
+        {
+            options.Dsn = server.Dsn;
+            options.AutoSessionTracking = false;
+            options.CacheDirectoryPath = null;
+        }))
+        using (var viewModel = new SendFeedbackViewModel(
+            reporter,
+            new FeedbackAttachment("screenshot.png", "image/png", [137, 80, 78, 71])))
+        {
+            viewModel.Message = "The queue cards could be smaller.";
+            viewModel.ContactEmail = " ";
+
+            result = await viewModel.SubmitCommand.Execute().ToTask();
+            await SentrySdk.FlushAsync(TimeSpan.FromSeconds(10));
+        }
+
+        Assert.Equal(FeedbackDeliveryStatus.Queued, result.Status);
+        string envelope = Assert.Single(server.Envelopes, text => text.Contains("\"type\":\"feedback\""));
+        Assert.Contains("The queue cards could be smaller.", envelope);
+        Assert.Contains("\"filename\":\"screenshot.png\"", envelope);
+        Assert.DoesNotContain("diagnostics.", envelope);
+        Assert.Contains("\"feedback.kind\":\"feedback\"", envelope);
+    }
+
+    [Fact]
     public void Diagnostics_RedactPersonalPathsInTheRecentLogLines()
     {
         var identity = new ReporterIdentityService(new IdentityStore());
