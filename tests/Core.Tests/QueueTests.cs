@@ -275,18 +275,18 @@ public sealed class QueueTests : IDisposable
         string tiff = await TiffAsync([.. Enumerable.Range(0, 8).Select(_ => TextPage())]);
         Job running = await QueueAsync(tiff);
         Job next = await QueueAsync(Copy("page.png"));
-        TaskCompletionSource started = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        TaskCompletionSource<Task> cancelling = new(TaskCreationOptions.RunContinuationsAsynchronously);
         _queue.JobChanged += job =>
         {
+            // Cancelled from the report of page 1 itself, before the next page starts: the test's own
+            // continuation waits for a pool thread, and in the whole suite it can come after the last page.
             if (job.Id == running.Id && job is { State: JobState.Processing, PagesDone: 1 })
             {
-                started.TrySetResult();
+                cancelling.TrySetResult(_queue.CancelAsync(running.Id));
             }
         };
         _queue.Start();
-        await started.Task.WaitAsync(Patience);
-
-        await _queue.CancelAsync(running.Id);
+        await await cancelling.Task.WaitAsync(Patience);
 
         Job cancelled = await FinishedAsync(running.Id);
         Assert.Equal(JobState.Cancelled, cancelled.State);
