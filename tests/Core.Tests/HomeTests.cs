@@ -540,15 +540,7 @@ public sealed class HomeFinishedTests : IDisposable
     public HomeFinishedTests(QueueProgram program)
     {
         _program = program;
-        program.Preferences.OutputFolder = "";
-        program.Preferences.OutputNamePattern = JobOutput.DefaultNamePattern;
-        program.Preferences.AlsoWrite = [];
-        program.Preferences.ReplaceOriginal = false;
-        program.Preferences.DropBlankPages = false;
-        program.Preferences.BlankSeparators = false;
-        string database = Path.Combine(_folder.FullName, "data", "app.db");
-        TranscriptionDatabase.Initialize(database);
-        _queue = new ProcessingQueue(new SqliteConnectionFactory(database), program.Recognition.StartAsync, program.Preferences, program.Licenses);
+        _queue = program.NewQueue(_folder);
     }
 
     public void Dispose()

@@ -24,12 +24,8 @@ public sealed class QueueExportTests(QueueProgram program) : IDisposable
     [Fact]
     public async Task Text_is_written_beside_the_output_Word_stays_locked_on_the_free_tier_and_reads_back()
     {
-        program.Preferences.OutputFolder = "";
+        using var queue = program.NewQueue(folder);
         program.Preferences.AlsoWrite = [ExportFormats.Text.Id, ExportFormats.Word.Id];
-        var database = Path.Combine(folder.FullName, "data", "app.db");
-        Core.Data.TranscriptionDatabase.Initialize(database);
-        using var queue = new ProcessingQueue(new Core.Data.SqliteConnectionFactory(database), program.Recognition.StartAsync,
-            program.Preferences, program.Licenses);
         var page = Path.Combine(folder.FullName, "page.png");
         File.Copy(Path.Combine(QueueData(), "page.png"), page);
         var id = Assert.Single(await queue.EnqueueAsync([page], JobPriority.User)).Id;
@@ -52,12 +48,8 @@ public sealed class QueueExportTests(QueueProgram program) : IDisposable
     [Fact]
     public async Task Shrink_to_fit_rewrites_an_output_over_the_filing_limit_smaller()
     {
-        program.Preferences.OutputFolder = "";
+        using var queue = program.NewQueue(folder);
         program.Preferences.FilingSizeLimitMb = 1;
-        var database = Path.Combine(folder.FullName, "data", "app.db");
-        Core.Data.TranscriptionDatabase.Initialize(database);
-        using var queue = new ProcessingQueue(new Core.Data.SqliteConnectionFactory(database), program.Recognition.StartAsync,
-            program.Preferences, program.Licenses);
         // A photograph-like page that a lossless output stores at several megabytes.
         var photo = Path.Combine(folder.FullName, "photo.png");
         using (var bitmap = new SKBitmap(1000, 1300))

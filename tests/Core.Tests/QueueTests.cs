@@ -50,6 +50,27 @@ public sealed class QueueProgram
     public ILicenseService Licenses { get; }
 
     public RecognitionStarter Recognition { get; }
+
+    /// <summary>
+    /// The database of a test of its own under <paramref name="folder"/>, migrated, with the output
+    /// settings back at their defaults.
+    /// </summary>
+    public SqliteConnectionFactory Database(DirectoryInfo folder)
+    {
+        Preferences.OutputFolder = "";
+        Preferences.OutputNamePattern = JobOutput.DefaultNamePattern;
+        Preferences.AlsoWrite = [];
+        Preferences.ReplaceOriginal = false;
+        Preferences.DropBlankPages = false;
+        Preferences.BlankSeparators = false;
+        string database = Path.Combine(folder.FullName, "data", "app.db");
+        TranscriptionDatabase.Initialize(database);
+        return new SqliteConnectionFactory(database);
+    }
+
+    /// <summary>A queue built as the program builds it, over <see cref="Database"/>.</summary>
+    public ProcessingQueue NewQueue(DirectoryInfo folder) =>
+        new(Database(folder), Recognition.StartAsync, Preferences, Licenses);
 }
 
 [CollectionDefinition("Queue", DisableParallelization = true)]
@@ -72,15 +93,7 @@ public sealed class QueueTests : IDisposable
     public QueueTests(QueueProgram program)
     {
         _program = program;
-        program.Preferences.OutputFolder = "";
-        program.Preferences.OutputNamePattern = JobOutput.DefaultNamePattern;
-        program.Preferences.AlsoWrite = [];
-        program.Preferences.ReplaceOriginal = false;
-        program.Preferences.DropBlankPages = false;
-        program.Preferences.BlankSeparators = false;
-        string database = Path.Combine(_folder.FullName, "data", "app.db");
-        TranscriptionDatabase.Initialize(database);
-        _connections = new SqliteConnectionFactory(database);
+        _connections = program.Database(_folder);
         _queue = new ProcessingQueue(_connections, program.Recognition.StartAsync, program.Preferences, program.Licenses);
     }
 
