@@ -33,7 +33,7 @@ public sealed class DocumentTests : IDisposable
 
     private readonly DirectoryInfo _folder = Directory.CreateTempSubdirectory("document-");
     private readonly ProcessingQueue _queue;
-    private readonly Toasts _toasts = new();
+    private readonly RecordingToasts _toasts = new();
 
     public DocumentTests(QueueProgram program)
     {
@@ -388,25 +388,4 @@ public sealed class DocumentTests : IDisposable
             await test();
             return true;
         }, CancellationToken.None);
-
-    private sealed class Toasts : IToastService
-    {
-        public List<ToastRequest> Shown { get; } = [];
-
-        public IEnumerable<ToastRequest> Errors => Shown.Where(toast => toast.Severity == ToastSeverity.Error);
-
-        public ToastHandle Show(ToastRequest request)
-        {
-            Shown.Add(request);
-            return ToastHandle.New();
-        }
-
-        public void Dismiss(ToastHandle handle)
-        {
-        }
-
-        public void DismissPersistent()
-        {
-        }
-    }
 }

@@ -534,7 +534,7 @@ public sealed class HomeFinishedTests : IDisposable
     private readonly ProcessingQueue _queue;
     private readonly Launcher _launcher = new();
     private readonly object _ui = new();
-    private readonly Toasts _toasts = new();
+    private readonly RecordingToasts _toasts = new();
     private readonly HomeTests.Upsell _upsell = new();
 
     public HomeFinishedTests(QueueProgram program)
@@ -677,25 +677,6 @@ public sealed class HomeFinishedTests : IDisposable
         {
             Assert.True(waited.Elapsed < TimeSpan.FromMinutes(2), "The condition did not come true in time.");
             await Task.Delay(50);
-        }
-    }
-
-    private sealed class Toasts : IToastService
-    {
-        public List<ToastRequest> Shown { get; } = [];
-
-        public ToastHandle Show(ToastRequest request)
-        {
-            Shown.Add(request);
-            return ToastHandle.New();
-        }
-
-        public void Dismiss(ToastHandle handle)
-        {
-        }
-
-        public void DismissPersistent()
-        {
         }
     }
 

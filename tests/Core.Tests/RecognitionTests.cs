@@ -36,24 +36,18 @@ public sealed class RecognitionTests : IDisposable
 
     [Theory]
     [MemberData(nameof(Presets))]
-    public async Task A_printed_page_comes_back_with_its_words_where_they_were_printed(string id)
-    {
-        var (image, expected) = Render(Lines, halfTurn: false);
-        using var pipeline = await StartAsync(id);
-
-        var page = await pipeline.RecognizeAsync(image, CancellationToken.None);
-
-        var words = Words(page);
-        Assert.Equal(expected.Select(word => word.Text), words.Select(word => word.Text));
-        foreach (var (word, printed) in words.Zip(expected))
-            AssertCovers(word, printed.Bounds);
-    }
+    public Task A_printed_page_comes_back_with_its_words_where_they_were_printed(string id) =>
+        ReadsBackAsync(id, halfTurn: false);
 
     [Theory]
     [MemberData(nameof(UprightReadingPresets))]
-    public async Task A_page_scanned_upside_down_is_read_and_its_boxes_stay_on_the_page_as_scanned(string id)
+    public Task A_page_scanned_upside_down_is_read_and_its_boxes_stay_on_the_page_as_scanned(string id) =>
+        ReadsBackAsync(id, halfTurn: true);
+
+    /// <summary>The printed lines come back through the preset's pipeline, each word inside its printed box.</summary>
+    private async Task ReadsBackAsync(string id, bool halfTurn)
     {
-        var (image, expected) = Render(Lines, halfTurn: true);
+        var (image, expected) = Render(Lines, halfTurn);
         using var pipeline = await StartAsync(id);
 
         var page = await pipeline.RecognizeAsync(image, CancellationToken.None);

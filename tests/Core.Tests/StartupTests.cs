@@ -211,23 +211,4 @@ public sealed class StartupTests : IDisposable
     {
         public HttpClient CreateClient(string name) => throw new InvalidOperationException("No request is expected.");
     }
-
-    private sealed class RecordingToasts : IToastService
-    {
-        public List<ToastRequest> Shown { get; } = [];
-
-        public ToastHandle Show(ToastRequest request)
-        {
-            Shown.Add(request);
-            return ToastHandle.New();
-        }
-
-        public void Dismiss(ToastHandle handle)
-        {
-        }
-
-        public void DismissPersistent()
-        {
-        }
-    }
 }
