@@ -1,0 +1,11 @@
+using System.Text.Json.Serialization;
+using Core.Services.Diagnostics;
+
+namespace Core.Services.Feedback;
+
+public sealed partial class FeedbackReporterService : IFeedbackReporterService {
+    [JsonSerializable(typeof(DiagnosticEnvelope))]
+    [JsonSerializable(typeof(FeedbackSubmission))]
+    private sealed partial class DiagnosticJsonContext : JsonSerializerContext {
+    }
+}

@@ -1,0 +1,14 @@
+using System.Text.Json.Serialization;
+using Core.Services.Diagnostics;
+
+namespace Core.Services.Feedback;
+
+/// <summary>
+/// The feedback and crash-report transport.
+/// </summary>
+public sealed partial class FeedbackReporterService : IFeedbackReporterService
+{
+    [JsonSerializable(typeof(DiagnosticEnvelope))]
+    [JsonSerializable(typeof(FeedbackSubmission))]
+    private sealed partial class DiagnosticJsonContext : JsonSerializerContext;
+}
