@@ -157,13 +157,13 @@ public sealed class PreferencesTests : IDisposable
     }
 
     [Fact]
-    public void TheChatModelsPageIsNotInTheSidebarButOpensAtItsSection()
+    public void TheChatModelsPageIsInTheSidebarAndOpensAtItsSection()
     {
         using PreferencesViewModel preferences = Preferences(new UserPreferencesService(SettingsPath), section: PreferencesSection.ChatModels);
 
         Assert.True(preferences.IsChatModelsSelected);
-        Assert.DoesNotContain(preferences.SelectedCategory, preferences.Categories);
-        Assert.Equal(4, preferences.Categories.Count);
+        Assert.Equal(5, preferences.Categories.Count);
+        Assert.Same(preferences.SelectedCategory, preferences.Categories[^2]);
     }
 
     [Fact]

@@ -632,8 +632,7 @@ public sealed class PreferencesViewModel : ViewModelBase
         // The order the sidebar reads in; optional panels appear only
         // when their services are wired.
         var categories = new List<PreferencesCategory> { _generalCategory };
-        // The sidebar reads General, Recognition, Output, Hot Folders, Scan, License. The chat
-        // models category is left out of this list, although CategoryFor can still select it.
+        // The sidebar reads General, Recognition, Output, Hot Folders, Scan, Chat models, License.
         categories.AddRange(_recognitionCategory is null
             ? Array.Empty<PreferencesCategory>()
             : [_recognitionCategory]);
@@ -642,6 +641,7 @@ public sealed class PreferencesViewModel : ViewModelBase
             ? Array.Empty<PreferencesCategory>()
             : [_hotFoldersCategory]);
         categories.Add(_scanCategory);
+        categories.Add(_chatModelsCategory);
         categories.Add(_licenseCategory);
         Categories = categories;
 
