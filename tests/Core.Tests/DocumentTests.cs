@@ -225,6 +225,17 @@ public sealed class DocumentTests : IDisposable
         await Until(() => detail.ShownPage is not null);
         Layout(window);
 
+        // Enter on a cleared word box saves nothing and leaves the box the keys; Escape then closes it.
+        detail.EditedWord = 0;
+        Layout(window);
+        window.KeyPress(Key.Back, RawInputModifiers.None, PhysicalKey.Backspace, null);
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Layout(window);
+        Assert.True(detail.IsEditing);
+        Assert.IsType<TextBox>(window.FocusManager!.GetFocusedElement());
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.False(detail.IsEditing);
+
         window.KeyPress(Key.D2, RawInputModifiers.None, PhysicalKey.Digit2, "2");
         Assert.Equal(PageViewMode.Text, detail.ViewMode);
         window.KeyPress(Key.D3, RawInputModifiers.None, PhysicalKey.Digit3, "3");
