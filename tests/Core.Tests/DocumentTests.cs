@@ -209,7 +209,15 @@ public sealed class DocumentTests : IDisposable
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         await Until(() => check.Index == 2 && check.CanUndo);
 
-        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        // Enter decides the rest, and on the finished page, which has no word box, leaves.
+        while (!check.IsFinished)
+        {
+            var index = check.Index;
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await Until(() => check.Index > index && (check.CanDecide || check.IsFinished));
+            Layout(window);
+        }
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         await shown.WaitAsync(Patience);
         Assert.IsNotType<CheckView>(navigation.NavigationStack[^1]);
         window.Close();

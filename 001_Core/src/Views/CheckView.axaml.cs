@@ -61,6 +61,11 @@ public partial class CheckView : ContentPage
             WordBox.Focus(NavigationMethod.Tab);
             WordBox.SelectAll();
         }
+        else
+        {
+            // The finished page's Done, so the page still sees Enter and Escape.
+            DoneButton.Focus(NavigationMethod.Tab);
+        }
     }, DispatcherPriority.Loaded);
 
     /// <summary>The word box still holds the reading as it was put there, untouched and selected.</summary>
