@@ -221,6 +221,16 @@ public sealed class DocumentTests : IDisposable
         await shown.WaitAsync(Patience);
         Assert.IsNotType<CheckView>(navigation.NavigationStack[^1]);
         window.Close();
+
+        // Escape leaves while a word is still open (the skipped one).
+        var done = new CheckViewModel(job, _queue, _toasts);
+        var (_, again, left) = await ShowAsync(done, new CheckView());
+        await done.Started;
+        Layout(again);
+        Assert.False(done.IsFinished);
+        again.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        await left.WaitAsync(Patience);
+        again.Close();
     });
 
     [Fact]
