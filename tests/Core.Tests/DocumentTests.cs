@@ -209,10 +209,28 @@ public sealed class DocumentTests : IDisposable
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         await Until(() => check.Index == 2 && check.CanUndo);
 
-        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        // Enter decides the rest, and on the finished page, which has no word box, leaves.
+        while (!check.IsFinished)
+        {
+            var index = check.Index;
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await Until(() => check.Index > index && (check.CanDecide || check.IsFinished));
+            Layout(window);
+        }
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         await shown.WaitAsync(Patience);
         Assert.IsNotType<CheckView>(navigation.NavigationStack[^1]);
         window.Close();
+
+        // Escape leaves while a word is still open (the skipped one).
+        var done = new CheckViewModel(job, _queue, _toasts);
+        var (_, again, left) = await ShowAsync(done, new CheckView());
+        await done.Started;
+        Layout(again);
+        Assert.False(done.IsFinished);
+        again.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        await left.WaitAsync(Patience);
+        again.Close();
     });
 
     [Fact]
@@ -224,6 +242,17 @@ public sealed class DocumentTests : IDisposable
         var home = navigation.NavigationStack[0];
         await Until(() => detail.ShownPage is not null);
         Layout(window);
+
+        // Enter on a cleared word box saves nothing and leaves the box the keys; Escape then closes it.
+        detail.EditedWord = 0;
+        Layout(window);
+        window.KeyPress(Key.Back, RawInputModifiers.None, PhysicalKey.Backspace, null);
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Layout(window);
+        Assert.True(detail.IsEditing);
+        Assert.IsType<TextBox>(window.FocusManager!.GetFocusedElement());
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.False(detail.IsEditing);
 
         window.KeyPress(Key.D2, RawInputModifiers.None, PhysicalKey.Digit2, "2");
         Assert.Equal(PageViewMode.Text, detail.ViewMode);
