@@ -223,11 +223,11 @@ public sealed class DocumentTests : IDisposable
         window.Close();
 
         // Escape leaves while a word is still open (the skipped one).
-        var done = new CheckViewModel(job, _queue, _toasts);
-        var (_, again, left) = await ShowAsync(done, new CheckView());
-        await done.Started;
+        var reopened = new CheckViewModel(job, _queue, _toasts);
+        var (_, again, left) = await ShowAsync(reopened, new CheckView());
+        await reopened.Started;
         Layout(again);
-        Assert.False(done.IsFinished);
+        Assert.False(reopened.IsFinished);
         again.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         await left.WaitAsync(Patience);
         again.Close();
