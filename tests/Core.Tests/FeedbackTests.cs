@@ -26,10 +26,7 @@ public sealed class FeedbackTests
     {
         using var server = new EnvelopeServer();
         var identity = new ReporterIdentityService(new IdentityStore());
-        var reporter = new FeedbackReporterService(
-            new SentryFeedbackTransport(),
-            identity,
-            new DiagnosticEnvelopeCollector(identity, LoggingConfigurator.RecentLogs));
+        var reporter = Reporter(identity);
         string copyPath = Path.Combine(Path.GetTempPath(), $"problem-{Guid.NewGuid():N}.json");
         ProblemReportReceipt receipt;
         using (SentrySdk.Init(options =>
@@ -83,10 +80,7 @@ public sealed class FeedbackTests
     {
         using var server = new EnvelopeServer();
         var identity = new ReporterIdentityService(new IdentityStore());
-        var reporter = new FeedbackReporterService(
-            new SentryFeedbackTransport(),
-            identity,
-            new DiagnosticEnvelopeCollector(identity, LoggingConfigurator.RecentLogs));
+        var reporter = Reporter(identity);
         FeedbackDeliveryResult result;
         using (SentrySdk.Init(options =>
         {
@@ -137,7 +131,7 @@ public sealed class FeedbackTests
     {
         var identity = new ReporterIdentityService(new IdentityStore());
         using var viewModel = new ProblemReportViewModel(
-            new FeedbackReporterService(new SentryFeedbackTransport(), identity, new DiagnosticEnvelopeCollector(identity, LoggingConfigurator.RecentLogs)),
+            Reporter(identity),
             null,
             typeof(HomeView));
         bool canSubmit = true;
@@ -152,6 +146,10 @@ public sealed class FeedbackTests
     {
         public Guid InstallId { get; } = Guid.NewGuid();
     }
+
+    /// <summary>The reporter as the program builds it: the Sentry transport and the diagnostics collector.</summary>
+    private static FeedbackReporterService Reporter(ReporterIdentityService identity) =>
+        new(new SentryFeedbackTransport(), identity, new DiagnosticEnvelopeCollector(identity, LoggingConfigurator.RecentLogs));
 
     /// <summary>
     /// Receives Sentry envelopes on a loopback port and keeps them as text.
