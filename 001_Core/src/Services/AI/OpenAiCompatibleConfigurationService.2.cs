@@ -553,9 +553,16 @@ public sealed class OpenAiCompatibleConfigurationService : IOpenAiCompatibleConf
     {
         // Both ids are captured before the configuration is cleared, because clearing makes
         // Current null.
-        var credentialId = Current?.CredentialId;
-        var providerId = Current?.ProviderId;
-        if (credentialId is not null)
+        var active = Current;
+        var credentialId = active?.CredentialId;
+        var providerId = active?.ProviderId;
+        // A credential shared with another catalog entry is kept for that entry.
+        var credentialShared = credentialId is not null
+                               && _store.Catalog.Any(entry =>
+                                   !entry.HasSameIdentity(active!)
+                                   && string.Equals(entry.CredentialId, credentialId,
+                                       StringComparison.Ordinal));
+        if (credentialId is not null && !credentialShared)
         {
             await _credentials.DeleteAsync(credentialId, ct).ConfigureAwait(false);
             // Deleting the credential changes the key that any in-flight client creation would
