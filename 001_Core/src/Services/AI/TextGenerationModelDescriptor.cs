@@ -57,9 +57,9 @@ public sealed record TextGenerationModelDescriptor
             (preferredContext is <= 0 || !preferredContext.HasValue) &&
             (secondaryContext is <= 0 || !secondaryContext.HasValue);
         // A declared context counts as a default only if it was itself flagged conservative; the
-        // bare 4096 fallback sets no flag.
+        // bare 4096 fallback always counts as a default.
         var contextUsedDefault = contextMetadataCandidateAvailable &&
-                                 ContextWindowUsesConservativeDefault;
+                                 (ContextWindowUsesConservativeDefault || ContextWindowTokens is not > 0);
 
         int maximumOutput;
         bool outputUsedDefault;
