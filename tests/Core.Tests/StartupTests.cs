@@ -142,12 +142,15 @@ public sealed class StartupTests : IDisposable
                 await Task.Delay(50);
             }
 
+            // The periodic check still finds the staged version and leaves it ready to restart into.
+            await coordinator.CheckAutomaticallyAsync();
+            Assert.True(coordinator.CanRestart);
             await coordinator.RestartAsync();
             await installer.CompleteAfterUiReadyAsync();
 
             Assert.Equal(1, restarts);
             Assert.Equal(AppUpdatePhase.Restarting, coordinator.State.Phase);
-            Assert.Equal(["--check-for-update " + appImage, "--overwrite " + appImage], calls);
+            Assert.Equal(["--check-for-update " + appImage, "--overwrite " + appImage, "--check-for-update " + appImage], calls);
             Assert.False(File.Exists(appImage + ".zs-old"));
         }
         finally

@@ -198,6 +198,7 @@ public sealed class AppUpdateCoordinator : IDisposable
             await _operationGate.WaitAsync().ConfigureAwait(false);
         }
 
+        var previousState = State;
         SetState(new AppUpdateState(AppUpdatePhase.Checking));
 
         try
@@ -234,6 +235,18 @@ public sealed class AppUpdateCoordinator : IDisposable
                     break;
 
                 case AppUpdateCheckOutcome.UpdateAvailable:
+                    // A staged copy of the same version is kept along with its prior phase.
+                    if (_stagedUpdate is { } staged &&
+                        string.Equals(staged.AvailableVersion, result.AvailableVersion))
+                    {
+                        SetState(previousState);
+                        if (previousState.Phase == AppUpdatePhase.Staged)
+                        {
+                            _ = WaitForIdleAndOfferRestartAsync(staged);
+                        }
+                        break;
+                    }
+
                     _availableUpdate = result;
                     _stagedUpdate = null;
                     SetState(new AppUpdateState(
