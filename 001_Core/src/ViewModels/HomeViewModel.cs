@@ -842,13 +842,22 @@ public sealed class HomeViewModel : ViewModelBase
             // mid-fetch and raise it to 3; subtracting 1 leaves 2, so the loop fetches again, then
             // subtracting 2 leaves 0 and it exits.
             served = Volatile.Read(ref _statusRequests);
-            QueueStatus status = await _queue.GetStatusAsync();
-            await _invokeOnUiThread(() =>
+            try
             {
-                _status = status;
-                HasFinished = status.Finished > 0;
-                RaiseStatus();
-            });
+                QueueStatus status = await _queue.GetStatusAsync();
+                await _invokeOnUiThread(() =>
+                {
+                    _status = status;
+                    HasFinished = status.Finished > 0;
+                    RaiseStatus();
+                });
+            }
+            catch
+            {
+                // The counter is reset so that a later refresh can run the loop again.
+                Volatile.Write(ref _statusRequests, 0);
+                throw;
+            }
         } while (Interlocked.Add(ref _statusRequests, -served) != 0);
     }
 
