@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Core.Views;
-
-public partial class HomeView : ContentPage
-{
-}
