@@ -191,12 +191,12 @@ public sealed class AvaloniaToastService : IToastService
         manager.ApplyTemplate();
 
         var presentation = ToastSeverityPresentation.For(request.Severity);
-        var sensibilityText = _localizer.GetString(presentation.ResourceKey);
+        var severityText = _localizer.GetString(presentation.ResourceKey);
         var card = new ToastCard(
             request,
             presentation,
             _localizer.GetString("Common.Close"),
-            _localizer.Format("Toast.AccessibleNameFormat", sensibilityText, request.Title, request.Message),
+            _localizer.Format("Toast.AccessibleNameFormat", severityText, request.Title, request.Message),
             LiveSetting(request, presentation),
             () => DismissCore(handle));
 
