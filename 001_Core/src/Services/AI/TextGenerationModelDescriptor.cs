@@ -50,7 +50,7 @@ public sealed record TextGenerationModelDescriptor
         var context = preferredContext is > 0 ? preferredContext.Value
             : secondaryContext is > 0 ? secondaryContext.Value
             : ContextWindowTokens is > 0 ? ContextWindowTokens.Value
-            : 4096;
+            : ExternalModelCapabilityCatalog.ConservativeContextWindowTokens;
         // True only when neither caller value is positive, so the declared context, or 4096,
         // decided the result.
         var contextMetadataCandidateAvailable =
@@ -83,7 +83,7 @@ public sealed record TextGenerationModelDescriptor
         else
         {
             // Fallback caps at 512 but never exceeds the context, e.g. context 256 gives 256.
-            maximumOutput = Math.Min(512, context);
+            maximumOutput = Math.Min(ExternalModelCapabilityCatalog.ConservativeMaxOutputTokens, context);
             outputUsedDefault = true;
         }
 
