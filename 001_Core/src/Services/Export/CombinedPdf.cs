@@ -38,7 +38,7 @@ internal static class CombinedPdf
 
             lock (Pdfium.Gate)
             {
-                SearchablePdfCopy.Save(combined, destination, 2u);
+                SearchablePdfCopy.Save(combined, destination, SearchablePdfCopy.NoIncremental);
             }
 
             return counts;
@@ -97,7 +97,7 @@ internal static class CombinedPdf
                 if (document == 0)
                 {
                     var error = Pdfium.FPDF_GetLastError();
-                    throw error is 4u or 5u
+                    throw error is Pdfium.FPDF_ERR_PASSWORD or Pdfium.FPDF_ERR_SECURITY
                         ? new EncryptedDocumentException(source)
                         : DocumentPages.Invalid(source, "is not a readable PDF");
                 }
