@@ -63,7 +63,7 @@ public static class SearchablePdf
 
         // An archival file declares its PDF/A-2b conformance in an XMP packet and carries the sRGB
         // profile its text and images are in.
-        var metadata = 9 + 3 * kept.Length;
+        var metadata = FirstPage + 3 * kept.Length;
         var profile = metadata + 1;
         var pdf = new PdfFile(destination);
         pdf.Object(Catalog, archival
@@ -81,7 +81,7 @@ public static class SearchablePdf
             // The xref table lists offsets in the order objects were written, so objects must be
             // written in ascending number with no gaps: font objects 3 to 8, then three per page,
             // then metadata and profile.
-            WritePage(pdf, FirstPage + 3 * n, document.Path, source.Render(pageNumber - 1, 6000),
+            WritePage(pdf, FirstPage + 3 * n, document.Path, source.Render(pageNumber - 1, DocumentPages.MaxPagePixels),
                 document.Pages[pageNumber - 1], kept[n].Rotation, watermark, encoding);
         }
 
@@ -127,7 +127,7 @@ public static class SearchablePdf
                 _ => ""
             };
             // Fill grey 128/255, wrapped in q/Q so the state doesn't reach later content.
-            content.Append(CultureInfo.InvariantCulture, $"q {translate}{N(128 / 255.0)} g\n");
+            content.Append(CultureInfo.InvariantCulture, $"q {translate}{N(Watermark.Grey / 255.0)} g\n");
             foreach (var (verb, points) in Watermark.Outline(watermark, (float)(turns % 2 == 0 ? width : height)))
             {
                 foreach (var point in points)
@@ -179,7 +179,7 @@ public static class SearchablePdf
             var cos = x / span;
             var sin = y / span;
             // Tz is a stretch in per cent of the font's measured width; the run follows the word direction.
-            var stretch = 100 * span / (word.Text.Length * 0.5 * cap);
+            var stretch = 100 * span / (word.Text.Length * Advance * cap);
             content.Append(CultureInfo.InvariantCulture,
                 $"/F0 {N(cap)} Tf {N(stretch)} Tz {N(cos)} {N(sin)} {N(-sin)} {N(cos)} {N(dx)} {N(dy)} Tm <");
             foreach (var ch in word.Text)

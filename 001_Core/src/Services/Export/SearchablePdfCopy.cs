@@ -221,7 +221,7 @@ public static partial class SearchablePdfCopy
         var path = Pdfium.FPDFPageObj_CreateNewPath(start.X, start.Y);
         if (path == 0) return false;
         Pdfium.FPDFPath_SetDrawMode(path, NonZeroWinding, false);
-        Pdfium.FPDFPageObj_SetFillColor(path, 128, 128, 128, 255);
+        Pdfium.FPDFPageObj_SetFillColor(path, Watermark.Grey, Watermark.Grey, Watermark.Grey, 255);
         foreach (var (verb, p) in outline.Skip(1))
             switch (verb)
             {
