@@ -85,7 +85,7 @@ internal sealed class PdfPages : IDisposable
         var page = LoadPage(index);
         try
         {
-            var (w, h, _) = PixelSize(page, maxPixels: 6000);
+            var (w, h, _) = PixelSize(page, maxPixels: DocumentPages.MaxPagePixels);
             return PdfTextLayer.Read(page, w, h);
         }
         finally
