@@ -139,8 +139,7 @@ public sealed class DocumentPages : IDisposable
         if (pdf is not null) return pdf.Render(index, maxPixels, ref buffer);
         if (platform is { } decoder)
         {
-            var rendered = RenderPlatform(decoder.Decoder, decoder.Format);
-            return rendered;
+            return RenderPlatform(decoder.Decoder, decoder.Format);
         }
         if (tiff is not null) return tiff.Render(index, ref buffer);
         return RenderImage();
