@@ -17,7 +17,7 @@ namespace Core.Services.Recognition;
 /// <summary>PaddleOCR's detection, orientation and recognition nets on ONNX Runtime, via <see cref="RapidOcr"/>.</summary>
 public sealed class PpOcrEngine : IRecognitionEngine, IDisposable, IReadsUpright
 {
-    static Lazy<global::Microsoft.ML.OnnxRuntime.OrtEpDevice>? webGpuDevice;
+    static Lazy<OrtEpDevice>? webGpuDevice;
     readonly RapidOcrOptions options;
     readonly RapidOcr ocr = new();
     public ComputeDevice Device { get; }
@@ -58,26 +58,26 @@ public sealed class PpOcrEngine : IRecognitionEngine, IDisposable, IReadsUpright
         var options = RapidOcr.GetDefaultSessionOptions(threads);
         try
         {
-            options.AppendExecutionProvider(global::Microsoft.ML.OnnxRuntime.OrtEnv.Instance(), [device],
+            options.AppendExecutionProvider(OrtEnv.Instance(), [device],
                 new Dictionary<string, string> { ["powerPreference"] = "high-performance" });
             return options;
         }
         catch { options.Dispose(); throw; }
     }
 
-    static global::Microsoft.ML.OnnxRuntime.OrtEpDevice RegisterWebGpu(WebGpuRuntime runtime)
+    static OrtEpDevice RegisterWebGpu(WebGpuRuntime runtime)
     {
         // Only software rasterizers on offer: refuse rather than run on the CPU.
         if (runtime.Vulkan is { } loader
             && loader.Enumerate().All(d => d.Type is VulkanDevices.DeviceType.Cpu))
             throw new InvalidOperationException("WebGPU needs a hardware Vulkan driver; the Vulkan loader offers none (software rasterizers such as llvmpipe do not count).");
-        var env = global::Microsoft.ML.OnnxRuntime.OrtEnv.Instance();
+        var env = OrtEnv.Instance();
         env.RegisterExecutionProviderLibrary("webgpu", WebGpuLibraryPath(runtime.ProviderFileName));
         // The WebGPU provider's device on a GPU, never a CPU fallback.
         return env.GetEpDevices()
-                 .FirstOrDefault(device => device.EpName == global::Microsoft.ML.OnnxRuntime.EP.WebGpu.WebGpuEp.GetEpName() &&
+                 .FirstOrDefault(device => device.EpName == Microsoft.ML.OnnxRuntime.EP.WebGpu.WebGpuEp.GetEpName() &&
                                            device.HardwareDevice.Type ==
-                                           global::Microsoft.ML.OnnxRuntime.OrtHardwareDeviceType.GPU)
+                                           OrtHardwareDeviceType.GPU)
              ?? throw new InvalidOperationException(
                  "WebGPU found no GPU. It needs a Vulkan driver (libvulkan.so.1) on Linux or a D3D12 driver on Windows.");
     }
@@ -88,7 +88,7 @@ public sealed class PpOcrEngine : IRecognitionEngine, IDisposable, IReadsUpright
             .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
             .Select(directory => Path.Combine(directory, name))
             .FirstOrDefault(File.Exists)
-        ?? global::Microsoft.ML.OnnxRuntime.EP.WebGpu.WebGpuEp.GetLibraryPath();
+        ?? Microsoft.ML.OnnxRuntime.EP.WebGpu.WebGpuEp.GetLibraryPath();
 
     public Task<RecognizedPage> RecognizeAsync(PageImage image, CancellationToken cancellationToken)
         => RecognizeAsync(image, page => page, cancellationToken);
