@@ -60,15 +60,12 @@ public sealed class RecognitionPipeline(
         // operators itself, so only the source mapping is left here.
         if (engine is IReadsUpright upright)
         {
-            // Only the source's size is read off this reference, once the upright pass has
-            // finished.
-            var raw = source;
             var whole = await upright
                 .RecognizeAsync(processed, page => Postprocess(page), cancellationToken)
                 .ConfigureAwait(false);
             // The upright engine has already run the word operators on its own page, so they are
             // not applied a second time here.
-            return ToSource(raw, whole.Blocks, toSource);
+            return ToSource(source, whole.Blocks, toSource);
         }
 
         // Here the word operators run after the mapping, unlike the upright branch, where they ran
