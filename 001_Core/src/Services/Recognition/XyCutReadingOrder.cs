@@ -12,10 +12,9 @@ public sealed class XyCutReadingOrder : IPagePostprocessor
     {
         // Only text blocks with two or more lines can be split; everything else passes through
         // unchanged.
-        RecognizedPage processed = page with { Blocks = page.Blocks.SelectMany(block => block is TextBlock { Lines.Count: > 1 } text
+        return page with { Blocks = page.Blocks.SelectMany(block => block is TextBlock { Lines.Count: > 1 } text
             ? Split(text)
             : [block]).ToArray() };
-        return processed;
     }
 
     private static IEnumerable<PageBlock> Split(TextBlock block)
