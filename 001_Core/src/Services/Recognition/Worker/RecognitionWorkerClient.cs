@@ -58,7 +58,7 @@ internal sealed class RecognitionWorkerClient : IDisposable
         try
         {
             await client.TryWriteAsync(writer => writer.WriteNumber("protocolVersion",
-                1), "hello", cancellationToken).ConfigureAwait(false);
+                RecognitionWorkerProtocol.Version), "hello", cancellationToken).ConfigureAwait(false);
             client.Ready = await client.ready.Task.WaitAsync(handshakeTimeout, cancellationToken).ConfigureAwait(false);
             return client;
         }
@@ -240,7 +240,7 @@ internal sealed class RecognitionWorkerClient : IDisposable
         switch (root.GetProperty("type").GetString())
         {
             case "ready":
-                if (root.GetProperty("protocolVersion").GetInt32() != 1)
+                if (root.GetProperty("protocolVersion").GetInt32() != RecognitionWorkerProtocol.Version)
                     throw new RecognitionWorkerException(RecognitionWorkerFailure.IncompatibleProtocol);
                 // TrySetResult ignores a repeated ready frame.
                 ready.TrySetResult(new WorkerReady(Device(root), root.GetProperty("gpuName").GetString()!,
