@@ -148,7 +148,6 @@ public sealed class RecognitionActivator
     public RecognitionPlan Plan()
     {
         HardwareProfile detected = machine();
-        RecognitionCatalog catalog = this.catalog;
         HashSet<PresetId> runnable = catalog.Presets.Where(isRunnable).Select(preset => preset.Id).ToHashSet();
         PresetId? preferred = PresetId.TryParse(preferredPresetId(), out PresetId parsed) ? parsed : null;
         return RecognitionSelection.Plan(detected.Accelerators, catalog, runnable,
