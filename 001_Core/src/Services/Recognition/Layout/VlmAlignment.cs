@@ -72,23 +72,23 @@ internal static partial class VlmAlignment {
 	/// A <c>\(...\)</c> or <c>\[...\]</c> span, read lazily so that what stands between two spans is never read as the
 	/// text of either of them.
 	/// </summary>
-	[System.Text.RegularExpressions.GeneratedRegex("\\\\\\((?<body>.*?)\\\\\\)|\\\\\\[(?<body>.*?)\\\\\\]", System.Text.RegularExpressions.RegexOptions.Singleline)]
+	[GeneratedRegex("\\\\\\((?<body>.*?)\\\\\\)|\\\\\\[(?<body>.*?)\\\\\\]", RegexOptions.Singleline)]
 	private static partial Regex MathSpan();
 
 	/// <summary>What a <c>\text{..}</c>, <c>\mathrm{..}</c>, <c>\operatorname{..}</c>-style command says of what stands between its braces.</summary>
-	[System.Text.RegularExpressions.GeneratedRegex(@"\\(?:text|mathrm|mathbf|mathit|operatorname)\{(?<arg>[^{}]*)\}")]
+	[GeneratedRegex(@"\\(?:text|mathrm|mathbf|mathit|operatorname)\{(?<arg>[^{}]*)\}")]
 	private static partial Regex TextCommand();
 
 	/// <summary>A command's name, for what the word's name is worth.</summary>
-	[System.Text.RegularExpressions.GeneratedRegex(@"\\(?<name>[A-Za-z]+|[%$&#,;!])")]
+	[GeneratedRegex(@"\\(?<name>[A-Za-z]+|[%$&#,;!])")]
 	private static partial Regex Command();
 
 	/// <summary>A run of math spacing, which a player renders and the text does not.</summary>
-	[System.Text.RegularExpressions.GeneratedRegex(@"\s+")]
+	[GeneratedRegex(@"\s+")]
 	private static partial Regex Whitespace();
 
 	/// <summary>A footnote's marker, written without a LaTeX macro for it.</summary>
-	[System.Text.RegularExpressions.GeneratedRegex(@"^\s*\^\s*(\{[^{}]*\}|\S)\s*$")]
+	[GeneratedRegex(@"^\s*\^\s*(\{[^{}]*\}|\S)\s*$")]
 	private static partial Regex FootnoteMarker();
 
 	/// <summary>
@@ -96,7 +96,7 @@ internal static partial class VlmAlignment {
 	/// (<c>&lt;lcel&gt;</c>) or above (<c>&lt;ucel&gt;</c>) or both (<c>&lt;xcel&gt;</c>), an empty cell (<c>&lt;ecel&gt;</c>),
 	/// and a cell that holds text such as <c>$x_{1j}$</c> (<c>&lt;fcel&gt;</c>) followed by its text.
 	/// </summary>
-	[System.Text.RegularExpressions.GeneratedRegex(@"(<fcel>|<ecel>|<lcel>|<ucel>|<xcel>|<nl>)")]
+	[GeneratedRegex(@"(<fcel>|<ecel>|<lcel>|<ucel>|<xcel>|<nl>)")]
 	private static partial Regex OtslTag();
 
 	/// <summary>
