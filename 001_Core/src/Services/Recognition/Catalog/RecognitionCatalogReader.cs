@@ -189,10 +189,10 @@ public static partial class RecognitionCatalogReader
 
         // A PP-OCR or hybrid engine accepts Cpu or WebGpu, a VLM engine accepts only Vulkan, and
         // every other engine accepts only Cpu.
-        var cpuOnly = engine is PpOcrSpec or HybridSpec
+        var deviceSupported = engine is PpOcrSpec or HybridSpec
             ? preset.Device is ComputeDevice.Cpu or ComputeDevice.WebGpu
             : engine is VlmSpec ? preset.Device is ComputeDevice.Vulkan : preset.Device is ComputeDevice.Cpu;
-        if (!cpuOnly)
+        if (!deviceSupported)
         {
             throw Invalid($"preset '{id}' cannot run its engine on {preset.Device}");
         }
