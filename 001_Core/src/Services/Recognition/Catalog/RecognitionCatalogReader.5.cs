@@ -29,7 +29,7 @@ namespace Core.Services.Recognition.Catalog;
 ///         per-class chord tokens) computed with the current release default
 ///         PP-OCRv2; Δ is scored as <c>P_candidate − P_base</c>
 ///         in the same space. <b>Absent → the gate refuses the candidate</b>
-///         (§4 no-discount rule: a missing/stale baseline fails closed).</item>
+///         (no-discount rule: a missing/stale baseline fails closed).</item>
 ///   <item><see cref="PpOcrFamily"/>/<see cref="PpOcrProfile"/> are the auto-select
 ///         outcome: a candidate row exists ONLY where calibration showed a
 ///         held-out chord-GSM uplift. null ⇒ the profile has no candidate and
@@ -44,7 +44,7 @@ namespace Core.Services.Recognition.Catalog;
 /// </list>
 /// A profile with a candidate carries ALL of FrozenHash + CorpusHash + both
 /// baseline fields; a row missing any of them is treated as absent by
-/// <see cref="FromFile"/>/<see cref="FromStream"/> (the §4 no-discount rule
+/// <see cref="FromFile"/>/<see cref="FromStream"/> (the no-discount rule
 /// holds at every read path, not only at the module's fast-path).
 /// </remarks>
 public static partial class RecognitionCatalogReader
@@ -66,7 +66,7 @@ public static partial class RecognitionCatalogReader
     /// <exception cref="InvalidDataException">
     /// Payload null, or a row carried part of the provenance bundle (<see cref="CatalogPack.FrozenHash"/>/
     /// <see cref="CatalogPack.CorpusHash"/>/<see cref="CatalogPack.BaselineChords"/>/<see cref="CatalogPack.BaselineChordText"/>
-    /// without all four (§4 no-discount). Malformed JSON propagates<see cref="JsonException"/> unchanged.
+    /// without all four (no-discount rule). Malformed JSON propagates<see cref="JsonException"/> unchanged.
     /// </exception>
     public static RecognitionCatalog FromStream(Stream stream)
     {
