@@ -771,7 +771,7 @@ public sealed class OpenAiCompatibleConfigurationService : IOpenAiCompatibleConf
         bool IsTemporaryCredential = false)
     {
         public static CloudCandidate Failed(OpenAiCompatibleConfigurationFailure failure)
-            => new((OpenAiCompatibleConfiguration?)null, failure);
+            => new(null, failure);
     }
 
     private async ValueTask<OpenAiCompatibleConfigurationResult> VerifyCompatibilityAsync(
