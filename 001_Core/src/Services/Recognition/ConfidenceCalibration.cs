@@ -30,7 +30,7 @@ public sealed record ConfidenceCalibration(double Slope, double Intercept) : IPa
     {
         // Words with no score stay unscored instead of being invented.
         if (confidence is not { } raw) return null;
-        var x = Math.Clamp((double)raw, Edge, 1 - Edge);
+        var x = Math.Clamp(raw, Edge, 1 - Edge);
         // With Slope 1 and Intercept 0 a score maps to itself; raw 0.5 gives sigmoid(Intercept).
         return (float)(1 / (1 + Math.Exp(-(Slope * Math.Log(x / (1 - x)) + Intercept))));
     }
