@@ -141,7 +141,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
             this.WhenAnyValue(window => window.CanZoom)));
         ShowViewCommand = RegisterDisposable(ReactiveCommand.Create<PageViewMode>(mode => { ViewMode = mode; }));
 
-        // To the page before or after, or none, where the strip has no such page. NET-984.
+        // To the page before or after, or none, where the strip has no such page.
         PreviousPageCommand = RegisterDisposable(ReactiveCommand.Create(() => Step(-1)));
         NextPageCommand = RegisterDisposable(ReactiveCommand.Create(() => Step(1)));
         SaveWordCommand = RegisterDisposable(ReactiveCommand.CreateFromTask(SaveWordAsync));
@@ -198,7 +198,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
         RegisterDisposable(Scope.Create(() => localizer.CultureChanged -= OnCultureChanged));
         RegisterDisposable(Scope.Create(Close));
 
-        // The job can change while this window is showing it: OCR finishes, or it is cancelled. NET-1061.
+        // The job can change while this window is showing it: OCR finishes, or it is cancelled.
         _queue.JobChanged += OnJobChanged;
         RegisterDisposable(Scope.Create(() => _queue.JobChanged -= OnJobChanged));
 
@@ -216,7 +216,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
 
     /// <summary>
     /// The job being shown. Setting it raises everything that depends on it, so the commands keyed
-    /// on it are re-evaluated. NET-829.
+    /// on it are re-evaluated.
     /// </summary>
     public Job Job
     {
@@ -252,7 +252,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
     /// <summary>True while the engine is working on the job.</summary>
     public bool IsProcessing => Job.State == JobState.Processing;
 
-    /// <summary>The band's progress while a page is processing: <c>Recognizing page 2 of 7</c>. NET-841.</summary>
+    /// <summary>The band's progress while a page is processing: <c>Recognizing page 2 of 7</c>.</summary>
     public string ProgressText
     {
         get
@@ -262,7 +262,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
                 return LocalizationService.Current.Format("Queue.Progress", Job.PagesDone, total);
             }
 
-            // A job the user cancelled reads "Cancelled", which is what they chose. NET-825.
+            // A job the user cancelled reads "Cancelled", which is what they chose.
             if (Job is { State: JobState.Cancelled })
             {
                 return LocalizationService.Current.GetString("Detail.Cancelled");
@@ -293,7 +293,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
 
     /// <summary>
     /// Pages can be rotated, moved and deleted only in a finished job with an Output that didn't
-    /// come from a hot folder. NET-987.
+    /// come from a hot folder.
     /// </summary>
     public bool CanEditPages => Job is { State: JobState.Done, FromHotFolder: false, OutputPath: not null };
 
@@ -337,13 +337,13 @@ public sealed class DocumentDetailViewModel : ViewModelBase
             this.RaisePropertyChanged(nameof(CanMovePageDown));
             this.RaisePropertyChanged(nameof(CanSplitHere));
             // Going through the EditedWord setter also clears EditText.
-            EditedWord = null; // An edit box shown for the word of the page being left goes with it. NET-821.
+            EditedWord = null; // An edit box shown for the word of the page being left goes with it.
             RaisePending();
-            _work.Release(); // Show it, as soon as there is one to show. NET-808
+            _work.Release(); // Show it, as soon as there is one to show.
         }
     }
 
-    /// <summary>The selected page isn't stored yet, so there's nothing to show until it is. NET-808</summary>
+    /// <summary>The selected page isn't stored yet, so there's nothing to show until it is.</summary>
     public bool IsPending => selected is { IsStored: false };
 
     /// <summary>"OCR is still running on page 2" / "Page 2 wasn't recognized", once a page is selected.</summary>
@@ -399,7 +399,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
 
     /// <summary>
     /// The <see cref="PageViewMode"/> the page is shown in — what the toolbar's view buttons switch.
-    /// Leaving the text views closes Find. NET-981.
+    /// Leaving the text views closes Find.
     /// </summary>
     public PageViewMode ViewMode
     {
@@ -417,7 +417,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
     /// <summary>The panel the image and its edit layers share is visible — every mode but Text.</summary>
     public bool ShowsImage => ViewMode != PageViewMode.Text;
 
-    /// <summary>The page is shown as words rather than as one rendered image. NET-981.</summary>
+    /// <summary>The page is shown as words rather than as one rendered image.</summary>
     public bool ShowsTextView => ViewMode != PageViewMode.Image;
 
     /// <summary>
@@ -481,7 +481,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
         : LocalizationService.Current.Format("Detail.Find.Status", _current + 1, _matches.Count);
 
     /// <summary>
-    /// The words the matches cover, and those of the current match, for the page to mark. NET-1221.
+    /// The words the matches cover, and those of the current match, for the page to mark.
     /// </summary>
     public WordHighlights? Highlights
     {
@@ -494,7 +494,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
     /// </summary>
     internal IReadOnlyList<PageMatch> Matches => _matches;
 
-    /// <summary>The index of the current match, or -1 when there is none. NET-1342.</summary>
+    /// <summary>The index of the current match, or -1 when there is none.</summary>
     internal int CurrentMatch => _current;
 
     public bool IsTextLayer => ShownPage?.Source == PageSource.TextLayer;
@@ -563,11 +563,11 @@ public sealed class DocumentDetailViewModel : ViewModelBase
         {
             // A match that changes no word, such as one replaced by the same text, just moves on
             // to the next match.
-            if (!all) StepMatch(1); // Nothing was replaced: move on to the next match. NET-1213.
+            if (!all) StepMatch(1); // Nothing was replaced: move on to the next match.
             return;
         }
 
-        // The next search starts after the text that's been put there. NET-469.
+        // The next search starts after the text that's been put there.
         if (!all)
         {
             // The next search starts just past the new text: a match at 10 replaced by "abc"
@@ -622,7 +622,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
     /// <summary>The page's file won't open, so the Viewer says so instead of showing nothing.</summary>
     public bool IsUnreadable { get => unreadable; private set => this.RaiseAndSetIfChanged(ref unreadable, value); }
 
-    /// <summary>Whether the Review of the page's text is shown beside it — the toolbar's toggle. NET-841</summary>
+    /// <summary>Whether the Review of the page's text is shown beside it — the toolbar's toggle.</summary>
     public bool ShowText { get => showText; set => this.RaiseAndSetIfChanged(ref showText, value); }
 
     /// <summary>The ordinal of the word being edited, if any; only a recognized page's words can be.</summary>
@@ -631,7 +631,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
         get => editedword;
         set
         {
-            // The word's current text goes into the edit box. NET-821.
+            // The word's current text goes into the edit box.
             var word = value is { } row && ShownPage is { Source: PageSource.Recognized } page ? WordText(page, row) : null;
             this.RaiseAndSetIfChanged(ref editedword, word is null ? null : value);
             EditText = word;
@@ -650,7 +650,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
     public ReactiveCommand<RxVoid, RxVoid> UndoCommand { get; }
     public ReactiveCommand<RxVoid, RxVoid> RedoCommand { get; }
 
-    /// <summary>The size the page is shown at. 1 fits the width. NET-809</summary>
+    /// <summary>The size the page is shown at. 1 fits the width.</summary>
     public double Zoom
     {
         get => zoom;
@@ -684,7 +684,6 @@ public sealed class DocumentDetailViewModel : ViewModelBase
     public ReactiveCommand<RxVoid, RxVoid> CancelCommand { get; }
     public ReactiveCommand<RxVoid, RxVoid> CheckCommand { get; }
 
-    // NET-942
     private async Task SaveWordAsync()
     {
         // An empty or whitespace-only text is ignored rather than saved as the word's review.
@@ -756,7 +755,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
 
     /// <summary>
     /// Reloads the stored pages so the reviews show, then runs <paramref name="then"/> on the UI
-    /// thread. NET-817, NET-863.
+    /// thread.
     /// </summary>
     private async Task ShowReviewsAsync(Action then)
     {
@@ -774,7 +773,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
                 page.Page = pages.GetValueOrDefault(page.Number) is { } stored ? Shown(stored, Job) : page.Page;
             }
 
-            // The page on screen, so the Find panel searches the words it now shows. NET-817.
+            // The page on screen, so the Find panel searches the words it now shows.
             if (SelectedPage is { } shown && shown.Number == ShownPage?.Number)
             {
                 ShownPage = shown.Page;
@@ -785,7 +784,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Changes the selected page and keeps what the pages were before, for Undo. NET-987.
+    /// Changes the selected page and keeps what the pages were before, for Undo.
     /// </summary>
     private async Task ChangePagesAsync(string operation, Func<int, Task<PageChange?>> change)
     {
@@ -832,7 +831,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
 
     /// <summary>
     /// Splits the PDF at the page being shown: it and everything after it become a document of its
-    /// own, and what's left of the original is what the job was. NET-986.
+    /// own, and what's left of the original is what the job was.
     /// </summary>
     private async Task SplitHereAsync()
     {
@@ -910,7 +909,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
 
     /// <summary>
     /// Save a copy under a name the user chooses: the Output as it is, when there is one, or an
-    /// export of the recognized text. NET-688, NET-1749.
+    /// export of the recognized text.
     /// </summary>
     private async Task SaveAsAsync()
     {
@@ -988,7 +987,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
 
     /// <summary>
     /// Cancels the job. The change raises <see cref="ProcessingQueue.JobChanged"/>, and the handler
-    /// here puts the new state on the screen. NET-1061.
+    /// here puts the new state on the screen.
     /// </summary>
     private async Task CancelAsync()
     {
@@ -1003,7 +1002,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// A newer version of the shown job, for the Show loop to pick up. NET-1061.
+    /// A newer version of the shown job, for the Show loop to pick up.
     /// </summary>
     private void OnJobChanged(Job job)
     {
@@ -1071,7 +1070,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
                         if (drawn is not { } last || last.Page != selected || !ReferenceEquals(last.Stored, selected.Page))
                         {
                             // The image is drawn again only when the page or its rotation changed;
-                            // a new storage of the same page at the same rotation keeps it. NET-809
+                            // a new storage of the same page at the same rotation keeps it.
                             var stored = selected.Page;
                             // A new storage of the same page at the same rotation keeps the image
                             // on screen; only ShownPage is updated, so Find searches the new words
@@ -1120,7 +1119,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
                         // skipped from now on rather than tried on every pass; a new storage of
                         // the page is a different key and is tried again.
                         thumbnailed.Add(target);
-                        // The thumbnail the same way as the image: at the page's own rotation. NET-886
+                        // The thumbnail the same way as the image: at the page's own rotation.
                         var thumbnail = await Task.Run(
                             () => Draw(document, Place(page, target), ThumbnailLongEdge, 480), closing);
                         await ShowThumbnailAsync(page, target, thumbnail);
@@ -1165,7 +1164,6 @@ public sealed class DocumentDetailViewModel : ViewModelBase
             Job = job;
 
             // The pages listed: the Output's, once there is one; otherwise as many as OCR knows of.
-            // NET-987.
             var listed = (output is null
                 ? Enumerable.Range(1, Math.Max(job.PageCount ?? 0,
                     stored.Select(page => page.Number).DefaultIfEmpty(0).Max()))
@@ -1178,7 +1176,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
             // raises the Can* properties and rebuilds the strip.
             if (!listed.SequenceEqual(Pages.Select(page => page.Number)))
             {
-                // Keeping the pages that already exist, so their thumbnails aren't drawn again. NET-841.
+                // Keeping the pages that already exist, so their thumbnails aren't drawn again.
                 var existing = Pages.ToDictionary(page => page.Number);
                 // Page view models are reused by number, so a move keeps each page's thumbnail and
                 // its selection identity.
@@ -1228,7 +1226,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
 
     /// <summary>
     /// What is shown for one page. Only a finished job that isn't from a hot folder keeps the spell
-    /// check's marks on its words; any other's are dropped. NET-823.
+    /// check's marks on its words; any other's are dropped.
     /// </summary>
     private static DocumentPage Shown(DocumentPage page, Job? job) =>
         job is not { State: JobState.Done, FromHotFolder: false } ? page with { CheckWords = new HashSet<int>() } : page;
@@ -1264,7 +1262,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
 
     /// <summary>
     /// The job's file opened for drawing, or its Output when the file can't be read; null when
-    /// neither can. Worth doing off the UI thread. NET-1045.
+    /// neither can. Worth doing off the UI thread.
     /// </summary>
     internal static DocumentPages? Open(Job job)
     {
