@@ -24,11 +24,11 @@ public sealed class AiOnboardingWizardLauncher : IAiOnboardingWizard
 		localizationService = localizer;
 	}
 
-	public async ValueTask<bool> ShowAsync(CancellationToken ct = default(CancellationToken))
+	public async ValueTask<bool> ShowAsync(CancellationToken ct = default)
 	{
 		// Window lookup and dialog creation must run on the UI thread, whichever thread calls
 		// this.
-		return await Dispatcher.UIThread.InvokeAsync(new Func<Task<bool>>(async delegate
+		return await Dispatcher.UIThread.InvokeAsync(async () =>
 		{
 			Window window = FindOwnerWindow();
 			// With no desktop lifetime or owner window the wizard is not shown and counts as
@@ -41,9 +41,9 @@ public sealed class AiOnboardingWizardLauncher : IAiOnboardingWizard
 			AiOnboardingWizardDialog dialog = new AiOnboardingWizardDialog(viewModel);
 			// The token callback may fire on any thread, so closing is posted back to the UI
 			// thread; cancellation closes with false.
-			CancellationTokenRegistration cancellation = ct.Register(delegate
+			CancellationTokenRegistration cancellation = ct.Register(() =>
 			{
-				Dispatcher.UIThread.Post(delegate
+				Dispatcher.UIThread.Post(() =>
 				{
 					dialog.Close(false);
 				});
@@ -59,7 +59,7 @@ public sealed class AiOnboardingWizardLauncher : IAiOnboardingWizard
 				// has already finished.
 				await cancellation.DisposeAsync();
 			}
-		}));
+		});
 	}
 
 	private static Window FindOwnerWindow()
@@ -71,6 +71,6 @@ public sealed class AiOnboardingWizardLauncher : IAiOnboardingWizard
 		}
 		// Prefer the active window so the wizard opens over whatever the user is using; fall back
 		// to the main window.
-		return baseLifetime.Windows.FirstOrDefault((Window window) => window.IsActive) ?? baseLifetime.MainWindow;
+		return baseLifetime.Windows.FirstOrDefault(window => window.IsActive) ?? baseLifetime.MainWindow;
 	}
 }
