@@ -14,9 +14,9 @@ namespace Core.Views;
 
 public partial class AiOnboardingWizardDialog : Window
 {
-    private partial class XamlClosure_6
+    private partial class ProviderCardTemplate
     {
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             var root = new Grid
             {
