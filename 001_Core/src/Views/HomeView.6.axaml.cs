@@ -103,7 +103,7 @@ public partial class HomeView : ContentPage
 		var state = new TextBlock
 		{
 			Name = "JobState",
-			FontSize = CardSpacing,
+			FontSize = 12,
 			Opacity = 0.7,
 			TextTrimming = TextTrimming.CharacterEllipsis
 		};
@@ -122,7 +122,7 @@ public partial class HomeView : ContentPage
 		var separator = new TextBlock
 		{
 			Text = "·",
-			FontSize = CardSpacing,
+			FontSize = 12,
 			Opacity = 0.7,
 			Margin = new Thickness(4, 0, 0, 0)
 		};
@@ -135,13 +135,13 @@ public partial class HomeView : ContentPage
 		warningIcon.Bind(TextBlock.ForegroundProperty, warningIcon.GetResourceObservable("WarningBrush"));
 		check.Children.Add(warningIcon);
 
-		var checkText = new TextBlock { FontSize = CardSpacing, TextTrimming = TextTrimming.CharacterEllipsis };
+		var checkText = new TextBlock { FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
 		checkText.Bind(TextBlock.TextProperty, new Binding("CheckText"));
 		check.Children.Add(checkText);
 
 		var detail = new TextBlock
 		{
-			FontSize = CardSpacing,
+			FontSize = 12,
 			Opacity = 0.7,
 			TextTrimming = TextTrimming.CharacterEllipsis
 		};

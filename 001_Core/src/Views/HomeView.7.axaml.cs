@@ -45,7 +45,7 @@ public partial class HomeView : ContentPage
 		var tilePanel = new Panel();
 		tile.Child = tilePanel;
 
-		var placeholderIcon = new TextBlock { Text = "\uF15C", FontSize = CardChromeWidth, Opacity = 0.85 };
+		var placeholderIcon = new TextBlock { Text = "\uF15C", FontSize = 28, Opacity = 0.85 };
 		placeholderIcon.Classes.Add("icon");
 		placeholderIcon.Bind(TextBlock.ForegroundProperty, placeholderIcon.GetResourceObservable("AccentBrush"));
 		tilePanel.Children.Add(placeholderIcon);
@@ -78,7 +78,7 @@ public partial class HomeView : ContentPage
 		nameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
 		details.Children.Add(nameText);
 
-		var errorText = new TextBlock { FontSize = CardSpacing, TextTrimming = TextTrimming.CharacterEllipsis };
+		var errorText = new TextBlock { FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
 		errorText.Bind(TextBlock.TextProperty, new Binding("FailureText"));
 		errorText.Bind(TextBlock.ForegroundProperty, errorText.GetResourceObservable("DangerTextBrush"));
 		errorText.Bind(Visual.IsVisibleProperty, new Binding("FailureText") { Converter = StringConverters.IsNotNullOrEmpty });
@@ -122,7 +122,7 @@ public partial class HomeView : ContentPage
 		progressBar.Bind(ProgressBar.ValueProperty, new Binding("ProgressPercent"));
 		progressGrid.Children.Add(progressBar);
 
-		var progressText = new TextBlock { Name = "JobProgressText", FontSize = CardSpacing, Opacity = 0.7 };
+		var progressText = new TextBlock { Name = "JobProgressText", FontSize = 12, Opacity = 0.7 };
 		scope.Register("JobProgressText", progressText);
 		Grid.SetColumn(progressText, 1);
 		progressText.Bind(TextBlock.TextProperty, new Binding("ProgressText"));
@@ -140,7 +140,7 @@ public partial class HomeView : ContentPage
 		statusPanel.Bind(ToolTip.TipProperty, new Binding("StateAndPagesText"));
 		row.Children.Add(statusPanel);
 
-		var stateText = new TextBlock { Name = "JobState", FontSize = CardSpacing, Opacity = 0.7 };
+		var stateText = new TextBlock { Name = "JobState", FontSize = 12, Opacity = 0.7 };
 		scope.Register("JobState", stateText);
 		stateText.Bind(TextBlock.TextProperty, new Binding("StateOnlyText"));
 		stateText.Bind(Visual.IsVisibleProperty, new Binding("ShowsState"));
@@ -151,7 +151,7 @@ public partial class HomeView : ContentPage
 		checkPanel.Bind(Visual.IsVisibleProperty, new Binding("HasCheckWords"));
 		statusPanel.Children.Add(checkPanel);
 
-		var separator = new TextBlock { Text = "·", FontSize = CardSpacing, Opacity = 0.7, Margin = new Thickness(4, 0, 0, 0) };
+		var separator = new TextBlock { Text = "·", FontSize = 12, Opacity = 0.7, Margin = new Thickness(4, 0, 0, 0) };
 		// The dot separates state from check notes, so it is hidden together with the state text.
 		separator.Bind(Visual.IsVisibleProperty, new Binding("ShowsState"));
 		checkPanel.Children.Add(separator);
@@ -161,11 +161,11 @@ public partial class HomeView : ContentPage
 		warningIcon.Bind(TextBlock.ForegroundProperty, warningIcon.GetResourceObservable("WarningBrush"));
 		checkPanel.Children.Add(warningIcon);
 
-		var checkText = new TextBlock { FontSize = CardSpacing };
+		var checkText = new TextBlock { FontSize = 12 };
 		checkText.Bind(TextBlock.TextProperty, new Binding("CheckText"));
 		checkPanel.Children.Add(checkText);
 
-		var timeText = new TextBlock { FontSize = CardSpacing, Opacity = 0.55 };
+		var timeText = new TextBlock { FontSize = 12, Opacity = 0.55 };
 		timeText.Bind(TextBlock.TextProperty, new Binding("CardPagesText"));
 		statusPanel.Children.Add(timeText);
 

@@ -34,7 +34,7 @@ namespace Core.Views;
 /// <summary>The queue: scan files into Jobs, watch their pages come, watch each Job process.</summary>
 public partial class HomeView : ContentPage
 {
-    /// <summary>The space between cards, across and down; also the font size of a card's small text.</summary>
+    /// <summary>The space between cards, across and down.</summary>
     private const double CardSpacing = 12;
 
     /// <summary>A card's padding and border across, which the thumbnail does not fill.</summary>
