@@ -561,7 +561,7 @@ public sealed class CheckViewModel : ViewModelBase
 
 		// ToList draws every page before the document is disposed at the end of this method; a
 		// lazy sequence would run after it was closed.
-		var drawn = keys
+		return keys
 			.Select(
 				key => (
 					       key: (key.Item1, key.Item2, key.Item3),
@@ -569,8 +569,6 @@ public sealed class CheckViewModel : ViewModelBase
 						       ? null
 						       : DocumentDetailViewModel.Draw(document, key.Item2 - 1, key.Item3, key.Item3)))
 			.ToList();
-
-		return drawn;
 	}
 
 	private void RaiseCan()

@@ -778,8 +778,7 @@ public partial class HomeView : ContentPage
     /// <summary>Loads another chunk — the viewports visible times the chunk per viewport.</summary>
     private static Task LoadMoreAsync(ScrollViewer scroll, HomeViewModel viewModel)
     {
-        const double chunkPerViewport = ViewportsPerChunk;
-        var viewable = scroll.Viewport.Height * chunkPerViewport;
+        var viewable = scroll.Viewport.Height * ViewportsPerChunk;
         var cardSize = CardSize(viewModel.CardWidth);
         // The chunk is sized to fill ViewportsPerChunk viewports, counted in whole card rows times
         // columns, or in whole list rows.
