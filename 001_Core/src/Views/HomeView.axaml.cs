@@ -473,7 +473,7 @@ public partial class HomeView : ContentPage
             // chunk so the focus can land beyond the old end.
             if (index >= vm.Jobs.Count)
             {
-                var scroll = (vm.IsCardsView ? (ScrollViewer?)CardScroll : JobList.Scroll as ScrollViewer);
+                var scroll = vm.IsCardsView ? CardScroll : JobList.Scroll as ScrollViewer;
                 if (scroll is not null)
                     await LoadMoreAsync(scroll, vm);
             }
