@@ -497,7 +497,7 @@ public sealed class CheckViewModel : ViewModelBase
 		// reading one takes a moment, and the previous one must not be taken
 		// away before anything has taken its place.
 		var wanted = group.Members
-			.Select((member, i) => (member, (member.Job.ContentHash, member.Word.Page, i == 0 ? 3000 : StripLongEdge)))
+			.Select((member, i) => (member, (member.Job.ContentHash, member.Word.Page, i == 0 ? DocumentDetailViewModel.PageLongEdge : StripLongEdge)))
 			.ToList();
 
 		// The previous cache is read here and only replaced after drawing, so pages the new group

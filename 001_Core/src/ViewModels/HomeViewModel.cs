@@ -46,7 +46,7 @@ public sealed class HomeViewModel : ViewModelBase
     private QueueStatus? _status;
     private int _statusRequests;
     private bool _isCardsView = true;
-    private double _cardWidth = 220;
+    private double _cardWidth = Core.Services.CardWidth.Default;
     private bool _isEmpty;
     private bool _hasFinished;
     private bool _hasSelection;
