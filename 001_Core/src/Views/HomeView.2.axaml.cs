@@ -14,7 +14,7 @@ public partial class HomeView : ContentPage
 	/// Handles a selection change in either the card or the list view by re-running
 	/// MirrorSelection, so both views show the same highlighted job.
 	/// </summary>
-	private void OnCollectionChanged(object sender, SelectionChangedEventArgs e)
+	private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
 	{
 		MirrorSelection();
 	}

@@ -88,7 +88,7 @@ public partial class HomeView : ContentPage
         }
 
         JobList.AddHandler(KeyDownEvent, SwallowSpaceKey, RoutingStrategies.Tunnel);
-        JobList.SelectionChanged += OnCollectionChanged;
+        JobList.SelectionChanged += OnSelectionChanged;
         JobCards.AddHandler(Button.ClickEvent, OnCardClick);
         CardScroll.AddHandler(PointerWheelChangedEvent, OnCardsWheel, RoutingStrategies.Tunnel);
         AddHandler(ScrollViewer.ScrollChangedEvent, OnScrollChanged);
