@@ -26,8 +26,8 @@ internal static class QueueShortcuts
     {
         // Zoom keys are checked before the table below, so any key ZoomShortcuts claims wins over
         // an entry here.
-        QueueAction? a = ZoomShortcuts.Match(e, Zoom);
-        if (a is not null) return a;
+        QueueAction? zoom = ZoomShortcuts.Match(e, Zoom);
+        if (zoom is not null) return zoom;
 
         var cmd = AppKeyboardShortcuts.Current.CommandModifier;
         // Tuple patterns need exact modifiers: Shift+Enter or Alt+1 match nothing and return null.
