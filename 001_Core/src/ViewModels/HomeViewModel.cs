@@ -553,9 +553,8 @@ public sealed class HomeViewModel : ViewModelBase
             _anchor = from ?? row;
         }
 
-        int startIndex = Jobs.IndexOf(_anchor);
+        int start = Jobs.IndexOf(_anchor);
         int endIndex = Jobs.IndexOf(row);
-        int start = startIndex;
         if (start > endIndex)
         {
             (start, endIndex) = (endIndex, start);
