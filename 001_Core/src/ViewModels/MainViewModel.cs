@@ -145,7 +145,7 @@ public class MainViewModel : ViewModelBase, IMenuCommandSource
         }));
 
         // Without preferences, the app falls back to following the system.
-        ThemeMode = _preferences is null ? ThemeMode.System : (ThemeMode)_preferences.ThemeMode;
+        ThemeMode = _preferences is null ? ThemeMode.System : _preferences.ThemeMode;
         ApplyTheme(ThemeMode);
         ObserveTrialPages();
 
