@@ -190,7 +190,7 @@ public sealed class PreferencesViewModel : ViewModelBase
         get => _keepsInTray || _trayForcedByHotFolders;
         set
         {
-            // Hot folders keep the app resident outright (bug_011), so
+            // Hot folders keep the app resident outright, so
             // the switch shows — and stays — on while any is configured.
             if (_trayForcedByHotFolders)
             {
