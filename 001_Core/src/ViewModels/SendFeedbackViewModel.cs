@@ -79,7 +79,7 @@ public sealed class SendFeedbackViewModel : ViewModelBase
         // retry.
         SubmissionError = string.Empty;
         IReadOnlyList<FeedbackAttachment> attachments = _screenshot is null
-            ? (IReadOnlyList<FeedbackAttachment>)Array.Empty<FeedbackAttachment>()
+            ? Array.Empty<FeedbackAttachment>()
             : [_screenshot];
 
         return _reporter.SendFeedbackAsync(
