@@ -1156,7 +1156,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
     {
         // A job with no ContentHash has no stored pages yet, so none are queried.
         var stored = job.ContentHash is null
-            ? (IReadOnlyList<DocumentPage>)[]
+            ? []
             : await _queue.GetDocumentPagesAsync(job, closing);
         var output = await _queue.GetOutputPagesAsync(job.Id);
         await _invokeOnUiThread(() =>
