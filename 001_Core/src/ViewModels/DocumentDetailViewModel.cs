@@ -1171,7 +1171,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
             // This is the selected page's index, not its number. It is taken before the pages are
             // replaced, so the selection can stay at the same place when its page drops out of the
             // list.
-            var selectedNumber = SelectedPage is { } current ? IndexOf(current) : 0;
+            var selectedIndex = SelectedPage is { } current ? IndexOf(current) : 0;
             // Pages is replaced only when the numbers or their order change, because setting it
             // raises the Can* properties and rebuilds the strip.
             if (!listed.SequenceEqual(Pages.Select(page => page.Number)))
@@ -1217,7 +1217,7 @@ public sealed class DocumentDetailViewModel : ViewModelBase
                 // The selection falls back to the same index, clamped to the list: with 5 pages
                 // and index 7 it becomes 4. An empty list gives null, which the SelectedPage
                 // setter ignores.
-                SelectedPage = Pages.ElementAtOrDefault(Math.Clamp(selectedNumber, 0, Math.Max(0, Pages.Count - 1)));
+                SelectedPage = Pages.ElementAtOrDefault(Math.Clamp(selectedIndex, 0, Math.Max(0, Pages.Count - 1)));
             }
 
             RaisePending();
