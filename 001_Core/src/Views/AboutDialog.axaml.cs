@@ -8,7 +8,7 @@ using Avalonia.Input;
 using Core.Localization;
 using Core.Platform;
 using Core.Versioning;
-using global::Avalonia;
+using Avalonia;
 using Splat;
 
 namespace Core.Views;
