@@ -46,7 +46,7 @@ public sealed class HomeViewModel : ViewModelBase
     private QueueStatus? _status;
     private int _statusRequests;
     private bool _isCardsView = true;
-    private double _cardWidth = 220;
+    private double _cardWidth = Core.Services.CardWidth.Default;
     private bool _isEmpty;
     private bool _hasFinished;
     private bool _hasSelection;
@@ -553,9 +553,8 @@ public sealed class HomeViewModel : ViewModelBase
             _anchor = from ?? row;
         }
 
-        int startIndex = Jobs.IndexOf(_anchor);
+        int start = Jobs.IndexOf(_anchor);
         int endIndex = Jobs.IndexOf(row);
-        int start = startIndex;
         if (start > endIndex)
         {
             (start, endIndex) = (endIndex, start);

@@ -34,7 +34,7 @@ namespace Core.Views;
 /// <summary>The queue: scan files into Jobs, watch their pages come, watch each Job process.</summary>
 public partial class HomeView : ContentPage
 {
-    /// <summary>The space between cards, across and down; also the font size of a card's small text.</summary>
+    /// <summary>The space between cards, across and down.</summary>
     private const double CardSpacing = 12;
 
     /// <summary>A card's padding and border across, which the thumbnail does not fill.</summary>
@@ -88,7 +88,7 @@ public partial class HomeView : ContentPage
         }
 
         JobList.AddHandler(KeyDownEvent, SwallowSpaceKey, RoutingStrategies.Tunnel);
-        JobList.SelectionChanged += OnCollectionChanged;
+        JobList.SelectionChanged += OnSelectionChanged;
         JobCards.AddHandler(Button.ClickEvent, OnCardClick);
         CardScroll.AddHandler(PointerWheelChangedEvent, OnCardsWheel, RoutingStrategies.Tunnel);
         AddHandler(ScrollViewer.ScrollChangedEvent, OnScrollChanged);
@@ -473,7 +473,7 @@ public partial class HomeView : ContentPage
             // chunk so the focus can land beyond the old end.
             if (index >= vm.Jobs.Count)
             {
-                var scroll = (vm.IsCardsView ? (ScrollViewer?)CardScroll : JobList.Scroll as ScrollViewer);
+                var scroll = vm.IsCardsView ? CardScroll : JobList.Scroll as ScrollViewer;
                 if (scroll is not null)
                     await LoadMoreAsync(scroll, vm);
             }
@@ -778,8 +778,7 @@ public partial class HomeView : ContentPage
     /// <summary>Loads another chunk — the viewports visible times the chunk per viewport.</summary>
     private static Task LoadMoreAsync(ScrollViewer scroll, HomeViewModel viewModel)
     {
-        const double chunkPerViewport = ViewportsPerChunk;
-        var viewable = scroll.Viewport.Height * chunkPerViewport;
+        var viewable = scroll.Viewport.Height * ViewportsPerChunk;
         var cardSize = CardSize(viewModel.CardWidth);
         // The chunk is sized to fill ViewportsPerChunk viewports, counted in whole card rows times
         // columns, or in whole list rows.
