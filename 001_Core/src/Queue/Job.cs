@@ -38,7 +38,7 @@ public sealed record Job(
   /// </summary>
   public IReadOnlyList<JobExport> Exports { get; init; } = System.Array.Empty<JobExport>();
 
-  // #FD-196: the shrink ladder a shrink-to-fit job is to try.
+  // The shrink ladder a shrink-to-fit job is to try.
   public IReadOnlyList<long>? ShrinkSizes { get; init; }
 
   /// <summary>
@@ -57,20 +57,20 @@ public sealed record Job(
   public bool FileNameContains(string? search) =>
     string.IsNullOrEmpty(search) || FileName.Contains(search, System.StringComparison.OrdinalIgnoreCase);
 
-  // #FD-284 Part A: a finished job the safety check flagged, so the row can say "Done, needs check".
+  // A finished job the safety check flagged, so the row can say "Done, needs check".
   public bool NeedsReview => State == JobState.Done && (CheckCount ?? 0) > 0;
 
   /// <summary>Whether the row marks the file as signed: the original was signed and the job
   /// ended Done or already searchable.</summary>
   public bool ShowsSigned => OriginalSigned && (State is JobState.Done or JobState.AlreadySearchable);
 
-  // #FD-296: only when it ended Done, the same line the other markers hold.
+  // Only when it ended Done, the same line the other markers hold.
   public bool ShowsNotPdfA => OutputNotPdfA && State == JobState.Done;
 
-  // #FD-294: the filing check found risks in the output. #FD-296: Done only.
+  // The filing check found risks in the output; Done only.
   public bool ShowsNotFilingSafe => OutputFilingRisks != FilingRisks.None && State == JobState.Done;
 
-  // #FD-194/#FD-195/#FD-196: a finished job's output is over the size limit.
+  // A finished job's output is over the size limit.
   public bool ExceedsSize(int limitMb) => State == JobState.Done && OutputLength > limitMb * 1_000_000L;
 
   /// <summary>
@@ -84,7 +84,7 @@ public sealed record Job(
     && OriginalLength is null && !JobOutput.IsPdf(Path)
     && OutputEncoding != PageEncoding.Bilevel;
 
-  // #FD-281: whether either of the row's two markers — "Signed" and "Not PDF/A" — shows.
+  // Whether either of the row's two markers — "Signed" and "Not PDF/A" — shows.
   public bool ShowsFileMarkers => ShowsSigned || ShowsNotPdfA;
 
   /// <summary>
