@@ -37,7 +37,7 @@ public partial class App : Application
                 var failed = DialogWindow.Error(
                     localization.GetString("Window.Title"),
                     localization.GetString("Database.OpenFailed.Message"));
-                failed.Closed += (_, _) => desktop.Shutdown(3);
+                failed.Closed += (_, _) => desktop.Shutdown(CommandLineConversion.Failed);
                 desktop.MainWindow = failed;
                 base.OnFrameworkInitializationCompleted();
                 return;

@@ -269,7 +269,7 @@ internal static class Program
             {
                 await Console.Error.WriteLineAsync(
                     LocalizationService.Current.GetString("Database.OpenFailed.Message")).ConfigureAwait(false);
-                return 3;
+                return CommandLineConversion.Failed;
             }
 
             var licenses = Locator.Current.GetService<ILicenseService>();
@@ -298,7 +298,7 @@ internal static class Program
         }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested)
         {
-            return 3;
+            return CommandLineConversion.Failed;
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
@@ -306,7 +306,7 @@ internal static class Program
             await Console.Error.WriteLineAsync(
                 LocalizationService.Current.GetString("Queue.Failure.Unexpected"))
                 .ConfigureAwait(false);
-            return 3;
+            return CommandLineConversion.Failed;
         }
         finally
         {
