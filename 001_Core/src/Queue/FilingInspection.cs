@@ -57,7 +57,7 @@ internal static class FilingInspection
 			// encrypted; any other failure to open flags nothing.
 			var err = Pdfium.FPDF_GetLastError();
 			// Either a missing password or an unsupported security handler counts as encrypted.
-			var passworded = err is 4 /* FPDF_ERR_PASSWORD */ or 5 /* FPDF_ERR_SECURITY */;
+			var passworded = err is Pdfium.FPDF_ERR_PASSWORD or Pdfium.FPDF_ERR_SECURITY;
 
 			return passworded ? FilingRisks.Encryption : FilingRisks.None;
 		}
