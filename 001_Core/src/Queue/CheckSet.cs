@@ -89,7 +89,7 @@ internal static partial class CheckSet
         ibanPasses is null
             ? word.SecondReading is not null
                 ? word.SecondReading != word.Text
-                : word.Confidence < Threshold && (word.Confidence < 0.85f || known?.Invoke(word.Text) is not true)
+                : word.Confidence < Threshold && (word.Confidence < Dictionaries.Floor || known?.Invoke(word.Text) is not true)
             : !ibanPasses.Value;
 
     /// <summary>What a word is, for how little it would take to lose it.</summary>
