@@ -196,7 +196,7 @@ public sealed partial class ProcessingQueue : IDisposable
                     json_array_length("OutputPages"), "OutputEncoding", "ShrinkSizes";
                     """,
                         ("$path", Path.GetFullPath(path)), ("$name", Path.GetFileName(path)),
-                        ("$priority", 0), ("$now", now))
+                        ("$priority", (int)JobPriority.User), ("$now", now))
                     .ConfigureAwait(false);
                 if (job is null)
                 {
@@ -362,7 +362,7 @@ public sealed partial class ProcessingQueue : IDisposable
                 "OriginalSigned", "OutputNotPdfA", "OutputLength", "OutputFilingRisks", "Origin", "OriginalLength",
                 (SELECT json_group_array(json_array("Format", "State", "Message") ORDER BY rowid) FROM "JobExports" WHERE "JobId" = "Id"),
                 json_array_length("OutputPages"), "OutputEncoding", "ShrinkSizes";
-                """, ("$now", DateTime.UtcNow), ("$background", 1),
+                """, ("$now", DateTime.UtcNow), ("$background", (int)JobPriority.Background),
                 ("$paused", await HotFolderPauseAsync(ct).ConfigureAwait(false) != HotFolderPause.None)).ConfigureAwait(false);
             if (job is not null)
             {

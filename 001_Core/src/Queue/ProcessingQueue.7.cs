@@ -72,7 +72,7 @@ json_array_length("OutputPages"), "OutputEncoding", "ShrinkSizes";
 					.WithParameter("$origins", origins)
 					.WithParameter("$path", dst)
 					.WithParameter("$name", Path.GetFileName(dst))
-					.WithParameter("$priority", 0)
+					.WithParameter("$priority", (int)JobPriority.User)
 					.WithParameter("$now", DateTime.UtcNow)) {
 					var merged = (await ReadJobsAsync(cmd, ct).ConfigureAwait(false)).Single();
 					await transaction.CommitAsync(ct).ConfigureAwait(false);
