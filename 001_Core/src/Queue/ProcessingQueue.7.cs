@@ -15,10 +15,10 @@ public sealed partial class ProcessingQueue : IDisposable {
 		var sids = '[' + string.Join(',', ids) + ']';
 		List<Job> jobs;
 		await
-			using (var context0 = await connections.OpenAsync(ct).ConfigureAwait(false)) {
-			var context = new SqliteSearchSession(context0, null);
+			using (var connection = await connections.OpenAsync(ct).ConfigureAwait(false)) {
+			var session = new SqliteSearchSession(connection, null);
 			await
-				using (var cmd = context.Command($"""
+				using (var cmd = session.Command($"""
 SELECT {Columns} FROM "Jobs" WHERE {conds} ORDER BY "EnqueuedUtc", "Id";
 """).WithParameter("$ids", sids))
 				jobs = (await ReadJobsAsync(cmd, ct).ConfigureAwait(false)).ToList();
@@ -29,7 +29,7 @@ SELECT {Columns} FROM "Jobs" WHERE {conds} ORDER BY "EnqueuedUtc", "Id";
 		List<string> paths = [];
 		paths.AddRange(jobs.Select(job => job.Path));
 		var (dst, pages) = await JobOutput.WriteCombinedAsync(paths, ct).ConfigureAwait(false);
-		Job? job4 = null;
+		Job? combined = null;
 		try {
 			var hash = await HashAsync(dst, ct).ConfigureAwait(false);
 			// The new job comes with its hash, so its card looks for the thumbnail at once.
@@ -39,12 +39,12 @@ SELECT {Columns} FROM "Jobs" WHERE {conds} ORDER BY "EnqueuedUtc", "Id";
 			var origins = JsonSerializer.Serialize(jobs.Zip(pages).SelectMany(
 				(source) => Enumerable.Repeat(source.First.FileName, source.Second)));
 			await
-				using (var context0 = await connections.OpenAsync(ct).ConfigureAwait(false))
+				using (var connection = await connections.OpenAsync(ct).ConfigureAwait(false))
 				await
-				using (var transaction = (SqliteTransaction)await context0.BeginTransactionAsync(ct).ConfigureAwait(false)) {
-				var context = new SqliteSearchSession(context0, transaction);
+				using (var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(ct).ConfigureAwait(false)) {
+				var session = new SqliteSearchSession(connection, transaction);
 				await
-					using (var cmd = context.Command($"""
+					using (var cmd = session.Command($"""
 DELETE FROM "Jobs" WHERE {conds};
 """).WithParameter("$ids", sids)) {
 					// The DELETE re-checks the same conditions inside the transaction. If any job
@@ -55,7 +55,7 @@ DELETE FROM "Jobs" WHERE {conds};
 					}
 				}
 				await
-					using (var cmd = context.Command("""
+					using (var cmd = session.Command("""
 INSERT INTO "Documents"("Hash", "PageCount") VALUES ($hash, $count) ON CONFLICT DO NOTHING;
 INSERT INTO "PageOrigins"("ContentHash", "Number", "FileName")
 SELECT $hash, "key" + 1, "value" FROM json_each($origins) WHERE true ON CONFLICT DO NOTHING;
@@ -76,21 +76,21 @@ json_array_length("OutputPages"), "OutputEncoding", "ShrinkSizes";
 					.WithParameter("$now", DateTime.UtcNow)) {
 					var merged = (await ReadJobsAsync(cmd, ct).ConfigureAwait(false)).Single();
 					await transaction.CommitAsync(ct).ConfigureAwait(false);
-					job4 = merged;
+					combined = merged;
 				}
 			}
 		} finally {
 			// The combined file is deleted unless the commit succeeded, including on cancellation.
-			if (job4 is null) File.Delete(dst);
+			if (combined is null) File.Delete(dst);
 		}
-		JobChanged?.Invoke(job4);
+		JobChanged?.Invoke(combined);
 		await ForgetUnreferencedDocumentsAsync().ConfigureAwait(false);
-		if (await PreviewAsync(job4, ct).ConfigureAwait(false) is { } job5) {
-			job4 = job5;
-			JobChanged?.Invoke(job5);
+		if (await PreviewAsync(combined, ct).ConfigureAwait(false) is { } previewed) {
+			combined = previewed;
+			JobChanged?.Invoke(previewed);
 		}
 		// The worker is woken for the newly queued job.
 		_wake.Release();
-		return job4;
+		return combined;
 	}
 }
