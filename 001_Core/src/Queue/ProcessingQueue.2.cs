@@ -51,13 +51,13 @@ public sealed partial class ProcessingQueue : IDisposable
         MemoryStream output = new();
         try
         {
-            Func<string, Task<bool>> jobText = path =>
-                JobText(job, path, originalLength, output, pages, sources, watermark, order, ct);
+            Func<string, Task<bool>> writeOutput = path =>
+                WriteOutputAsync(job, path, originalLength, output, pages, sources, watermark, order, ct);
             // With an original length, the text is written through FromReplacedAsync. Without one,
             // it is written straight from the Job's path.
             await (originalLength is { } length
-                    ? JobOutput.FromReplacedAsync(job.Path, length, jobText, ct)
-                    : jobText(job.Path))
+                    ? JobOutput.FromReplacedAsync(job.Path, length, writeOutput, ct)
+                    : writeOutput(job.Path))
                 .ConfigureAwait(false);
             // The copy is taken before the stream is disposed in the finally block.
             return output.ToArray();

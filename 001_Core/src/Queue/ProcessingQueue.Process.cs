@@ -108,7 +108,7 @@ public sealed partial class ProcessingQueue
                 RecognizedPage page = document.ReadTextLayer(index);
                 PageSource source = PageSource.TextLayer;
                 // A page with too little text of its own is read from its image.
-                if (global::Core.Queue.JobText.Page(page).Length < TextLayerMinimum)
+                if (JobText.Page(page).Length < TextLayerMinimum)
                 {
                     source = PageSource.Recognized;
                     PageImage image = document.Render(index);
@@ -368,7 +368,7 @@ public sealed partial class ProcessingQueue
     /// Writes the Job's searchable PDF from <paramref name="original"/> to <paramref name="output"/>:
     /// an original it replaced gets the text added again. Returns whether an archival output is not PDF/A.
     /// </summary>
-    private Task<bool> JobText(Job job, string original, long? originalLength, Stream output,
+    private Task<bool> WriteOutputAsync(Job job, string original, long? originalLength, Stream output,
         IReadOnlyList<RecognizedPage> pages, IReadOnlyDictionary<int, PageSource> sources, string? watermark,
         IReadOnlyList<OutputPage>? order, CancellationToken ct) =>
         JobOutput.WriteToAsync(original, pages, sources, order ?? OutputPage.Every(pages.Count), watermark,
