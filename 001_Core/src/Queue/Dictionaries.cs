@@ -55,12 +55,12 @@ public sealed class Dictionaries
         var tokens = words.Select(Letters).Where(token => token.Length > 0).ToHashSet(StringComparer.Ordinal);
         // Ties are broken by ordinal language code so the result is stable. For example, with fr 5
         // and de 5 and en 3, only de and fr are returned.
-        var count = Stopwords.Value.Select(language => (Language: language.Key, Count: tokens.Count(language.Value.Contains)))
+        var detected = Stopwords.Value.Select(language => (Language: language.Key, Count: tokens.Count(language.Value.Contains)))
                              .Where(language => language.Count >= MinStopwords)
                              .OrderByDescending(language => language.Count).ThenBy(language => language.Language, StringComparer.Ordinal)
                              .Take(Languages).Select(language => language.Language)
                              .ToList();
-        return count.Count > 0 ? count : fallback.Where(Stopwords.Value.ContainsKey).Distinct().ToList();
+        return detected.Count > 0 ? detected : fallback.Where(Stopwords.Value.ContainsKey).Distinct().ToList();
     }
 
     /// <summary>The union of the word lists of every language detected in the words.</summary>

@@ -114,9 +114,9 @@ WHERE e."State" = 'Pending' ORDER BY e."JobId", e.rowid LIMIT 1;
                 "json_array_length(\"OutputPages\"), \"OutputEncoding\", \"ShrinkSizes\" FROM \"Jobs\" WHERE \"Id\" = $id;",
                 ("$id", jobId)).ConfigureAwait(false);
             // A job deleted meanwhile yields no row, and listeners are then not notified.
-            if (refreshed is not null && JobChanged is { } write)
+            if (refreshed is not null && JobChanged is { } changed)
             {
-                write(WithCheckCount(refreshed, await CheckSetsAsync(hash, CancellationToken.None).ConfigureAwait(false)));
+                changed(WithCheckCount(refreshed, await CheckSetsAsync(hash, CancellationToken.None).ConfigureAwait(false)));
             }
             return true;
         }

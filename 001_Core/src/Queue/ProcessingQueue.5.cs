@@ -203,11 +203,11 @@ ON CONFLICT DO NOTHING;
 	static IReadOnlyList<JobExport> Exports(string json)
 	{
 		using var document = JsonDocument.Parse(json);
-		JsonElement array = document.RootElement;
+		JsonElement triples = document.RootElement;
 		List<JobExport> exports = [];
-		for (int i = 0; i < array.GetArrayLength(); i++)
-			exports.Add(new(array[i][0].GetString()!,
-				Enum.Parse<ExportState>(array[i][1].GetString()!), array[i][2].GetString()));
+		for (int i = 0; i < triples.GetArrayLength(); i++)
+			exports.Add(new(triples[i][0].GetString()!,
+				Enum.Parse<ExportState>(triples[i][1].GetString()!), triples[i][2].GetString()));
 		return exports;
 	}
 

@@ -116,8 +116,8 @@ public static class SeparatorSheet
                 modules.AddRect(SKRect.Create(left + x * module, top + y * module, module, module));
             }
         }
-        using var path2 = new SKPath(modules);
-        canvas.DrawPath(path2, paint);
+        using var merged = new SKPath(modules);
+        canvas.DrawPath(merged, paint);
 
         using var label = new SKFont(Watermark.Inter, 24f);
         canvas.DrawText(title, width / 2f, top + QrSide + 56f, SKTextAlign.Center, label, paint);
