@@ -216,7 +216,7 @@ internal static partial class JobOutput {
     /// <summary>
     /// The originals as one PDF: the first free <c>{base}_combined[ (n)].pdf</c> beside the first original.
     /// </summary>
-    public static async Task<(string Output, IReadOnlyList<int> Rooms)> WriteCombinedAsync(IReadOnlyList<string> originals, CancellationToken ct) {
+    public static async Task<(string Output, IReadOnlyList<int> PageCounts)> WriteCombinedAsync(IReadOnlyList<string> originals, CancellationToken ct) {
         FileStream combined = Claim(Path.GetDirectoryName(originals[0])!, Path.GetFileNameWithoutExtension(originals[0]) + "_combined", [".pdf"])[0];
         try {
             await using (combined.ConfigureAwait(false)) {
