@@ -197,15 +197,12 @@ internal static class Program
         services.RegisterConstant(endpointPolicy);
         services.RegisterConstant(externalModelCapabilities);
         services.RegisterLazySingleton<IOpenAiCompatibleConfigurationService>(() =>
-        {
-            var service = new OpenAiCompatibleConfigurationService(
+            new OpenAiCompatibleConfigurationService(
                 Locator.Current.GetService<IAiProviderConfigurationStore>(),
                 endpointPolicy,
                 externalModelCapabilities,
                 Locator.Current.GetService<IAiCredentialStore>(),
-                getHttpClientFactory());
-            return service;
-        });
+                getHttpClientFactory()));
         // Assumes the configuration service also implements the chat client source; if it does
         // not, the cast throws on first resolution.
         services.RegisterLazySingleton<IConfiguredChatClientSource>(() =>
