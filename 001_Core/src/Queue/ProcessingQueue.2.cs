@@ -334,8 +334,6 @@ public sealed partial class ProcessingQueue : IDisposable
         // A blank final text is refused before any word is queued, and every word gets the same
         // text.
         ArgumentException.ThrowIfNullOrWhiteSpace(finalText);
-        List<(DocumentWord, string)> checked_ = [];
-        checked_.AddRange(words.Select(word => (word, finalText)));
-        return ReviewAsync(checked_, ct);
+        return ReviewAsync([.. words.Select(word => (word, finalText))], ct);
     }
 }

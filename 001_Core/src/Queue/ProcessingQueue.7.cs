@@ -26,9 +26,7 @@ SELECT {Columns} FROM "Jobs" WHERE {conds} ORDER BY "EnqueuedUtc", "Id";
 		// Merging needs at least two jobs, and every id must match a row. Empty input, duplicate
 		// ids or any job being processed gives null.
 		if (jobs.Count < 2 || jobs.Count != ids.Count) return null;
-		List<string> paths = [];
-		paths.AddRange(jobs.Select(job => job.Path));
-		var (dst, pages) = await JobOutput.WriteCombinedAsync(paths, ct).ConfigureAwait(false);
+		var (dst, pages) = await JobOutput.WriteCombinedAsync([.. jobs.Select(job => job.Path)], ct).ConfigureAwait(false);
 		Job? combined = null;
 		try {
 			var hash = await HashAsync(dst, ct).ConfigureAwait(false);

@@ -41,10 +41,8 @@ internal sealed class Naps2Scanner(params Driver[] drivers) : IScanner, IDisposa
         (List<Scanner> scanners, TwainUnavailable? reason)[] listed = await Task.WhenAll(drivers
             .Where(driver => driver != Driver.Sane || !saneMissing)
             .Select(driver => ListAsync(context, driver, ct))).ConfigureAwait(false);
-        List<Scanner> all = [];
-        all.AddRange(listed.SelectMany(listed => listed.scanners));
         // Only the first TWAIN failure reason is reported; other drivers never give one.
-        return new ScannerList([.. all], saneMissing, listed.Select(listed => listed.reason).FirstOrDefault(reason => reason is not null));
+        return new ScannerList([.. listed.SelectMany(listed => listed.scanners)], saneMissing, listed.Select(listed => listed.reason).FirstOrDefault(reason => reason is not null));
     }
 
     /// <inheritdoc />
