@@ -65,8 +65,7 @@ internal static class Program
                 args.Length);
             bool headless = CommandLineConversion.IsRequested(args);
 
-            bool isWayland;
-            IDesktopServiceRegistrar platformServices = CreatePlatformServices(out isWayland);
+            IDesktopServiceRegistrar platformServices = CreatePlatformServices(out bool isWayland);
             // Blocks on the async registration because Main is synchronous and marked STAThread;
             // the returned disposable owns the deferred license service and is released only after
             // the headless run or the Avalonia lifetime has ended.

@@ -263,8 +263,7 @@ internal sealed class Naps2Scanner(params Driver[] drivers) : IScanner, IDisposa
         // may be wider.
         int rowBytes = ScanPage.StrideOf(settings.Colour, prepared.Width);
         byte[] pixels = new byte[rowBytes * prepared.Height];
-        BitwiseImageData bitmap = default;
-        using (prepared.Lock(LockMode.ReadOnly, out bitmap))
+        using (prepared.Lock(LockMode.ReadOnly, out BitwiseImageData bitmap))
         {
             // Colour rows are copied whole into a scratch buffer sized to the source stride,
             // because the source may pad pixels (bytesPerPixel can exceed 3) and order channels
