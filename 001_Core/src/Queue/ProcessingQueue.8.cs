@@ -101,7 +101,7 @@ public sealed partial class ProcessingQueue : IDisposable
         // user jobs qualify.
         Job? job = await SingleAsync(
             $"SELECT {Columns} FROM \"Jobs\"\nWHERE \"Id\" = $id AND ($stack AND \"State\" = 'Processing' OR NOT $stack AND \"State\" = 'Done' AND {UserJob})\n    AND \"OutputPath\" IS NOT NULL {condition};",
-            new (string, object)[] { ("$id", id), ("$stack", stack) }).ConfigureAwait(false);
+            ("$id", id), ("$stack", stack)).ConfigureAwait(false);
         // A missing job or an unknown page count gives null.
         if (job?.PageCount is not int pageCount)
         {
