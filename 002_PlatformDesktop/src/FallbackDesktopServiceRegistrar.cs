@@ -1,4 +1,5 @@
 using System.Runtime.Versioning;
+using Avalonia.Input;
 using Core.Platform;
 using Core.Services;
 using Core.Services.AI;
@@ -52,8 +53,8 @@ internal sealed class FallbackDesktopServiceRegistrar : DesktopServiceRegistrarB
     protected override AppKeyboardShortcuts CreateKeyboardShortcuts() =>
         new(
             OperatingSystem.IsMacOS()
-                ? global::Avalonia.Input.KeyModifiers.Meta
-                : global::Avalonia.Input.KeyModifiers.Control,
+                ? KeyModifiers.Meta
+                : KeyModifiers.Control,
             false);
 
     protected override IPlatformImageDecoder CreatePlatformImageDecoder() =>

@@ -1,3 +1,4 @@
+using Avalonia.Input;
 using Core.Platform;
 using Core.Services;
 using Core.Services.AI;
@@ -37,7 +38,7 @@ internal sealed class WindowsDesktopServiceRegistrar : DesktopServiceRegistrarBa
     protected override IFileLauncher CreateFileLauncher() => new DesktopFileLauncher();
 
     protected override AppKeyboardShortcuts CreateKeyboardShortcuts() =>
-        new(global::Avalonia.Input.KeyModifiers.Control, true);
+        new(KeyModifiers.Control, true);
 
     protected override IPlatformImageDecoder CreatePlatformImageDecoder() => UnavailablePlatformImageDecoder.Instance;
 
