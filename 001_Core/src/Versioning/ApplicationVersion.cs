@@ -17,9 +17,9 @@ public sealed record ApplicationVersion
 {
     private readonly string _semVer;
     private readonly string _informationalVersion;
-    private readonly ApplicationVersion.ReleaseChannelKind _releaseChannel;
+    private readonly ReleaseChannelKind _releaseChannel;
 
-    private ApplicationVersion(string semVer, string informationalVersion, ApplicationVersion.ReleaseChannelKind releaseChannel)
+    private ApplicationVersion(string semVer, string informationalVersion, ReleaseChannelKind releaseChannel)
     {
         this._semVer = semVer;
         this._informationalVersion = informationalVersion;
@@ -65,10 +65,10 @@ public sealed record ApplicationVersion
         {
             return this._releaseChannel switch
             {
-                ApplicationVersion.ReleaseChannelKind.Stable => "stable",
-                ApplicationVersion.ReleaseChannelKind.Beta => "beta",
-                ApplicationVersion.ReleaseChannelKind.ReleaseCandidate => "rc",
-                ApplicationVersion.ReleaseChannelKind.ContinuousIntegration => "ci",
+                ReleaseChannelKind.Stable => "stable",
+                ReleaseChannelKind.Beta => "beta",
+                ReleaseChannelKind.ReleaseCandidate => "rc",
+                ReleaseChannelKind.ContinuousIntegration => "ci",
                 _ => throw new InvalidOperationException($"Unsupported release channel: {this._releaseChannel}."),
             };
         }
@@ -141,18 +141,18 @@ public sealed record ApplicationVersion
         // Searched only within the SemVer part, so a '-' inside build metadata never changes the
         // channel.
         var dashIndex = semVer.IndexOf('-', StringComparison.Ordinal);
-        ApplicationVersion.ReleaseChannelKind releaseChannel;
+        ReleaseChannelKind releaseChannel;
         // A trailing dash with nothing after it passes an empty string, which maps to the "ci"
         // channel.
         if (dashIndex >= 0)
         {
             // Everything after the first dash is the pre-release text, e.g. "1.8.0-rc.2" passes
             // "rc.2" and yields ReleaseCandidate.
-            releaseChannel = ApplicationVersion.ChannelFrom(semVer[(dashIndex + 1)..]);
+            releaseChannel = ChannelFrom(semVer[(dashIndex + 1)..]);
         }
         else
         {
-            releaseChannel = ApplicationVersion.ReleaseChannelKind.Stable;
+            releaseChannel = ReleaseChannelKind.Stable;
         }
 
         return new ApplicationVersion(semVer, informationalVersion, releaseChannel);
@@ -179,7 +179,7 @@ public sealed record ApplicationVersion
             informationalVersion = version == null ? "0.0.0" : $"{version.Major}.{version.Minor}.{Math.Max(version.Build, 0)}";
         }
 
-        return ApplicationVersion.FromInformationalVersion(informationalVersion);
+        return FromInformationalVersion(informationalVersion);
     }
 
     /// <summary>
@@ -188,16 +188,16 @@ public sealed record ApplicationVersion
     ///     <see cref="ApplicationVersion.ReleaseChannelKind.ReleaseCandidate" />, and anything else
     ///     → <see cref="ApplicationVersion.ReleaseChannelKind.ContinuousIntegration" />.
     /// </summary>
-    private static ApplicationVersion.ReleaseChannelKind ChannelFrom(string prerelease)
+    private static ReleaseChannelKind ChannelFrom(string prerelease)
     {
         // Only the first dot-separated identifier decides the channel: "beta.1" gives Beta, while
         // "beta1" or "Beta" fall through to the "ci" channel because matching is exact.
         var identifier = prerelease.Split('.', 2, StringSplitOptions.None)[0];
         return identifier switch
         {
-            "beta" => ApplicationVersion.ReleaseChannelKind.Beta,
-            "rc" => ApplicationVersion.ReleaseChannelKind.ReleaseCandidate,
-            _ => ApplicationVersion.ReleaseChannelKind.ContinuousIntegration,
+            "beta" => ReleaseChannelKind.Beta,
+            "rc" => ReleaseChannelKind.ReleaseCandidate,
+            _ => ReleaseChannelKind.ContinuousIntegration,
         };
     }
 
