@@ -33,19 +33,19 @@ SELECT e."JobId", e."Format", e."Path", j."Path", j."ContentHash", j."OutputPath
 FROM "JobExports" e JOIN "Jobs" j ON j."Id" = e."JobId"
 WHERE e."State" = 'Pending' ORDER BY e."JobId", e.rowid LIMIT 1;
 """);
-            await using var read = await cmd.ExecuteReaderAsync(stopping).ConfigureAwait(false);
-            if (!await read.ReadAsync(stopping).ConfigureAwait(false))
+            await using var reader = await cmd.ExecuteReaderAsync(stopping).ConfigureAwait(false);
+            if (!await reader.ReadAsync(stopping).ConfigureAwait(false))
             {
                 return false;
             }
-            var jobId = read.GetInt64(0);
-            var formatId = read.GetString(1);
-            var source = read.GetString(2);
-            var current = read.GetString(3);
-            var hash = read.GetString(4);
-            var existing = read.IsDBNull(5) ? null : read.GetString(5);
-            (long Length, DateTime Modified)? memo = read.IsDBNull(6) ? null : (read.GetInt64(6), read.GetDateTime(7));
-            var seen = read.IsDBNull(8) ? null : read.GetString(8);
+            var jobId = reader.GetInt64(0);
+            var formatId = reader.GetString(1);
+            var source = reader.GetString(2);
+            var current = reader.GetString(3);
+            var hash = reader.GetString(4);
+            var existing = reader.IsDBNull(5) ? null : reader.GetString(5);
+            (long Length, DateTime Modified)? memo = reader.IsDBNull(6) ? null : (reader.GetInt64(6), reader.GetDateTime(7));
+            var seen = reader.IsDBNull(8) ? null : reader.GetString(8);
             var format = _formats.FirstOrDefault(f => f.Id == formatId);
             if (format is null)
             {

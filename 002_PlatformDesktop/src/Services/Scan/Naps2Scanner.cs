@@ -233,12 +233,12 @@ internal sealed class Naps2Scanner(params Driver[] drivers) : IScanner, IDisposa
     /// </summary>
     private static bool SaneInstalled()
     {
-        if (!NativeLibrary.TryLoad(SaneLibrary, out nint scanimage))
+        if (!NativeLibrary.TryLoad(SaneLibrary, out nint handle))
         {
             return false;
         }
         // The library is loaded only to prove it exists, then released straight away.
-        NativeLibrary.Free(scanimage);
+        NativeLibrary.Free(handle);
         return true;
     }
 
