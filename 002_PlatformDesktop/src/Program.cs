@@ -65,8 +65,7 @@ internal static class Program
                 args.Length);
             bool headless = CommandLineConversion.IsRequested(args);
 
-            bool isWayland;
-            IDesktopServiceRegistrar platformServices = CreatePlatformServices(out isWayland);
+            IDesktopServiceRegistrar platformServices = CreatePlatformServices(out bool isWayland);
             // Blocks on the async registration because Main is synchronous and marked STAThread;
             // the returned disposable owns the deferred license service and is released only after
             // the headless run or the Avalonia lifetime has ended.
@@ -197,15 +196,12 @@ internal static class Program
         services.RegisterConstant(endpointPolicy);
         services.RegisterConstant(externalModelCapabilities);
         services.RegisterLazySingleton<IOpenAiCompatibleConfigurationService>(() =>
-        {
-            var service = new OpenAiCompatibleConfigurationService(
+            new OpenAiCompatibleConfigurationService(
                 Locator.Current.GetService<IAiProviderConfigurationStore>(),
                 endpointPolicy,
                 externalModelCapabilities,
                 Locator.Current.GetService<IAiCredentialStore>(),
-                getHttpClientFactory());
-            return service;
-        });
+                getHttpClientFactory()));
         // Assumes the configuration service also implements the chat client source; if it does
         // not, the cast throws on first resolution.
         services.RegisterLazySingleton<IConfiguredChatClientSource>(() =>
@@ -269,7 +265,7 @@ internal static class Program
             {
                 await Console.Error.WriteLineAsync(
                     LocalizationService.Current.GetString("Database.OpenFailed.Message")).ConfigureAwait(false);
-                return 3;
+                return CommandLineConversion.Failed;
             }
 
             var licenses = Locator.Current.GetService<ILicenseService>();
@@ -298,7 +294,7 @@ internal static class Program
         }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested)
         {
-            return 3;
+            return CommandLineConversion.Failed;
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
@@ -306,7 +302,7 @@ internal static class Program
             await Console.Error.WriteLineAsync(
                 LocalizationService.Current.GetString("Queue.Failure.Unexpected"))
                 .ConfigureAwait(false);
-            return 3;
+            return CommandLineConversion.Failed;
         }
         finally
         {

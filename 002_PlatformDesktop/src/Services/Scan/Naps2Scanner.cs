@@ -41,10 +41,8 @@ internal sealed class Naps2Scanner(params Driver[] drivers) : IScanner, IDisposa
         (List<Scanner> scanners, TwainUnavailable? reason)[] listed = await Task.WhenAll(drivers
             .Where(driver => driver != Driver.Sane || !saneMissing)
             .Select(driver => ListAsync(context, driver, ct))).ConfigureAwait(false);
-        List<Scanner> all = [];
-        all.AddRange(listed.SelectMany(listed => listed.scanners));
         // Only the first TWAIN failure reason is reported; other drivers never give one.
-        return new ScannerList([.. all], saneMissing, listed.Select(listed => listed.reason).FirstOrDefault(reason => reason is not null));
+        return new ScannerList([.. listed.SelectMany(listed => listed.scanners)], saneMissing, listed.Select(listed => listed.reason).FirstOrDefault(reason => reason is not null));
     }
 
     /// <inheritdoc />
@@ -235,12 +233,12 @@ internal sealed class Naps2Scanner(params Driver[] drivers) : IScanner, IDisposa
     /// </summary>
     private static bool SaneInstalled()
     {
-        if (!NativeLibrary.TryLoad(SaneLibrary, out nint scanimage))
+        if (!NativeLibrary.TryLoad(SaneLibrary, out nint handle))
         {
             return false;
         }
         // The library is loaded only to prove it exists, then released straight away.
-        NativeLibrary.Free(scanimage);
+        NativeLibrary.Free(handle);
         return true;
     }
 
@@ -265,8 +263,7 @@ internal sealed class Naps2Scanner(params Driver[] drivers) : IScanner, IDisposa
         // may be wider.
         int rowBytes = ScanPage.StrideOf(settings.Colour, prepared.Width);
         byte[] pixels = new byte[rowBytes * prepared.Height];
-        BitwiseImageData bitmap = default;
-        using (prepared.Lock(LockMode.ReadOnly, out bitmap))
+        using (prepared.Lock(LockMode.ReadOnly, out BitwiseImageData bitmap))
         {
             // Colour rows are copied whole into a scratch buffer sized to the source stride,
             // because the source may pad pixels (bytesPerPixel can exceed 3) and order channels
