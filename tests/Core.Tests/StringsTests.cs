@@ -105,7 +105,7 @@ public sealed partial class StringsTests
             root = root.Parent!;
         }
 
-        return new[] { "001_Core/src", "002_PlatformDesktop/src" }
+        return new[] { "Core/src", "PlatformDesktop/src" }
             .SelectMany(folder => Directory.EnumerateFiles(Path.Combine(root.FullName, folder), "*.*", SearchOption.AllDirectories))
             .Where(file => file.EndsWith(".cs") || file.EndsWith(".axaml"));
     }
