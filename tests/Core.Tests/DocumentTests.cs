@@ -330,7 +330,9 @@ public sealed class DocumentTests : IDisposable
             if (job.IsFinished)
             {
                 Assert.Equal(JobState.Done, job.State);
-                return job;
+                // Read once more: the read that first finds the job done may have counted its
+                // checks just before it was.
+                return await JobAsync(queued.Id);
             }
 
             Assert.True(waited.Elapsed < Patience, $"{job.FileName} is still {job.State}");

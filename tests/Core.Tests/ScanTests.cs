@@ -1,3 +1,4 @@
+using Avalonia.Headless;
 using BitMiracle.LibTiff.Classic;
 using Core.Data;
 using Core.Platform;
@@ -27,7 +28,7 @@ public sealed class ScanTests : IDisposable
     }
 
     [Fact]
-    public async Task Scan_FromTheFeeder_WritesOneFileOfThePagesAndQueuesIt()
+    public Task Scan_FromTheFeeder_WritesOneFileOfThePagesAndQueuesIt() => Ui(async () =>
     {
         string pages = Directory.CreateDirectory(Path.Combine(_root, "pages")).FullName;
         WritePage(Path.Combine(pages, "1.png"));
@@ -72,7 +73,7 @@ public sealed class ScanTests : IDisposable
             Source = ScanSource.Feeder,
             Colour = ScanColour.Grey,
         }, preferences.ScannerSettings[listed.Id]);
-    }
+    });
 
     [Fact]
     public async Task Refresh_WithNoScannerFolder_ListsNothingAndSaysSo()
@@ -89,6 +90,17 @@ public sealed class ScanTests : IDisposable
         Assert.True(viewModel.IsEmpty);
         Assert.False(viewModel.CanScan);
     }
+
+    /// <summary>
+    /// Runs a test on the headless UI thread, where the program runs the dialog's view model, so
+    /// the listing it starts on opening and a refresh take turns.
+    /// </summary>
+    private static Task Ui(Func<Task> test) =>
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(ScanTests).Assembly).Dispatch(async () =>
+        {
+            await test();
+            return true;
+        }, CancellationToken.None);
 
     private SqliteConnectionFactory Database()
     {
