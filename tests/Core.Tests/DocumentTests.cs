@@ -295,7 +295,8 @@ public sealed class DocumentTests : IDisposable
         var interaction = new Interaction<TViewModel, RxVoid>();
         interaction.RegisterHandler(context => PageNavigation.PushAsync(context, navigation, page));
         Task shown = interaction.Handle(viewModel);
-        await Until(() => navigation.NavigationStack.LastOrDefault() == page);
+        // Until its push has ended too, since the navigation ignores a Back while it is still moving.
+        await Until(() => navigation.NavigationStack.LastOrDefault() == page && !navigation.IsNavigating);
         return (navigation, window, shown);
     }
 
