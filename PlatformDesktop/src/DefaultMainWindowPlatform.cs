@@ -33,10 +33,9 @@ internal sealed class DefaultMainWindowPlatform : IMainWindowPlatform
 
         var workingArea = screen.WorkingArea;
 
-        // Centers the window in the working area. A window wider than the area gives a negative
-        // offset, so its left edge sits left of the area. For example, a 1920-wide area and a
-        // 2000-wide window give X + (-40).
-        window.Position = new PixelPoint(workingArea.X + ( (workingArea.Width - (int)window.Width) / 2), workingArea.Y + ( (workingArea.Height - (int)window.Height) / 2));
+        // Moves the window only as far as it takes to lie inside the working area. A window wider or
+        // taller than the area starts at the area's left or top edge.
+        window.Position = new PixelPoint(Math.Max(workingArea.X, Math.Min(window.Position.X, workingArea.Right - (int)window.Width)), Math.Max(workingArea.Y, Math.Min(window.Position.Y, workingArea.Bottom - (int)window.Height)));
     }
 
     public void AttachMenu(Window window)

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net.Http;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Threading;
@@ -165,8 +166,18 @@ public sealed class StartupTests : IDisposable
         {
             using var main = new MainViewModel(new UserPreferencesService(SettingsPath));
             var window = new MainWindow { DataContext = main };
-            new X11MainWindowPlatform().AttachMenu(window);
+            var platform = new X11MainWindowPlatform();
+            platform.AttachMenu(window);
             window.Show();
+
+            // Clamping keeps a window that lies on the screen where it is, and starts a larger one at the area's corner.
+            var area = window.Screens.Primary!.WorkingArea;
+            window.Position = new PixelPoint(area.X + 10, area.Y + 20);
+            platform.ClampToScreen(window);
+            Assert.Equal(new PixelPoint(area.X + 10, area.Y + 20), window.Position);
+            window.Width = area.Width + 200;
+            platform.ClampToScreen(window);
+            Assert.Equal(area.X, window.Position.X);
 
             var menu = window.GetVisualDescendants().OfType<Menu>().Single();
             var roots = menu.Items.OfType<MenuItem>().ToList();
@@ -194,6 +205,7 @@ public sealed class StartupTests : IDisposable
             Assert.Contains(banner.GetVisualDescendants().OfType<Avalonia.Controls.TextBlock>(),
                 text => text.Text == LocalizationService.Current.GetString("License.Warning.GracePeriod"));
             gracedWindow.Close();
+            return true;
         }, CancellationToken.None);
 
     /// <summary>The resource key a menu header was looked up from.</summary>
