@@ -170,7 +170,7 @@ public sealed class StartupTests : IDisposable
             platform.AttachMenu(window);
             window.Show();
 
-            // Clamping keeps a window that lies on the screen where it is, and starts a larger one at the area's corner.
+            // Clamping keeps a window that lies on the screen where it is, and starts a wider one at the area's left edge.
             var area = window.Screens.Primary!.WorkingArea;
             window.Position = new PixelPoint(area.X + 10, area.Y + 20);
             platform.ClampToScreen(window);
